@@ -1,0 +1,202 @@
+using System;
+using System.Web;
+using System.Web.Http;
+using GST.Core.CasinoOnline;
+using GST.Core.FWK.DataAccess;
+using GST.Core.AccessControl;
+using Newtonsoft.Json.Linq;
+using GST.Core.Security;
+using GST.Core.Teller;
+using System.Web.Http.Cors;
+using Newtonsoft.Json;
+using System.Net;
+using System.IO;
+
+namespace CasinoOL.Controllers
+{
+    /// <summary>
+    /// Controlador de casino en linea
+    /// </summary>
+    public partial class LandeTixController : ApiController
+    {
+        [Route("api/LandeTix/PrismaRefund")]
+        [HttpPost]
+        public ResponseHelper PrismaRefund(JObject jsonData)
+        {
+            ResponseHelper oResult = new ResponseHelper();
+            ResponseClientPayTrans Response = new ResponseClientPayTrans();
+            DataServer DSN = new MsSQLServer(DataAccess.DSN);
+            GST.Core.Security.Client oClient = new Client();
+            Balance oBalance;
+            MvtGame TrxMvtGame;
+            MvtGameAccount oMvtGameAccount;
+
+            HttpWebResponse response = null;
+
+            dynamic objectNotifacion;
+            string result;
+            int Amount = 0;
+
+
+            string UserName = ((dynamic)jsonData).UserName.Value;
+            string Identificador = ((dynamic)jsonData).NoOperation.Value;
+
+
+            try
+            {
+                oClient = Client.LoadClientUserName(UserName, DSN);
+            }
+            catch (Exception e)
+            {
+                DSN.AbortTransaccion();
+                oResult.ResponseCode = 1;
+                oResult.ResponseDesc = "No existe el Cliente";
+                return oResult;
+            }
+
+            TrxMvtGame = MvtGame.Load(Convert.ToInt32(Identificador));
+
+            if(TrxMvtGame.IdClient !=oClient.IdClient || (TrxMvtGame.IdOperation != 1014 && TrxMvtGame.IdOperation != 1013))
+            {
+                oResult.ResponseCode = 2;
+                oResult.ResponseDesc = "Errror en Refund Operacion a cancelar no es una cargar por Prisma " ;
+                return oResult;
+            }
+
+            TrxMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.CheckedDCoordinator;
+            TrxMvtGame.Update(DSN);
+
+
+            string Identifier = TrxMvtGame.ProviderTransaccionId;
+            Amount = (int)(TrxMvtGame.Amount * 100);
+
+
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Configure.PrismaUrl + "/payments/" + Identifier + "/refunds");
+            request.ContentType = "application/json";
+            request.Method = "POST";
+            request.Headers["apikey"] = Configure.PrismaApikeyPrivate;
+            request.Headers["Cache-Control"] = "no-cache";
+
+            using (var streamWriter = new StreamWriter(request.GetRequestStream()))
+            {
+                string jsonbody = "{}";
+                streamWriter.Write(jsonbody);
+                streamWriter.Flush();
+                streamWriter.Close();
+            }
+
+            try
+            {
+
+                try
+                {
+                    response = (HttpWebResponse)request.GetResponse();
+                }
+                catch (WebException we)
+                {
+                    response = (HttpWebResponse)we.Response;
+                }
+
+
+                using (var streamReader = new StreamReader(response.GetResponseStream()))
+                {
+                    result = streamReader.ReadToEnd();
+                }
+
+                objectNotifacion = JsonConvert.DeserializeObject(result);
+
+                //pudo no haber tenido error
+                string UUID = string.Empty;
+                string error = string.Empty;
+                try
+                {
+                    UUID = objectNotifacion.status.Value;
+                }
+                catch { }
+
+                try
+                {
+                    error = objectNotifacion.error_type.Value;
+                    try
+                    {
+                        error += " - " + objectNotifacion.validation_errors[0].code.Value;
+                    }
+                    catch { }
+                    try
+                    {
+                        error += " : " + objectNotifacion.validation_errors[0].param.Value;
+                    }
+                    catch { }
+                }
+                catch { }
+
+                if(error != string.Empty)
+                {
+                    oResult.ResponseCode = 2;
+                    oResult.ResponseDesc = "Errror en Refund : " + error;
+                    return oResult;
+                }
+
+                try
+                {
+                    DSN.BeginTransaction();
+                    if (objectNotifacion.status.Value == "approved")
+                    {
+                        oBalance = Balance.Load(1, oClient.IdClient, DSN);
+
+                        TrxMvtGame = new MvtGame();
+                        TrxMvtGame.Balance = oBalance.Amount;
+                        oBalance.Amount = -(Decimal)Amount / 100;
+                        oBalance.TSMvt = DateTime.Now;
+                        oBalance.Update(DSN);
+
+                        TrxMvtGame.Amount = (Decimal)Amount / 100;
+                        TrxMvtGame.IdClient = oClient.IdClient;
+                        TrxMvtGame.IdCasino = oClient.IdCasino;
+                        TrxMvtGame.CasinoID = "";
+                        TrxMvtGame.IdOperation = 1063;
+                        TrxMvtGame.IdSession = 0;
+                        TrxMvtGame.ProviderGameplayId = string.Empty;
+                        TrxMvtGame.ProviderTransaccionId = ((int)objectNotifacion.id.Value).ToString();
+                        TrxMvtGame.IdMachine = null;
+
+                        oMvtGameAccount = new MvtGameAccount();
+                        TrxMvtGame.oMvtGameAccount = oMvtGameAccount;
+                        TrxMvtGame.oMvtGameAccount.Provider = "Prisma";
+                        TrxMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Approved;
+                        TrxMvtGame.oMvtGameAccount.Obs = string.Format("Op: {0} - {1}", (int)objectNotifacion.id.Value, objectNotifacion.status.Value);
+
+                        TrxMvtGame.Create(DSN);
+                        DSN.EndTransaction();
+
+                        oResult.ResponseCode = 0;
+                        oResult.ResponseDesc = "Refund OK! " + objectNotifacion.status.Value;
+                        return oResult;
+                    }
+                    else
+                    {
+                        DSN.EndTransaction();
+                        oResult.ResponseCode = 1;
+                        oResult.ResponseDesc = "Refund con error:  " + objectNotifacion.status.Value;
+                        return oResult;
+                    }
+
+                }
+                catch (Exception e)
+                {
+                    DSN.AbortTransaccion();
+                    oResult.ResponseCode = 2;
+
+                    oResult.ResponseDesc = "Errror en refund " + e.ToString();
+                    return oResult;
+                }
+            }
+            catch (Exception e)
+            {
+                oResult.ResponseCode = 1;
+                oResult.ResponseDesc = e.ToString() + " - " + e.Message;
+                return oResult;
+            }
+        }
+    }
+}

@@ -1,0 +1,256 @@
+using System.Net.Http;
+using System.Web.Http;
+using System.Threading.Tasks;
+using GST.Core.FWK.DataAccess;
+using GST.Core.AccessControl;
+using System;
+using GST.Core.Security;
+using GST.Core;
+using GST.Core.CasinoOnline;
+using MercadoPago.Config;
+using MercadoPago.Client.Payment;
+using MercadoPago.Resource.Payment;
+using Newtonsoft.Json.Linq;
+using GST.Core.Teller;
+using System.Linq;
+using System.Web;
+using GST.Core.Process;
+
+using System.Security.Cryptography;
+using System.Web.Http.Cors;
+using MercadoPago.Client;
+using System.Globalization;
+using Newtonsoft.Json;
+
+namespace CasinoOL.Controllers
+{
+    public partial class LandeTixController : ApiController
+    {
+
+        /// <summary>
+        /// URL Callback Balance Refresh from MP
+        /// </summary>
+        [EnableCors(origins: "*", headers: "*", methods: "*")]
+        [Route("api/LandeTix/MPCallback")]
+        [HttpPost()]
+        public async Task<ResponseMP> MPCallbackAsync(JObject jsonData)
+        {
+            Client CD = new Client();
+            Balance E;
+            MvtGame M;
+            string idclient = string.Empty;
+            string email = string.Empty; 
+            #region ParamsMP
+
+            string token = ((dynamic)jsonData).token.Value;
+            string issuer_id = ((dynamic)jsonData).issuer_id.Value;
+            string installments = ((dynamic)jsonData).installments.Value;
+            string payment_method = ((dynamic)jsonData).payment_method_id.Value;
+            String Amount = ((dynamic)jsonData).Amount.Value;
+
+
+            try
+            {
+                idclient = ((dynamic)jsonData).IDClient.Value;
+            }
+            catch  
+            {  }
+
+            try
+            {
+                email = ((dynamic)jsonData).username.Value;
+            }
+            catch  
+            {}
+
+            #endregion
+
+            ResponseMP response = new ResponseMP();
+
+            DataServer oDataServer;
+
+
+            oDataServer = new MsSQLServer(DataAccess.DSN);
+            oDataServer.BeginTransaction();
+            try
+            {
+                if (idclient != string.Empty)
+                {
+                    try
+                    {
+                        CD = Client.LoadClientByID(Convert.ToInt32(idclient), oDataServer);
+                    }
+                    catch (Exception)
+                    {
+                        oDataServer.AbortTransaccion();
+                        response.ResponseCode = 1;
+                        response.ResponseDesc = "No existe el Cliente";
+                        return response; ;
+                    }
+                }
+
+                if (email != string.Empty)
+                {
+                    try
+                    {
+                        CD = Client.LoadClientUserName(email, oDataServer);
+                    }
+                    catch (Exception)
+                    {
+                        oDataServer.AbortTransaccion();
+                        response.ResponseCode = 1;
+                        response.ResponseDesc = "No existe el Cliente";
+                        return response; ;
+                    }
+                }
+                if (CD.ContactDate.Email == string.Empty)
+                {
+                    oDataServer.AbortTransaccion();
+                    response.ResponseCode = 2;
+                    response.ResponseDesc = "Email erroneo";
+                    return response; ;
+                }
+
+                string accessToken = Configure.MPToken;
+                var requestOptions = new RequestOptions();
+                try
+                {
+                    requestOptions.AccessToken = accessToken;
+                }
+                catch 
+                {
+                }
+                MercadoPagoConfig.AccessToken = accessToken;
+
+                var request = new PaymentCreateRequest
+                { 
+                    TransactionAmount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES")),
+                    Token = token,
+                    Description = Configure.MPDescription,
+                    Installments = Convert.ToInt32(installments), 
+                    PaymentMethodId = payment_method,
+                    IssuerId = issuer_id,
+                    NotificationUrl = Configure.MPCallBack,
+                    StatementDescriptor = Configure.MPStatementDescriptor,
+                    ExternalReference = Configure.MPExternalReference,
+                    BinaryMode = true,
+                    Payer = new PaymentPayerRequest {
+                        Email = CD.ContactDate.Email,
+                        FirstName = CD.Name,
+                        LastName = CD.LastName
+                    }
+                };
+                Payment payment = new Payment();
+                try
+                {
+                    var client = new PaymentClient();
+                    Payment payment2 = await client.CreateAsync(request);
+                    payment = payment2;
+                }
+                catch (Exception E2)
+                {
+                    oDataServer.AbortTransaccion();
+                    string M2 = E2.ToString();
+                    response.ResponseCode = 1;
+                    response.ResponseDesc = "Error en pago " + M2;
+                    return response; ;
+                }
+
+                if (payment.Status != null)
+                {
+                    if (payment.Status == "approved")
+                    {
+
+                        E = Balance.Load(1, CD.IdClient, oDataServer);
+
+                        M = new MvtGame();
+                        M.Balance = E.Amount;
+                        M.Amount = Convert.ToInt32(Amount);
+                        M.IdClient = CD.IdClient;
+                        M.IdCasino = CD.IdCasino; 
+                        M.CasinoID = string.Empty;
+                        M.IdOperation = 1010;
+                        M.IdSession = 0;
+                        M.ProviderGameplayId = string.Empty;
+                        M.ProviderSessionId = payment.Id.Value.ToString();
+                        M.ProviderTransaccionId = string.Empty;
+                        M.IdMachine = null;
+                        M.oMvtGameAccount = new MvtGameAccount();
+                        M.oMvtGameAccount.Provider = "MP";
+                        M.oMvtGameAccount.Status = MvtGameAccount.enStatus.Balanced;
+
+                        E.Amount = Convert.ToInt32(Amount);
+                        E.TSMvt = System.DateTime.Now;
+                        E.Update(oDataServer);
+                        M.Create(oDataServer);
+                        oDataServer.EndTransaction();
+
+                        response.ResponseCode = 0;
+                        response.ResponseDesc = "PAGO OK! " + payment.StatusDetail;
+                        return response;
+                    }
+                    else
+                    {
+
+                        E = Balance.Load(1, CD.IdClient, oDataServer);
+
+                        M = new MvtGame();
+                        M.Balance = E.Amount;
+                        M.Amount = Convert.ToInt32(Amount);
+                        M.IdClient = CD.IdClient;
+                        M.IdCasino = CD.IdCasino;
+                        M.CasinoID = string.Empty;
+                        M.IdOperation = 1010;
+                        M.IdSession = 0;
+                        M.ProviderGameplayId = string.Empty;
+                        M.ProviderSessionId = payment.Id.Value.ToString();
+                        M.ProviderTransaccionId = string.Empty;
+                        M.oMvtGameAccount = new MvtGameAccount();
+                        M.oMvtGameAccount.Provider = "MP";
+                        M.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
+                        M.Create(oDataServer);
+                        oDataServer.EndTransaction();
+
+                        response.ResponseCode = 2;
+                        response.ResponseDesc = "PAGO ???! " + payment.StatusDetail;
+                        return response;
+
+                    }
+                }
+
+                oDataServer.AbortTransaccion();
+                response.ResponseCode = 4;
+                response.ResponseDesc = "ERROR";
+                return response;
+            }
+            catch (Exception Ex)
+            {
+                oDataServer.AbortTransaccion();
+                string Msg = Ex.ToString();
+                response.ResponseCode = 1;
+                response.ResponseDesc = "Error en pago " + Msg;
+                return response; ;
+            }
+
+
+        }
+
+        /// <summary>
+        /// Returns the terms and limit parameters
+        /// </summary>
+        [EnableCors(origins: "*", headers: "*", methods: "*")]
+        [Route("api/LandeTix/GetParams")]
+        [HttpPost()]
+        public JObject GetParams(JObject jsonData)
+        {
+
+            JObject jsonObj1 = new JObject();
+            jsonObj1.Add(new JProperty("Terms", Configure.Terms)); 
+            jsonObj1.Add(new JProperty("Limit", Configure.Limit));
+
+            return jsonObj1;
+        }
+    
+     }
+
+}
