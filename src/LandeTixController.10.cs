@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {

@@ -1,12 +1,10 @@
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
-using GST.Core.Process;
 using GST.Core.Security;
 using GST.Core.Security.Exceptions;
 using GST.Core.Teller;
 using GST.Library;
-using GST.Library.Security;
 using MercadoPago.Client;
 using MercadoPago.Client.MerchantOrder;
 using MercadoPago.Client.Payment;

@@ -4,14 +4,12 @@ using System.IO;
 using System.Net;
 using System.Web.Http;
 using System.Web.UI.WebControls;
-using CasinoOL.utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GST.Core.CasinoOnline; 
 using GST.Core.AccessControl; 
 using GST.Core.Teller;
 using GST.Core.Security;
-using GST.Core.Process;
 
 namespace CasinoOL.Controllers
 {

@@ -11,6 +11,7 @@ using System.Web.Http.Cors;
 using Newtonsoft.Json;
 using System.Net;
 using System.IO;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {

@@ -1,4 +1,4 @@
-using LANROREX.Core.AccessControl;
+using GST.Core.AccessControl;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,9 +10,9 @@ using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using System.IO;
 using System.Web.Http.Cors;
-using LANROREX.Core.Security;
+using GST.Core.Security;
 using System.Drawing;
-using LANROREX.Core.CasinoOnline;
+using GST.Core.CasinoOnline;
 
 namespace CasinoOL.Controllers
 {
@@ -25,7 +25,7 @@ namespace CasinoOL.Controllers
         [System.Web.Http.HttpPost]
         public List<ResponseCategories> GetFeatures(Newtonsoft.Json.Linq.JObject jsonData)
         {
-            DataServer dsSG = new MsSQLServer(LANROREX.Core.FWK.DataAccess.DataAccess.DSN);
+            DataServer dsSG = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             List<ResponseCategories> lstResponse = new List<ResponseCategories>();
             ResponseCategories Response;
@@ -70,7 +70,7 @@ namespace CasinoOL.Controllers
         [System.Web.Http.HttpPost]
         public List<ResponseCategories> GetTematics(Newtonsoft.Json.Linq.JObject jsonData)
         {
-            DataServer dsSG = new MsSQLServer(LANROREX.Core.FWK.DataAccess.DataAccess.DSN);
+            DataServer dsSG = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             List<ResponseCategories> lstResponse = new List<ResponseCategories>();
             ResponseCategories Response;
@@ -112,7 +112,7 @@ namespace CasinoOL.Controllers
         [System.Web.Http.HttpPost]
         public void SetLiked(Newtonsoft.Json.Linq.JObject jsonData)
         {
-            DataServer dsSG = new MsSQLServer(LANROREX.Core.FWK.DataAccess.DataAccess.DSN);
+            DataServer dsSG = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             long idclient = 0;
             int game_categories_id = 0;
@@ -143,7 +143,7 @@ namespace CasinoOL.Controllers
         [System.Web.Http.HttpPost]
         public List<ResponseBanners> LoadBanners()
         {
-            DataServer dsSG = new MsSQLServer(LANROREX.Core.FWK.DataAccess.DataAccess.DSN);
+            DataServer dsSG = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             List<ResponseBanners> lstResponse = new List<ResponseBanners>();
             ResponseBanners Response;
@@ -187,7 +187,7 @@ namespace CasinoOL.Controllers
 
                 byte[] bytes = Convert.FromBase64String(base64String);
 
-                path = Type == "C" ? LANROREX.Core.CasinoOnline.Configure.SiteCategoryImagePath : LANROREX.Core.CasinoOnline.Configure.SiteGameImagePath;
+                path = Type == "C" ? GST.Core.CasinoOnline.Configure.SiteCategoryImagePath : GST.Core.CasinoOnline.Configure.SiteGameImagePath;
 
                 switch (Type)
                 {

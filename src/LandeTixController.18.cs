@@ -14,10 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GST.Core.FWK.DataAccess;
 using GST.Core.AccessControl;
-using GST.Core.Teller;
 using GST.Core.CasinoOnline;
-using MercadoPago.Config;
-using GST.Core.Process;
 
 
 namespace CasinoOL.Controllers
@@ -26,7 +23,7 @@ namespace CasinoOL.Controllers
     /// Web API builds a new controller for each request, so anything here that must outlive a
     /// request is held in static members.
     /// </summary>
-    public class LandeTixController : ApiController
+    public partial class LandeTixController : ApiController
     {
 
         /// <summary>
@@ -83,6 +80,7 @@ namespace CasinoOL.Controllers
         {
             public int ResponseCode { get; set; }
             public string ResponseDesc { get; set; }
+            public dynamic ResponseData { get; set; }
         }
 
         public class ResponseLogin : ResponseHelper

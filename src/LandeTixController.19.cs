@@ -10,7 +10,6 @@ using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GST.Core.Process;
 using GST.Core.Security;
 using System.IO;
 using System.Net.Http.Headers;

@@ -2,7 +2,6 @@ using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.Security;
 using GST.Core.Teller;
-using GST.Core.CasinoOnline.Promo;
 using GST.Core.FWK.DataAccess;
 using System;
 using System.Collections.Generic;
@@ -16,23 +15,12 @@ using System.Web.Http.Cors;
 using System.Web.Http.Results;
 using System.Net.Mail;
 using MercadoPago;
-using MercadoPago.DataStructures.Payment;
-using MercadoPago.Resources;
-using MercadoPago.Common;
-using CasinoOnline;
 using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GST.Core;
-using GST.Core.Process;
-using GST.Library.API.Helpers;
 using SDK = MercadoPago;
 using System.Xml.Linq;
-using GST.Core.Process.Entities;
-using GST.Core.CasinoOnline.Entities;
-using GST.Core.CasinoOnline.Games.JUG.Trans.Entities;
-using GST.Core.CasinoOnline.Games.JUG.Master.Entities;
-using GST.Core.FWK.Exceptions;
 
 namespace CasinoOL.Controllers
 {

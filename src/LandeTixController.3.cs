@@ -1,33 +1,22 @@
-using CasinoOL.Models;
-using LANROREX.Core.AccessControl;
+using GST.Core.AccessControl;
 using System;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using DataAccess = LANROREX.Core.FWK.DataAccess.DataAccess;
-using LANROREX.Core.Security;
-using LANROREX.Core.CasinoOnline.Enumerates;
-using LANROREX.Core.Teller.Enumerates;
-using LANROREX.Library.Transport;
-using LANROREX.Core.Teller;
-using LANROREX.Core.Process.Enumerates;
-using LANROREX.Core.Process.Entities;
-using LANROREX.Core.CasinoOnline;
-using LANROREX.Core.Process.New;
+using DataAccess = GST.Core.FWK.DataAccess.DataAccess;
+using GST.Core.Security;
+using GST.Core.Teller;
+using GST.Core.CasinoOnline;
 using System.Net.Http;
 using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LANROREX.Core.FWK;
+using GST.Core.FWK;
 
 using MercadoPago;
 using System.Net.Mail;
-using LANROREX.Core.Process;
-using LANROREX.Core.FWK.CoreConfigurations;
-using LANROREX.Core.FWK.Common;
-using LANROREX.Core.CasinoOnline.Enumerates;
-using LANROREX.Core.Process.Entities.Extended;
+using GST.Core.FWK.CoreConfigurations;
 using System.Drawing.Imaging;
 using System.Web;
 using System.IO;
@@ -91,10 +80,10 @@ namespace CasinoOL.Controllers
             string strUserName = (string)((dynamic)jsonData).userName.Value;
             string strCode = (string)((dynamic)jsonData).Code.Value;
             Conn.BeginTransaction();
-            LANROREX.Core.Security.Client client;
+            GST.Core.Security.Client client;
             try
             {
-                client = LANROREX.Core.Security.Client.LoadClientUserName(strUserName, Conn);
+                client = GST.Core.Security.Client.LoadClientUserName(strUserName, Conn);
             }
             catch
             {
@@ -106,7 +95,7 @@ namespace CasinoOL.Controllers
 
             if (client.ActivationCode == strCode)
             {
-                client.Status = (LANROREX.Core.Security.EnStatusClient.Activated);
+                client.Status = (GST.Core.Security.EnStatusClient.Activated);
                 try
                 {
                     client.Update(Conn);
@@ -131,7 +120,7 @@ namespace CasinoOL.Controllers
             }
             Conn.EndTransaction();
 
-            LANROREX.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Activacion por Plataforma  Web", Configure.UserCreate);
+            GST.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Activacion por Plataforma  Web", Configure.UserCreate);
             return rv;
         }
 
@@ -143,10 +132,10 @@ namespace CasinoOL.Controllers
             DataServer Conn = new MsSQLServer(DataAccess.DSN);
             ResponseLogin rv = new ResponseLogin();
             string strUserName = (string)((dynamic)jsonData).userName.Value;
-            LANROREX.Core.Security.Client client;
+            GST.Core.Security.Client client;
             try
             {
-                client = LANROREX.Core.Security.Client.LoadClientUserName(strUserName, Conn);
+                client = GST.Core.Security.Client.LoadClientUserName(strUserName, Conn);
             }
             catch
             {
@@ -157,7 +146,7 @@ namespace CasinoOL.Controllers
             try
             {
                 client.ActivationCode = GetRandom(4);
-                LANROREX.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Reenvio de codigo de activacion por Plataforma Web", Configure.UserCreate);
+                GST.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Reenvio de codigo de activacion por Plataforma Web", Configure.UserCreate);
                 try
                 {
                     client.Update(Conn);
@@ -193,11 +182,11 @@ namespace CasinoOL.Controllers
 
             ResponseLogin rv = new ResponseLogin();
             DataServer Conn = new MsSQLServer(DataAccess.DSN);
-            LANROREX.Core.Security.Client client;
+            GST.Core.Security.Client client;
             ClientOptions ClientOptions;
             try
             {
-                client = LANROREX.Core.Security.Client.LoadClientUserName(strUserName);
+                client = GST.Core.Security.Client.LoadClientUserName(strUserName);
                 ClientOptions = new ClientOptions(client.IdClient);
             }
 
@@ -210,7 +199,7 @@ namespace CasinoOL.Controllers
 
             if (client.PassOk(Password))
             {
-                LANROREX.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Desactivacion por Plataforma Web", Configure.UserCreate);
+                GST.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Desactivacion por Plataforma Web", Configure.UserCreate);
                 ClientOptions.Active = false;
                 ClientOptions.Update(Configure.UserCreate, Conn);
                 SendMail(client.ContactDate.Email, "Desactivacion de Usuario", "Su usuario ha sido desactivado por su solicitud");

@@ -5,7 +5,6 @@ using System.Web.Http.Cors;
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
-using GST.Core.Process;
 using GST.Core.Security;
 using GST.Core.Teller;
 using GST.Library;

@@ -10,6 +10,7 @@ using System.Net.Mail;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Cors;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {

@@ -25,6 +25,7 @@ using MercadoPago.Client.Payment;
 using MercadoPago.Resource.Payment;
 using MercadoPago.Resource.Common;
 using System.Dynamic;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {

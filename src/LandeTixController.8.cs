@@ -14,13 +14,13 @@ using Newtonsoft.Json.Linq;
 using GST.Core.Teller;
 using System.Linq;
 using System.Web;
-using GST.Core.Process;
 
 using System.Security.Cryptography;
 using System.Web.Http.Cors;
 using MercadoPago.Client;
 using System.Globalization;
 using Newtonsoft.Json;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {

@@ -5,10 +5,10 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using LANROREX.Core.CasinoOnline;
-using LANROREX.Core.AccessControl;
-using LANROREX.Core.Security;
-using LANROREX.Core.FWK.DataAccess;
+using GST.Core.CasinoOnline;
+using GST.Core.AccessControl;
+using GST.Core.Security;
+using GST.Core.FWK.DataAccess;
 using System.Web.UI;
 
 namespace CasinoOL.Controllers
@@ -31,7 +31,7 @@ namespace CasinoOL.Controllers
 
             ResponseHelper oRes = new ResponseHelper();
 
-            LANROREX.Core.Security.Client oClient = default(LANROREX.Core.Security.Client);
+            GST.Core.Security.Client oClient = default(GST.Core.Security.Client);
 
             ClientOptions _Options;
 
@@ -39,7 +39,7 @@ namespace CasinoOL.Controllers
 
             try
             {
-                oClient = LANROREX.Core.Security.Client.LoadClientUserName(UserString, oDataServer);
+                oClient = GST.Core.Security.Client.LoadClientUserName(UserString, oDataServer);
                 _Options = new ClientOptions(oClient.IdClient);
             }
             catch (Exception)
@@ -69,10 +69,10 @@ namespace CasinoOL.Controllers
                 oRes.ResponseDesc = "El monto a retirar no es valido.";
                 return oRes;
             }
-            else if (Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")) < LANROREX.Core.CasinoOnline.Configure.MinAmountPay)
+            else if (Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")) < GST.Core.CasinoOnline.Configure.MinAmountPay)
             {
                 oRes.ResponseCode = 5;
-                oRes.ResponseDesc = "El monto minimo a retirar " + LANROREX.Core.CasinoOnline.Configure.MinAmountPay.ToString() + " Pesos.";
+                oRes.ResponseDesc = "El monto minimo a retirar " + GST.Core.CasinoOnline.Configure.MinAmountPay.ToString() + " Pesos.";
                 return oRes;
             }
             else
@@ -81,7 +81,7 @@ namespace CasinoOL.Controllers
 
                 try
                 {
-                    var oBalance = LANROREX.Core.CasinoOnline.Balance.Load(1, Convert.ToInt64(oClient.IdClient), oDataServer);
+                    var oBalance = GST.Core.CasinoOnline.Balance.Load(1, Convert.ToInt64(oClient.IdClient), oDataServer);
 
                     if (oBalance.Amount < Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")))
                     {
@@ -106,7 +106,7 @@ namespace CasinoOL.Controllers
                     {
                         Amount = Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")),
                         IdClient = oClient.IdClient,
-                        IdCasino = LANROREX.Core.CasinoOnline.Configure.IdCasino,
+                        IdCasino = GST.Core.CasinoOnline.Configure.IdCasino,
                         CasinoID = string.Empty,
                         IdOperation = 1060,
                         IdSession = 0,
@@ -123,7 +123,7 @@ namespace CasinoOL.Controllers
                         Status = MvtGameAccount.enStatus.Pending
                     };
 
-                    if (LANROREX.Core.CasinoOnline.Client.SegmentationCanPays(oClient.IdClient, oMvtGame.Amount, oDataServer) == false)
+                    if (GST.Core.CasinoOnline.Client.SegmentationCanPays(oClient.IdClient, oMvtGame.Amount, oDataServer) == false)
                     {
                         oMvtGameAccount.Status = MvtGameAccount.enStatus.PendingForPays;
                     }
@@ -149,7 +149,7 @@ namespace CasinoOL.Controllers
 
                     msg += " El código de retiro es " + oMvtGame.NoMvtGame.ToString() + ".";
 
-                    LANROREX.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, msg, LANROREX.Core.CasinoOnline.Configure.UserCreate);
+                    GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, msg, GST.Core.CasinoOnline.Configure.UserCreate);
 
                     SendMail(oClient.ContactDate.Email, @"Solicitud de Retiro", msg);
 

@@ -6,13 +6,14 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using LANROREX.Core.AccessControl;
-using LANROREX.Core.CasinoOnline;
-using LANROREX.Core.FWK.DataAccess;
-using LANROREX.Core.Security;
-using LANROREX.Library;
+using GST.Core.AccessControl;
+using GST.Core.CasinoOnline;
+using GST.Core.FWK.DataAccess;
+using GST.Core.Security;
+using GST.Library;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Client = GST.Core.Security.Client;
 
 namespace CasinoOL.Controllers
 {
@@ -24,7 +25,7 @@ namespace CasinoOL.Controllers
         private static DateTime tMorePlayed;
 
         public LandeTixController():base() {
-            LANROREX.Core.CasinoOnline.Configure.Refresh(AplicationParameter.LoadAll((IdAplication)14));
+            GST.Core.CasinoOnline.Configure.Refresh(AplicationParameter.LoadAll((IdAplication)14));
 
         }
 

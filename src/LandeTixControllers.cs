@@ -198,23 +198,5 @@ namespace CasinoOL.Controllers
 
 
 
-        public class ResponseBonos
-        {
-            public int NoMvt { get; set; } //MvtBonus.NoMvt
-            public string Name { get; set; }  //MvtBonus.Name
-            public string DateStart { get; set; }  //MvtBonus.DateAssign
-            public string Amount { get; set; }  //MvtBonus.Amount
-            public string PercentDone { get; set; } //(MvtBonus.AmountPlay / MvtBonus.AmountFree) * 100
-            public string Terms { get; set; } //MvtBonus.Terms
-            public string Status { get; set; } //MvtBonus.Status
-            public bool MayCancel { get; set; } //MvtBonus.MayCancel
-        }
-
-        public class ResponseHelper
-        {
-            public int ResponseCode { get; set; }
-            public string ResponseDesc { get; set; }
-            public dynamic ResponseData { get; set; }
-        }
     }
 }

@@ -1,0 +1,66 @@
+using System;
+using System.Data.SqlClient;
+using GST.Core.AccessControl;
+
+namespace GST.Core.CasinoOnline
+{
+    /// <summary>
+    /// A bonus assigned to a client, and what has been played of it.
+    /// </summary>
+    public class MvtBonus
+    {
+        public enum enStatus
+        {
+            INICIAL,
+            PENDIENTE_CONFIRMAR,
+            ACTIVO,
+            FINALIZADO,
+            CANCELADO
+        }
+
+        public int NoMvt { get; set; }
+        public int IdBonus { get; set; }
+        public long IdClient { get; set; }
+        public string Name { get; set; }
+        public string Terms { get; set; }
+        public enStatus Status { get; set; }
+        public DateTime DateAssign { get; set; }
+        public decimal Amount { get; set; }
+        public decimal AmountCurrent { get; set; }
+        public decimal AmountFree { get; set; }
+        public decimal AmountPlay { get; set; }
+        public bool MayCancel { get; set; }
+
+        /// <summary>
+        /// The client's bonus in play, or one with NoMvt 0 when there is none.
+        /// </summary>
+        public static MvtBonus LoadActive(long idClient, DataServer ds)
+        {
+            using (SqlDataReader dr = ds.GetReader(@"SELECT m.*, b.Name, b.Terms FROM MvtBonus m INNER JOIN Bonus b ON b.IdBonus = m.IdBonus
+WHERE m.IdClient = @IdClient AND m.Status = @Status ORDER BY m.NoMvt DESC",
+                new SqlParameter("@IdClient", idClient), new SqlParameter("@Status", enStatus.ACTIVO.ToString())))
+            {
+                return dr.Read() ? Read(dr) : new MvtBonus();
+            }
+        }
+
+        private static MvtBonus Read(SqlDataReader dr)
+        {
+            return new MvtBonus
+            {
+                NoMvt = Convert.ToInt32(dr["NoMvt"]),
+                IdBonus = Convert.ToInt32(dr["IdBonus"]),
+                IdClient = Convert.ToInt64(dr["IdClient"]),
+                Name = dr["Name"].ToString(),
+                Terms = dr["Terms"].ToString(),
+                Status = (enStatus)Enum.Parse(typeof(enStatus), dr["Status"].ToString()),
+                DateAssign = Convert.ToDateTime(dr["DateAssign"]),
+                Amount = Convert.ToDecimal(dr["Amount"]),
+                AmountCurrent = Convert.ToDecimal(dr["AmountCurrent"]),
+                AmountFree = Convert.ToDecimal(dr["AmountFree"]),
+                AmountPlay = Convert.ToDecimal(dr["AmountPlay"]),
+                MayCancel = Convert.ToBoolean(dr["MayCancel"])
+            };
+        }
+    }
+}

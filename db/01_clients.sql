@@ -1,0 +1,121 @@
+-- Settings, clients and their options, notes, balances and bonuses.
+CREATE TABLE AplicationParameter (
+  IdAplication INT NOT NULL,
+  Name VARCHAR(100) NOT NULL,
+  Value TEXT,
+  PRIMARY KEY (IdAplication, Name)
+);
+
+CREATE TABLE Users (
+  IdUser INT AUTO_INCREMENT PRIMARY KEY,
+  UserName VARCHAR(50) NOT NULL UNIQUE
+);
+
+CREATE TABLE Client_DocumentType (IdDocumentType SMALLINT PRIMARY KEY, Name VARCHAR(50), ShortName VARCHAR(10));
+CREATE TABLE Client_Country (IdCountry INT PRIMARY KEY, Name VARCHAR(100), CountryDefault BIT NOT NULL DEFAULT 0);
+CREATE TABLE Client_State (IdState INT PRIMARY KEY, IdCountry INT NOT NULL, Name VARCHAR(100));
+CREATE TABLE Client_Town (IdTown INT PRIMARY KEY, IdState INT NOT NULL, Name VARCHAR(100));
+CREATE TABLE Client_Level (IdLevel SMALLINT PRIMARY KEY, Name VARCHAR(50));
+CREATE TABLE Client_CivilStatus (IdCivilStatus SMALLINT PRIMARY KEY, Name VARCHAR(50));
+CREATE TABLE Client_Ocupation (IdOcupation SMALLINT PRIMARY KEY, Name VARCHAR(50));
+
+CREATE TABLE Clients (
+  IdClient BIGINT AUTO_INCREMENT PRIMARY KEY,
+  UserLogin VARCHAR(50) NOT NULL,
+  Password VARCHAR(100),
+  Name VARCHAR(100),
+  LastName VARCHAR(100),
+  LastNameMother VARCHAR(100),
+  BirthDate DATETIME NULL,
+  CreateDate DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Sex CHAR(1) NOT NULL DEFAULT 'X',
+  Status CHAR(1) NOT NULL DEFAULT 'A',
+  IdDocumentType SMALLINT NULL,
+  DocumentNumber VARCHAR(30),
+  DocumentExpirationDate DATETIME NULL,
+  CBU VARCHAR(30),
+  AliasCBU VARCHAR(50),
+  ActivationCode VARCHAR(10),
+  IdCasino SMALLINT NOT NULL DEFAULT 1,
+  IdLevel SMALLINT NULL,
+  IdCountryBorn SMALLINT NULL,
+  IdCivilStatus SMALLINT NULL,
+  IdOcupation SMALLINT NULL,
+  Email VARCHAR(100),
+  CellPhone VARCHAR(30),
+  Phone VARCHAR(30),
+  WelcomeCelPhone BIT NOT NULL DEFAULT 0,
+  WelcomePhone BIT NOT NULL DEFAULT 0,
+  WelcomeEmail BIT NOT NULL DEFAULT 0,
+  WelcomeMail BIT NOT NULL DEFAULT 0,
+  AddAddress VARCHAR(200),
+  AddPC VARCHAR(20),
+  IdTown SMALLINT NULL,
+  IdState SMALLINT NULL,
+  IdCountry SMALLINT NULL,
+  Photo LONGBLOB NULL,
+  DocumentFront LONGBLOB NULL,
+  DocumentBack LONGBLOB NULL,
+  UserCreate VARCHAR(50)
+);
+
+CREATE TABLE ClientOptions (
+  IdClient BIGINT PRIMARY KEY,
+  Active BIT NOT NULL DEFAULT 1,
+  Bloqued BIT NOT NULL DEFAULT 0,
+  Disabled BIT NOT NULL DEFAULT 0,
+  Closed BIT NOT NULL DEFAULT 0,
+  Online BIT NOT NULL DEFAULT 0,
+  TermsAccepted BIT NOT NULL DEFAULT 0,
+  CanDepositCC BIT NOT NULL DEFAULT 1,
+  CanDeposit BIT NOT NULL DEFAULT 1,
+  CanCollect BIT NOT NULL DEFAULT 1,
+  ThirdPartyDebitCard BIT NOT NULL DEFAULT 0,
+  ThirdPartyCreditCard BIT NOT NULL DEFAULT 0,
+  UserUpdate VARCHAR(50),
+  DateUpdate DATETIME
+);
+
+CREATE TABLE ClientLoginAttempts (IdClient BIGINT PRIMARY KEY, Attempts INT NOT NULL, LastAttempt DATETIME);
+
+CREATE TABLE ClientNotes (
+  IdNote INT AUTO_INCREMENT PRIMARY KEY,
+  IdClient BIGINT NOT NULL,
+  Note TEXT,
+  UserName VARCHAR(50),
+  DateNote DATETIME NOT NULL
+);
+
+CREATE TABLE Balance (
+  IdGame SMALLINT NOT NULL,
+  IdClient BIGINT NOT NULL,
+  Amount DECIMAL(18,2) NOT NULL DEFAULT 0,
+  AmountBloqued DECIMAL(18,2) NULL,
+  TSMvt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (IdGame, IdClient)
+);
+
+CREATE TABLE Bonus (
+  IdBonus INT AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(100),
+  Terms TEXT,
+  BonusCode VARCHAR(15),
+  Type VARCHAR(20) NOT NULL,
+  Status VARCHAR(20) NOT NULL,
+  AssignStartDate DATETIME NOT NULL,
+  AssignEndDate DATETIME NOT NULL,
+  IdPointSale INT NULL
+);
+
+CREATE TABLE MvtBonus (
+  NoMvt INT AUTO_INCREMENT PRIMARY KEY,
+  IdBonus INT NOT NULL,
+  IdClient BIGINT NOT NULL,
+  Status VARCHAR(30) NOT NULL,
+  DateAssign DATETIME NOT NULL,
+  Amount DECIMAL(18,2) NOT NULL DEFAULT 0,
+  AmountCurrent DECIMAL(18,2) NOT NULL DEFAULT 0,
+  AmountFree DECIMAL(18,2) NOT NULL DEFAULT 0,
+  AmountPlay DECIMAL(18,2) NOT NULL DEFAULT 0,
+  MayCancel BIT NOT NULL DEFAULT 1
+);

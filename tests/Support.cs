@@ -1,0 +1,62 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using MySqlConnector;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace CasinoOL.Tests
+{
+    /// <summary>The started program, reached over HTTP.</summary>
+    static class Api
+    {
+        static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/api/LandeTix/"), Timeout = TimeSpan.FromSeconds(100) };
+
+        public static HttpResponseMessage Send(string route, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            return Http.PostAsync(route, content).Result;
+        }
+
+        public static JToken Post(string route, object body)
+        {
+            HttpResponseMessage response = Send(route, body);
+            string text = response.Content.ReadAsStringAsync().Result;
+            if (!response.IsSuccessStatusCode) throw new Exception($"{route}: {(int)response.StatusCode} {text}");
+            return text.Length == 0 ? null : JToken.Parse(text);
+        }
+    }
+
+    /// <summary>The MariaDB database behind the SQL Server stand-in, for rows no job creates.</summary>
+    static class Db
+    {
+        const string Cs = "Server=127.0.0.1;Port=3306;User ID=casino;Password=casino;Database=dbo;AllowUserVariables=True;";
+
+        public static object Scalar(string sql, params (string Name, object Value)[] ps)
+        {
+            using var cn = new MySqlConnection(Cs);
+            cn.Open();
+            using var cmd = new MySqlCommand(sql, cn);
+            foreach (var (name, value) in ps) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            object result = cmd.ExecuteScalar();
+            return result == DBNull.Value ? null : result;
+        }
+
+        public static long Long(string sql, params (string, object)[] ps) => Convert.ToInt64(Scalar(sql, ps));
+
+        public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        /// <summary>Adds a client whose password is stored as the library stores it: "salt:SHA-256 hex of salt+password".</summary>
+        public static long NewClient(string userName, string password, string options = "", decimal balance = 0)
+        {
+            long id = Long(@"INSERT INTO Clients (UserLogin, Password, Name, LastName, Sex, Status, IdDocumentType, DocumentNumber, Email, CellPhone,
+ AddAddress, AddPC, IdTown, IdState, IdCountry, BirthDate)
+VALUES (@u, CONCAT('ab12:', SHA2(CONCAT('ab12', @p), 256)), 'Juan', 'Pérez', 'M', 'A', 1, @u, CONCAT(@u, '@mail.local'), @u,
+ 'Calle 1', '1900', 1, 1, 12, '1990-05-01'); SELECT LAST_INSERT_ID();", ("@u", userName), ("@p", password));
+            Scalar("INSERT INTO ClientOptions (IdClient, TermsAccepted) VALUES (@id, 1)", ("@id", id));
+            if (options != "") Scalar("UPDATE ClientOptions SET " + options + " WHERE IdClient = @id", ("@id", id));
+            if (balance != 0) Scalar("INSERT INTO Balance (IdGame, IdClient, Amount) VALUES (1, @id, @a)", ("@id", id), ("@a", balance));
+            return id;
+        }
+    }
+}
