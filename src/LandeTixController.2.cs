@@ -1,7 +1,6 @@
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.Security;
-using GST.Core.Teller;
 using GST.Core.FWK.DataAccess;
 using System;
 using System.Collections.Generic;

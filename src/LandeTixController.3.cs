@@ -6,7 +6,6 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using DataAccess = GST.Core.FWK.DataAccess.DataAccess;
 using GST.Core.Security;
-using GST.Core.Teller;
 using GST.Core.CasinoOnline;
 using System.Net.Http;
 using System.Net;
@@ -25,6 +24,7 @@ namespace CasinoOL.Controllers
 {
     public partial class LandeTixController : ApiController
     {
+        [NonAction]
         public void SendMail(string pMail, string pSubject, string pTxt)
         {
             var mailSetup = Mail.Load();
@@ -36,9 +36,10 @@ namespace CasinoOL.Controllers
 
             System.Net.Mail.SmtpClient SMTP = new System.Net.Mail.SmtpClient(mailSetup.Host, mailSetup.Port);
 
-            SMTP.UseDefaultCredentials = !mailSetup.UseCredentials;
+            // Set only with credentials: Mono has no default (Windows) credentials and throws on true.
             if (mailSetup.UseCredentials)
             {
+                SMTP.UseDefaultCredentials = !mailSetup.UseCredentials;
                 SMTP.Credentials = new NetworkCredential(mailSetup.UserCredentials, mailSetup.Password);
                 SMTP.EnableSsl = true;
             }

@@ -6,7 +6,6 @@ using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
 using GST.Core.Security;
-using GST.Core.Teller;
 using GST.Library;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -16,14 +16,11 @@ using System.Linq;
 using System.Web;
 using Newtonsoft.Json;
 using System.Net.Mail;
-using MercadoPago.Client.CardToken;
 using MercadoPago.Client;
-using MercadoPago.Client.OAuth;
 using MercadoPago.Config;
 using MercadoPago.Client.Common;
 using MercadoPago.Client.Payment;
 using MercadoPago.Resource.Payment;
-using MercadoPago.Resource.Common;
 using System.Dynamic;
 using Client = GST.Core.Security.Client;
 
@@ -252,7 +249,7 @@ namespace CasinoOL.Controllers
                     decimal taxbase = 0;
                     decimal buy = 0;
                     decimal tax = 0;
-                    Tax.CalcTaxBuy(Amount, (txs[0].Percentage / 100), out  taxbase, out  buy, out  tax);
+                    Tax.CalcTaxBuy(Amount, (txs[0].Percentage / 100), ref  taxbase, ref  buy, ref  tax);
                     response.IdTax = txs[0].IdTax;
                     response.Name = txs[0].Name;
                     response.ShortName = txs[0].ShortName;
@@ -281,9 +278,10 @@ namespace CasinoOL.Controllers
         }
 
 
+        [NonAction]
         public string MPGetToken()
         {
-            HttpWebRequest httpWebRequestToken = (HttpWebRequest)WebRequest.Create("https://api.mercadopago.com/oauth/token");
+            HttpWebRequest httpWebRequestToken = (HttpWebRequest)WebRequest.Create(new Uri(new Uri(Configure.MercadoPagoPaymentsURL), "/oauth/token"));
             httpWebRequestToken.ContentType = "application/json";
             httpWebRequestToken.Method = "POST";
             string ClientId = Configure.MPClientId;

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using MySqlConnector;
@@ -57,6 +59,32 @@ VALUES (@u, CONCAT('ab12:', SHA2(CONCAT('ab12', @p), 256)), 'Juan', 'Pérez', 'M
             if (options != "") Scalar("UPDATE ClientOptions SET " + options + " WHERE IdClient = @id", ("@id", id));
             if (balance != 0) Scalar("INSERT INTO Balance (IdGame, IdClient, Amount) VALUES (1, @id, @a)", ("@id", id), ("@a", balance));
             return id;
+        }
+    }
+
+    /// <summary>The mails the SMTP receiver printed to .run/smtp.log.</summary>
+    static class Mails
+    {
+        static readonly string Log = Path.Combine(AppContext.BaseDirectory, "../../../../.run/smtp.log");
+
+        /// <summary>The decoded body of the last mail to the address whose body contains mark, waiting for it a little.</summary>
+        public static string Last(string to, string mark = "")
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                string text;
+                using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) text = reader.ReadToEnd();
+                foreach (string message in text.Split("---------- MESSAGE FOLLOWS ----------").Reverse())
+                {
+                    var lines = message.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("b'")).Select(l => l.Substring(2, l.Length - 3)).ToList();
+                    if (!lines.Contains("To: " + to)) continue;
+                    string body = string.Concat(lines.SkipWhile(l => l != "").Skip(1));
+                    if (lines.Contains("Content-Transfer-Encoding: base64")) body = Encoding.UTF8.GetString(Convert.FromBase64String(body));
+                    if (body.Contains(mark)) return body;
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            return null;
         }
     }
 }

@@ -32,5 +32,33 @@ namespace GST.Core.CasinoOnline
             }
             return balance;
         }
+
+        /// <summary>
+        /// Adds Amount, the signed movement, to the stored balance (creating the row when the
+        /// client had none) and stamps it with TSMvt; Amount becomes the new balance.
+        /// </summary>
+        public void Update(DataServer ds)
+        {
+            if (TSMvt == default(DateTime)) TSMvt = DateTime.Now;
+            if (ds.Execute("UPDATE Balance SET Amount = Amount + @Amount, TSMvt = @TSMvt WHERE IdGame = @IdGame AND IdClient = @IdClient", Parameters()) == 0)
+            {
+                ds.Execute("INSERT INTO Balance (IdGame, IdClient, Amount, TSMvt) VALUES (@IdGame, @IdClient, @Amount, @TSMvt)", Parameters());
+            }
+            Amount = Convert.ToDecimal(ds.GetScalar("SELECT Amount FROM Balance WHERE IdGame = @IdGame AND IdClient = @IdClient", Parameters()));
+        }
+
+        /// <summary>
+        /// The same as Update; the name some callers use.
+        /// </summary>
+        public void UpdateNonBlock(DataServer ds)
+        {
+            Update(ds);
+        }
+
+        private SqlParameter[] Parameters()
+        {
+            return new[] { new SqlParameter("@IdGame", IdGame), new SqlParameter("@IdClient", IdClient),
+                new SqlParameter("@Amount", Amount), new SqlParameter("@TSMvt", TSMvt) };
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace GST.Core.CasinoOnline
         public bool Disabled { get; set; }
         public bool Closed { get; set; }
         public bool Online { get; set; }
-        public bool TermsAccepted { get; set; }
+        public bool TermsAccepted { get; set; } = true;
         public bool CanDepositCC { get; set; } = true;
         public bool CanDeposit { get; set; } = true;
         public bool CanCollect { get; set; } = true;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using GST.Core.AccessControl;
+using GST.Core.FWK.DataAccess;
 
 namespace GST.Core.CasinoOnline
 {
@@ -17,6 +19,8 @@ namespace GST.Core.CasinoOnline
             FINALIZADO,
             CANCELADO
         }
+
+        private const string SelectMvt = "SELECT m.*, b.Name, b.Terms FROM MvtBonus m INNER JOIN Bonus b ON b.IdBonus = m.IdBonus WHERE ";
 
         public int NoMvt { get; set; }
         public int IdBonus { get; set; }
@@ -36,12 +40,52 @@ namespace GST.Core.CasinoOnline
         /// </summary>
         public static MvtBonus LoadActive(long idClient, DataServer ds)
         {
-            using (SqlDataReader dr = ds.GetReader(@"SELECT m.*, b.Name, b.Terms FROM MvtBonus m INNER JOIN Bonus b ON b.IdBonus = m.IdBonus
-WHERE m.IdClient = @IdClient AND m.Status = @Status ORDER BY m.NoMvt DESC",
+            using (SqlDataReader dr = ds.GetReader(SelectMvt + "m.IdClient = @IdClient AND m.Status = @Status ORDER BY m.NoMvt DESC",
                 new SqlParameter("@IdClient", idClient), new SqlParameter("@Status", enStatus.ACTIVO.ToString())))
             {
                 return dr.Read() ? Read(dr) : new MvtBonus();
             }
+        }
+
+        public static List<MvtBonus> LoadAll(long idClient, DataServer ds)
+        {
+            List<MvtBonus> movements = new List<MvtBonus>();
+            using (SqlDataReader dr = ds.GetReader(SelectMvt + "m.IdClient = @IdClient ORDER BY m.NoMvt", new SqlParameter("@IdClient", idClient)))
+            {
+                while (dr.Read()) movements.Add(Read(dr));
+            }
+            return movements;
+        }
+
+        /// <summary>
+        /// The movement; throws when there is none.
+        /// </summary>
+        public static MvtBonus LoadMvt(int noMvt, DataServer ds)
+        {
+            using (SqlDataReader dr = ds.GetReader(SelectMvt + "m.NoMvt = @NoMvt", new SqlParameter("@NoMvt", noMvt)))
+            {
+                if (!dr.Read()) throw new ArgumentException("No existe el movimiento de bono " + noMvt);
+                return Read(dr);
+            }
+        }
+
+        /// <summary>
+        /// The client accepts the bonus: its amount becomes playable.
+        /// </summary>
+        public static void Confirm(int noMvt)
+        {
+            SetStatus(noMvt, enStatus.ACTIVO, "AmountCurrent = Amount, ");
+        }
+
+        public static void Cancel(int noMvt)
+        {
+            SetStatus(noMvt, enStatus.CANCELADO, "AmountCurrent = 0, ");
+        }
+
+        private static void SetStatus(int noMvt, enStatus status, string amounts)
+        {
+            new MsSQLServer(DataAccess.DSN).Execute("UPDATE MvtBonus SET " + amounts + "Status = @Status WHERE NoMvt = @NoMvt",
+                new SqlParameter("@Status", status.ToString()), new SqlParameter("@NoMvt", noMvt));
         }
 
         private static MvtBonus Read(SqlDataReader dr)
