@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.Linq;
 using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;
 
@@ -10,15 +11,15 @@ namespace GST.Core.Security
     internal static class Lookup
     {
         /// <summary>
-        /// Reads the row of table whose idColumn is id, calling fill with it; throws when none.
+        /// The given columns of the row of table whose idColumn is id; throws when there is none.
         /// </summary>
-        internal static void Load(string table, string idColumn, short id, DataServer ds, System.Action<SqlDataReader> fill)
+        internal static string[] Load(string table, string idColumn, short id, DataServer ds, params string[] columns)
         {
             ds = ds ?? new MsSQLServer(DataAccess.DSN);
             using (SqlDataReader dr = ds.GetReader("SELECT * FROM " + table + " WHERE " + idColumn + " = @Id", new SqlParameter("@Id", id)))
             {
                 if (!dr.Read()) throw new System.ArgumentException("No existe " + table + " " + id);
-                fill(dr);
+                return columns.Select(c => dr[c].ToString()).ToArray();
             }
         }
     }
@@ -30,9 +31,7 @@ namespace GST.Core.Security
 
         public static Level Load(short id, DataServer ds)
         {
-            Level level = new Level();
-            Lookup.Load("Client_Level", "IdLevel", id, ds, dr => { level.IdLevel = id; level.Name = dr["Name"].ToString(); });
-            return level;
+            return new Level { IdLevel = id, Name = Lookup.Load("Client_Level", "IdLevel", id, ds, "Name")[0] };
         }
     }
 
@@ -44,14 +43,8 @@ namespace GST.Core.Security
 
         public static DocumentType Load(short id, DataServer ds)
         {
-            DocumentType type = new DocumentType();
-            Lookup.Load("Client_DocumentType", "IdDocumentType", id, ds, dr =>
-            {
-                type.IdDocumentType = id;
-                type.Name = dr["Name"].ToString();
-                type.ShortName = dr["ShortName"].ToString();
-            });
-            return type;
+            string[] row = Lookup.Load("Client_DocumentType", "IdDocumentType", id, ds, "Name", "ShortName");
+            return new DocumentType { IdDocumentType = id, Name = row[0], ShortName = row[1] };
         }
     }
 
@@ -62,9 +55,7 @@ namespace GST.Core.Security
 
         public static Country Load(short id, DataServer ds)
         {
-            Country country = new Country();
-            Lookup.Load("Client_Country", "IdCountry", id, ds, dr => { country.IdCountry = id; country.Name = dr["Name"].ToString(); });
-            return country;
+            return new Country { IdCountry = id, Name = Lookup.Load("Client_Country", "IdCountry", id, ds, "Name")[0] };
         }
     }
 
@@ -75,9 +66,7 @@ namespace GST.Core.Security
 
         public static State Load(short id, DataServer ds)
         {
-            State state = new State();
-            Lookup.Load("Client_State", "IdState", id, ds, dr => { state.IdState = id; state.Name = dr["Name"].ToString(); });
-            return state;
+            return new State { IdState = id, Name = Lookup.Load("Client_State", "IdState", id, ds, "Name")[0] };
         }
     }
 
@@ -88,9 +77,7 @@ namespace GST.Core.Security
 
         public static Town Load(short id, DataServer ds)
         {
-            Town town = new Town();
-            Lookup.Load("Client_Town", "IdTown", id, ds, dr => { town.IdTown = id; town.Name = dr["Name"].ToString(); });
-            return town;
+            return new Town { IdTown = id, Name = Lookup.Load("Client_Town", "IdTown", id, ds, "Name")[0] };
         }
     }
 
@@ -101,9 +88,7 @@ namespace GST.Core.Security
 
         public static CivilStatus Load(short id, DataServer ds)
         {
-            CivilStatus status = new CivilStatus();
-            Lookup.Load("Client_CivilStatus", "IdCivilStatus", id, ds, dr => { status.IdCivilStatus = id; status.Name = dr["Name"].ToString(); });
-            return status;
+            return new CivilStatus { IdCivilStatus = id, Name = Lookup.Load("Client_CivilStatus", "IdCivilStatus", id, ds, "Name")[0] };
         }
     }
 
@@ -114,9 +99,7 @@ namespace GST.Core.Security
 
         public static Ocupation Load(short id, DataServer ds)
         {
-            Ocupation ocupation = new Ocupation();
-            Lookup.Load("Client_Ocupation", "IdOcupation", id, ds, dr => { ocupation.IdOcupation = id; ocupation.Name = dr["Name"].ToString(); });
-            return ocupation;
+            return new Ocupation { IdOcupation = id, Name = Lookup.Load("Client_Ocupation", "IdOcupation", id, ds, "Name")[0] };
         }
     }
 }
