@@ -31,8 +31,8 @@ INSERT INTO AplicationParameter (IdAplication, Name, Value) VALUES
 (14, 'ShowCountries', '12'),
 (14, 'ShowState', '1|2'),
 (14, 'ShowTown', '1|2|3'),
-(14, 'SiteCategoryImagePath', '/tmp/casinool/categories/'),
-(14, 'SiteGameImagePath', '/tmp/casinool/games/'),
+(14, 'SiteCategoryImagePath', '@RUN@/images/categories/'),
+(14, 'SiteGameImagePath', '@RUN@/images/games/'),
 (14, 'Terms', 'Acepto los Términos y Condiciones del sitio (versión 1)'),
 (14, 'UserCreate', 'WEB');
 

@@ -36,7 +36,7 @@ namespace CasinoOL.Controllers
             while (true)
             {
 
-                if (tEvolutionTables< DateTime.Now || lEvolutionTables.Count < 1)
+                if (tEvolutionTables< DateTime.Now || (lEvolutionTables?.Count ?? 0) < 1)
                 {
                     tEvolutionTables = DateTime.Now.AddMinutes(15);
                     List<EvolutionTables> eL = EvolutionTables.LoadAll();

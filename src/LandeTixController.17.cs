@@ -226,7 +226,7 @@ namespace CasinoOL.Controllers
         public static void AddLog(string Text)
         {
             string myfile = "LandeTix" + DateTime.Now.ToString("yyyyMMdd") + ".log";
-            string Ruta = "c:\\LANROREX\\@Logs\\APIS";
+            string Ruta = "c:\\GST\\@Logs\\APIS";
 
             try
             {
