@@ -26,13 +26,13 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Reflection.Emit;
 using Newtonsoft.Json.Serialization;
-using MercadoPago.Client.User;
 using System.Net.Http.Headers;
 
 namespace CasinoOL.Controllers
 {
     public partial class LandeTixController : ApiController
     { 
+        private DataServer LandeTixDataAccess => new MsSQLServer(DataAccess.DSN);
         #region Mercado Pago
 
         private async Task<MercadoPagoResponse> MercadoPagoCreatePreference (GST.Core.Security.Client oClient, MvtGame oMvtGame, string bonusCode, decimal amount, DataServer oDataServer) {

@@ -275,6 +275,15 @@ namespace CasinoOL.Controllers
         public class ResponseMPHelper : ResponseHelper
         {
             public MercadoPagoResponse ResponseMP { get; set; }
+            public int NoAuxMVT { get; set; }
+            public string LandeTixID { get; set; }
+            public string UrlPreference { get; set; }
+            public string UrlSandboxPreference { get; set; }
+            public string ExternalReference { get; set; }
+            public int IdClient { get; set; }
+            public string PreferenceId { get; set; }
+            public int YieldGTD { get; set; }
+            public string YieldAliasPayPal { get; set; }
             public ResponseMPHelper()
             {
             }

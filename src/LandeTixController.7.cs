@@ -31,7 +31,7 @@ namespace CasinoOL.Controllers
             DataServer oDataServer = new MsSQLServer(DataAccess.DSN);
             if (Action == "payment.updated")
             {
-                HttpWebRequest MPrequest = (HttpWebRequest)WebRequest.Create($"https://api.mercadopago.com/v1/payments/{IdPayment}");
+                HttpWebRequest MPrequest = (HttpWebRequest)WebRequest.Create($"{Configure.MercadoPagoPaymentsURL}{IdPayment}");
                 MPrequest.ContentType = "application/json";
                 MPrequest.Method = "GET";
                 MPrequest.Headers.Add("Authorization", "Bearer  " + Token);
@@ -47,13 +47,13 @@ namespace CasinoOL.Controllers
                 Int64 id = jsonResult.id.Value;
                 String status = jsonResult.status.Value;
                 String status_detail = jsonResult.status_detail.Value;
-                Decimal transaction_amount = jsonResult.transaction_amount.Value;
-                Decimal transaction_amount_refunded = jsonResult.transaction_amount_refunded.Value;
+                Decimal transaction_amount = (Decimal)jsonResult.transaction_amount.Value;
+                Decimal transaction_amount_refunded = (Decimal)jsonResult.transaction_amount_refunded.Value;
                 Int64 merchant_account_id = Convert.ToInt64(jsonResult.merchant_account_id.Value);
                 String XptionalId = "0x" + BitConverter.ToString(BitConverter.GetBytes(id)).Replace("-", string.Empty).PadRight(32, '0');
                 if (Convert.ToInt64(IdPayment) == id)
                 {
-                    if (status != "rejected" || status != "cancelled" || status != "refunded" || status != "charged_back")
+                    if (status == "refunded" || status == "charged_back")
                     {
                         MvtGame oRefound = MvtGame.Load(XptionalId, (short)1062);
                         if (oRefound == null)
@@ -69,10 +69,10 @@ namespace CasinoOL.Controllers
                                 oDataServer.BeginTransaction();
                                 Balance balanceFake = Balance.Load(1, oRefound.IdClient, oDataServer);
                                 oRefound.Balance = balanceFake.Amount;
-                                balanceFake.Amount = -Convert.ToInt32(transaction_amount_refunded);
+                                balanceFake.Amount = -transaction_amount_refunded;
                                 balanceFake.TSMvt = DateTime.Now;
                                 balanceFake.UpdateNonBlock(oDataServer);
-                                oRefound.Amount = Convert.ToInt32(transaction_amount_refunded);
+                                oRefound.Amount = transaction_amount_refunded;
                                 oRefound.IdOperation = 1062;
                                 oRefound.ProviderSessionId = $"{id}";
                                 AddLog($"Payment.ID:{IdPayment} Refounded!!");

@@ -165,7 +165,7 @@ namespace CasinoOL.Controllers
 
                         M = new MvtGame();
                         M.Balance = E.Amount;
-                        M.Amount = Convert.ToInt32(Amount);
+                        M.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         M.IdClient = CD.IdClient;
                         M.IdCasino = CD.IdCasino; 
                         M.CasinoID = string.Empty;
@@ -179,7 +179,7 @@ namespace CasinoOL.Controllers
                         M.oMvtGameAccount.Provider = "MP";
                         M.oMvtGameAccount.Status = MvtGameAccount.enStatus.Balanced;
 
-                        E.Amount = Convert.ToInt32(Amount);
+                        E.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         E.TSMvt = System.DateTime.Now;
                         E.Update(oDataServer);
                         M.Create(oDataServer);
@@ -196,7 +196,7 @@ namespace CasinoOL.Controllers
 
                         M = new MvtGame();
                         M.Balance = E.Amount;
-                        M.Amount = Convert.ToInt32(Amount);
+                        M.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         M.IdClient = CD.IdClient;
                         M.IdCasino = CD.IdCasino;
                         M.CasinoID = string.Empty;

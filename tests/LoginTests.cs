@@ -99,7 +99,7 @@ namespace CasinoOL.Tests
         {
             long id = Db.NewClient(Db.Unique("bon"), "x", balance: 100m);
             long bonus = Db.Long(@"INSERT INTO Bonus (Name, Terms, Type, Status, AssignStartDate, AssignEndDate)
-VALUES ('Bienvenida', 'x', 'Start', 'Activo', '2020-01-01', '2099-01-01'); SELECT LAST_INSERT_ID();");
+VALUES ('Bienvenida', 'x', 'Start', 'Disabled', '2020-01-01', '2099-01-01'); SELECT LAST_INSERT_ID();");
             Db.Scalar(@"INSERT INTO MvtBonus (IdBonus, IdClient, Status, DateAssign, Amount, AmountCurrent, AmountFree, AmountPlay)
 VALUES (@b, @id, 'ACTIVO', NOW(), 50, 40, 200, 50)", ("@b", bonus), ("@id", id));
 

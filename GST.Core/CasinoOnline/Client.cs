@@ -49,6 +49,34 @@ SELECT @@IDENTITY", Parameters()));
         }
 
         /// <summary>
+        /// Whether the client has already loaded money: a deposit (MercadoPago or card) credited
+        /// to the account. Read on its own connection.
+        /// </summary>
+        public static bool HasCharges(long idClient)
+        {
+            return System.Convert.ToInt32(new MsSQLServer(DataAccess.DSN).GetScalar(@"SELECT COUNT(*) FROM MvtGame m
+INNER JOIN MvtGameAccount a ON a.NoMvtGame = m.NoMvtGame
+WHERE m.IdClient = @IdClient AND m.IdOperation IN (@DepositOL, @DepTarjDeb, @DepTarjCre) AND a.Status = @Settled",
+                new System.Data.SqlClient.SqlParameter("@IdClient", idClient),
+                new System.Data.SqlClient.SqlParameter("@DepositOL", (short)GST.Core.Teller.TypeOperation.enOperation.DepositOL),
+                new System.Data.SqlClient.SqlParameter("@DepTarjDeb", (short)MvtGame.enOperation.DepTarjDeb),
+                new System.Data.SqlClient.SqlParameter("@DepTarjCre", (short)MvtGame.enOperation.DepTarjCre),
+                new System.Data.SqlClient.SqlParameter("@Settled", (int)MvtGameAccount.enStatus.Active))) > 0;
+        }
+
+        /// <summary>
+        /// Whether the client owes charges not paid in full, pending or overdue (rows of
+        /// ClientCharge); debt is what remains to pay of them. Read on its own connection.
+        /// </summary>
+        public static bool HasChargesNoPay(long idClient, out decimal debt)
+        {
+            object value = new MsSQLServer(DataAccess.DSN).GetScalar("SELECT SUM(Amount - AmountPaid) FROM ClientCharge WHERE IdClient = @IdClient AND AmountPaid < Amount",
+                new System.Data.SqlClient.SqlParameter("@IdClient", idClient));
+            debt = value == null ? 0 : System.Convert.ToDecimal(value);
+            return debt > 0;
+        }
+
+        /// <summary>
         /// A limit of the client's row of ClientSegmentation; null when it has none.
         /// </summary>
         private static decimal? SegmentationLimit(string column, long idClient, DataServer ds)

@@ -82,6 +82,22 @@ namespace GST.Core.CasinoOnline
             SetStatus(noMvt, enStatus.CANCELADO, "AmountCurrent = 0, ");
         }
 
+        /// <summary>
+        /// Assigns the bonus to the client for a deposit of amount, on its own connection: a new
+        /// movement waiting for the client's acceptance (INICIAL) of the bonus's percentage of
+        /// the deposit, at most its MaxAmount.
+        /// </summary>
+        public static void Create(int idBonus, long idClient, decimal amount, string obs)
+        {
+            Bonus bonus = Bonus.Load(idBonus, true);
+            if (bonus == null) throw new ArgumentException("No existe el bono " + idBonus);
+            decimal bonusAmount = Math.Round(amount * (bonus.Percentage ?? 100) / 100, 2, MidpointRounding.AwayFromZero);
+            if (bonus.MaxAmount != null && bonusAmount > bonus.MaxAmount.Value) bonusAmount = bonus.MaxAmount.Value;
+            new MsSQLServer(DataAccess.DSN).Execute("INSERT INTO MvtBonus (IdBonus, IdClient, Status, DateAssign, Amount, Obs) VALUES (@IdBonus, @IdClient, @Status, CURRENT_TIMESTAMP, @Amount, @Obs)",
+                new SqlParameter("@IdBonus", idBonus), new SqlParameter("@IdClient", idClient), new SqlParameter("@Status", enStatus.INICIAL.ToString()),
+                new SqlParameter("@Amount", bonusAmount), new SqlParameter("@Obs", obs));
+        }
+
         private static void SetStatus(int noMvt, enStatus status, string amounts)
         {
             new MsSQLServer(DataAccess.DSN).Execute("UPDATE MvtBonus SET " + amounts + "Status = @Status WHERE NoMvt = @NoMvt",

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
 using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;
+using GST.Core.Teller;
 
 namespace GST.Core.CasinoOnline
 {
@@ -102,6 +104,46 @@ WHERE NoMvtGame = @NoMvtGame", Parameters());
             }
         }
 
+        /// <summary>
+        /// Starts a deposit of amount that the client pays later through a MercadoPago checkout: in
+        /// one transaction on ds, the teller movement of the deposit (operation DepositOL, Opened,
+        /// made by the teller user Configure.UserCreate at idPointSale, -1 = that user's) and the
+        /// client's movement, Pending, of what remains after the operation's tax, linked to it.
+        /// email (the payer's) goes in the teller movement's Obs; casinoID and providerTransaccionId
+        /// are the movement's. Returns the teller movement's number.
+        /// </summary>
+        public static int CreateToCTP(long idClient, int idPointSale, decimal amount, string email, string casinoID, string providerTransaccionId,
+            out MvtGame mvtGame, DataServer ds)
+        {
+            TypeOperation operation = new TypeOperation((short)TypeOperation.enOperation.DepositOL, true);
+            List<Tax> taxes = Tax.LoadTaxesByOperation(operation.IdOperation);
+            decimal taxBase = 0, net = amount, tax = 0;
+            if (taxes.Count > 0) Tax.CalcTaxBuy(amount, taxes[0].Percentage / 100, ref taxBase, ref net, ref tax);
+            if (idPointSale < 0) idPointSale = TellerUser.Load(Configure.UserCreate).IdPointSale;
+            MvtTeller teller = MvtTeller.ForDeposit(operation, amount, taxes.Count > 0 ? taxes[0] : null, tax, net, Configure.UserCreate, idPointSale,
+                string.IsNullOrEmpty(email) ? string.Empty : "Pagador: " + email);
+            ds.BeginTransaction();
+            try
+            {
+                teller.Create(ds);
+                mvtGame = new MvtGame
+                {
+                    Balance = CasinoOnline.Balance.Load((short)enGame.Casino_Online_Web, idClient, ds).Amount, Amount = net, IdClient = idClient,
+                    IdCasino = Configure.IdCasino, CasinoID = casinoID ?? string.Empty, IdOperation = operation.IdOperation,
+                    ProviderGameplayId = string.Empty, ProviderTransaccionId = providerTransaccionId ?? string.Empty,
+                    oMvtGameAccount = new MvtGameAccount { Provider = "Mercado Pago", Status = MvtGameAccount.enStatus.Pending, NoMvtTeller = teller.NoMvtTeller }
+                };
+                mvtGame.Create(ds);
+                ds.EndTransaction();
+            }
+            catch
+            {
+                ds.AbortTransaccion();
+                throw;
+            }
+            return teller.NoMvtTeller;
+        }
+
         private static MvtGame LoadWhere(string condition, params SqlParameter[] parameters)
         {
             DataServer ds = new MsSQLServer(DataAccess.DSN);
@@ -139,7 +181,7 @@ WHERE NoMvtGame = @NoMvtGame", Parameters());
                 new SqlParameter("@NoMvtGame", NoMvtGame), new SqlParameter("@IdClient", IdClient), new SqlParameter("@IdCasino", IdCasino),
                 new SqlParameter("@CasinoID", CasinoID), new SqlParameter("@IdOperation", IdOperation), new SqlParameter("@IdSession", IdSession),
                 new SqlParameter("@IdMachine", (object)IdMachine), new SqlParameter("@ProviderGameplayId", ProviderGameplayId),
-                new SqlParameter("@ProviderSessionId", ProviderSessionId), new SqlParameter("@ProviderTransaccionId", ProviderTransaccionId),
+                new SqlParameter("@ProviderSessionId", ProviderSessionId ?? string.Empty), new SqlParameter("@ProviderTransaccionId", ProviderTransaccionId),
                 new SqlParameter("@Amount", Amount), new SqlParameter("@Balance", Balance), new SqlParameter("@TSMvt", TSMvt)
             };
         }

@@ -72,6 +72,15 @@ WHERE ";
         public Ocupation Ocupation { get; set; }
         public UserBasic User { get; set; }
 
+        /// <summary>The payment type of the deposit the client is making, as the front end gave it.</summary>
+        public string PaymentTypeInCharge;
+
+        /// <summary>The client's name on the LandeTix site: the user login.</summary>
+        public string LandeTixID { get { return UserLogin; } }
+
+        /// <summary>The client's sex, as bonus targets see it.</summary>
+        public EnClientSex Gender { get { return Sex; } }
+
         /// <summary>
         /// Takes the plain password and keeps it salted and hashed, as "salt:SHA-256 hex".
         /// </summary>

@@ -17,6 +17,24 @@ namespace GST.Core.Teller
         public string ShortName { get; set; }
         public decimal Percentage { get; set; }
 
+        private Value taxValue;
+
+        /// <summary>
+        /// The value the tax withheld is accounted in, read on its own connection on first use.
+        /// </summary>
+        public Value Value
+        {
+            get
+            {
+                if (taxValue == null)
+                {
+                    DataServer ds = new MsSQLServer(DataAccess.DSN);
+                    taxValue = Value.Load(Convert.ToInt32(ds.GetScalar("SELECT IdValue FROM Tax WHERE IdTax = @IdTax", new SqlParameter("@IdTax", IdTax))), ds);
+                }
+                return taxValue;
+            }
+        }
+
         /// <summary>
         /// The taxes of the operation, on its own connection; empty when it has none.
         /// </summary>
