@@ -18,6 +18,7 @@ install_deps() {
 
 build() {
   dotnet build "$ROOT/stubs/SqlServer" -c Release -v q -nologo &&
+  dotnet build "$ROOT/stubs/Gateways" -c Release -v q -nologo &&
   dotnet build "$ROOT/src" -v q -nologo
 }
 
@@ -48,13 +49,17 @@ start_services() {
   for f in "$ROOT"/db/*.sql; do
     mariadb --socket="$RUN/mariadb.sock" -uroot --default-character-set=utf8mb4 dbo < "$f" || { echo "loading $f failed" >&2; return 1; }
   done
+  # Settings naming files of the program (@RUN@) point into the run folder.
+  mariadb --socket="$RUN/mariadb.sock" -uroot dbo -e "UPDATE AplicationParameter SET Value = REPLACE(Value, '@RUN@', '$RUN')" || return 1
+  mkdir -p "$RUN/images/categories" "$RUN/images/games"
   MARIADB_CS="Server=127.0.0.1;Port=3306;User ID=casino;Password=casino;Database=dbo;AllowUserVariables=True;" \
     run_bg sqlserver dotnet "$ROOT/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll"
   run_bg smtp python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2525
+  run_bg gateways dotnet "$ROOT/stubs/Gateways/bin/Release/net10.0/Gateways.dll"
   MONO_IOMAP=all run_bg fastcgi fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000
   sed "s|@RUN@|$RUN|g; s|@SRC@|$ROOT/src|g" "$ROOT/scripts/nginx.conf" > "$RUN/nginx.conf"
   run_bg nginx nginx -c "$RUN/nginx.conf" -p "$RUN" -g 'daemon off;'
-  wait_port 1433 && wait_port 2525 && wait_port 9000 && wait_port 8080 || return 1
+  wait_port 1433 && wait_port 2525 && wait_port 8082 && wait_port 9000 && wait_port 8080 || return 1
   # The first request compiles Global.asax; wait until the API answers.
   for _ in $(seq 1 120); do
     curl -sf -o /dev/null -X POST -H 'Content-Type: application/json' -d '{}' http://127.0.0.1:8080/api/LandeTix/GetBalance && return 0
