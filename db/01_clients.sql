@@ -104,7 +104,13 @@ CREATE TABLE Bonus (
   Status VARCHAR(20) NOT NULL,
   AssignStartDate DATETIME NOT NULL,
   AssignEndDate DATETIME NOT NULL,
-  IdPointSale INT NULL
+  IdPointSale INT NULL,
+  MinAge INT NULL,
+  MaxAge INT NULL,
+  TargetSex CHAR(1) NULL,
+  MinAmountPay DECIMAL(18,2) NULL,
+  Percentage DECIMAL(9,4) NULL,
+  MaxAmount DECIMAL(18,2) NULL
 );
 
 CREATE TABLE MvtBonus (
@@ -117,5 +123,6 @@ CREATE TABLE MvtBonus (
   AmountCurrent DECIMAL(18,2) NOT NULL DEFAULT 0,
   AmountFree DECIMAL(18,2) NOT NULL DEFAULT 0,
   AmountPlay DECIMAL(18,2) NOT NULL DEFAULT 0,
-  MayCancel BIT NOT NULL DEFAULT 1
+  MayCancel BIT NOT NULL DEFAULT 1,
+  Obs VARCHAR(200) NULL
 );

@@ -41,7 +41,8 @@ CREATE TABLE Tax (
   IdOperation SMALLINT NOT NULL,
   Name VARCHAR(100) NOT NULL,
   ShortName VARCHAR(20) NOT NULL,
-  Percentage DECIMAL(9,4) NOT NULL
+  Percentage DECIMAL(9,4) NOT NULL,
+  IdValue INT NOT NULL DEFAULT 4 -- the teller value the tax withheld is accounted in
 );
 
 -- Limits of a client (none without a row): withdrawals above MaxPayNoApproval wait for approval,

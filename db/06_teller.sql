@@ -21,9 +21,6 @@ CREATE TABLE TypeOperationValue (IdOperation SMALLINT NOT NULL, Position SMALLIN
 CREATE TABLE TypeOperationMeans (IdOperation SMALLINT NOT NULL, IdMeans INT NOT NULL, Name VARCHAR(50) NOT NULL, IdValue INT NULL,
   PRIMARY KEY (IdOperation, IdMeans));
 
--- The value a tax withheld is accounted in.
-ALTER TABLE Tax ADD COLUMN IdValue INT NOT NULL DEFAULT 4;
-
 CREATE TABLE TellerUser (UserName VARCHAR(50) PRIMARY KEY, IdPointSale INT NOT NULL);
 
 -- Status: 1 opened, 2 approved, 3 cancelled (GST.Core.Teller.enStatus); Sign 1 or -1.
@@ -75,9 +72,6 @@ CREATE TABLE MvtGameDevice (NoMvtGame INT PRIMARY KEY, Device VARCHAR(100) NOT N
 
 -- Whom a bonus is for (no value: anyone) and how much it gives: Percentage of the deposit
 -- (none: 100), at most MaxAmount.
-ALTER TABLE Bonus ADD COLUMN MinAge INT NULL, ADD COLUMN MaxAge INT NULL, ADD COLUMN TargetSex CHAR(1) NULL,
-  ADD COLUMN MinAmountPay DECIMAL(18,2) NULL, ADD COLUMN Percentage DECIMAL(9,4) NULL, ADD COLUMN MaxAmount DECIMAL(18,2) NULL;
-ALTER TABLE MvtBonus ADD COLUMN Obs VARCHAR(200) NULL;
 
 INSERT INTO Currency (IdCurrency, Name, ShortName, IsPrimary) VALUES (1, 'Peso argentino', 'ARS', 1), (2, 'Dólar estadounidense', 'USD', 0);
 INSERT INTO TypeValue (IdTypeValue, Name) VALUES (1, 'Efectivo'), (2, 'Dinero electrónico'), (3, 'Cuenta de cliente'), (4, 'Retención');

@@ -1,3 +1,6 @@
+using System;
+using System.Data.SqlClient;
+using System.Globalization;
 using GST.Core.FWK.DataAccess;
 using GST.Core.AccessControl;
 
@@ -13,7 +16,7 @@ namespace GST.Core.CasinoOnline
         /// </summary>
         public void Create()
         {
-            IdClient = System.Convert.ToInt64(new MsSQLServer(DataAccess.DSN).GetScalar(@"INSERT INTO dbo.Clients (UserLogin, Password, Name, LastName,
+            IdClient = Convert.ToInt64(new MsSQLServer(DataAccess.DSN).GetScalar(@"INSERT INTO dbo.Clients (UserLogin, Password, Name, LastName,
  LastNameMother, BirthDate, CreateDate, Sex, Status, IdDocumentType, DocumentNumber, DocumentExpirationDate, CBU, AliasCBU, ActivationCode,
  IdCasino, IdLevel, IdCountryBorn, IdCivilStatus, IdOcupation, Email, CellPhone, Phone, WelcomeCelPhone, WelcomePhone, WelcomeEmail,
  WelcomeMail, AddAddress, AddPC, IdTown, IdState, IdCountry, Photo, DocumentFront, DocumentBack, UserCreate)
@@ -43,8 +46,8 @@ SELECT @@IDENTITY", Parameters()));
             decimal? max = SegmentationLimit("MaxSale", idClient, ds);
             if (max != null && amount > max.Value)
             {
-                throw new System.Exception("El monto supera el máximo de depósito permitido para su cuenta: $ "
-                    + max.Value.ToString("N2", new System.Globalization.CultureInfo("eu-ES")) + ".");
+                throw new Exception("El monto supera el máximo de depósito permitido para su cuenta: $ "
+                    + max.Value.ToString("N2", new CultureInfo("eu-ES")) + ".");
             }
         }
 
@@ -54,14 +57,14 @@ SELECT @@IDENTITY", Parameters()));
         /// </summary>
         public static bool HasCharges(long idClient)
         {
-            return System.Convert.ToInt32(new MsSQLServer(DataAccess.DSN).GetScalar(@"SELECT COUNT(*) FROM MvtGame m
+            return Convert.ToInt32(new MsSQLServer(DataAccess.DSN).GetScalar(@"SELECT COUNT(*) FROM MvtGame m
 INNER JOIN MvtGameAccount a ON a.NoMvtGame = m.NoMvtGame
 WHERE m.IdClient = @IdClient AND m.IdOperation IN (@DepositOL, @DepTarjDeb, @DepTarjCre) AND a.Status = @Settled",
-                new System.Data.SqlClient.SqlParameter("@IdClient", idClient),
-                new System.Data.SqlClient.SqlParameter("@DepositOL", (short)GST.Core.Teller.TypeOperation.enOperation.DepositOL),
-                new System.Data.SqlClient.SqlParameter("@DepTarjDeb", (short)MvtGame.enOperation.DepTarjDeb),
-                new System.Data.SqlClient.SqlParameter("@DepTarjCre", (short)MvtGame.enOperation.DepTarjCre),
-                new System.Data.SqlClient.SqlParameter("@Settled", (int)MvtGameAccount.enStatus.Active))) > 0;
+                new SqlParameter("@IdClient", idClient),
+                new SqlParameter("@DepositOL", (short)GST.Core.Teller.TypeOperation.enOperation.DepositOL),
+                new SqlParameter("@DepTarjDeb", (short)MvtGame.enOperation.DepTarjDeb),
+                new SqlParameter("@DepTarjCre", (short)MvtGame.enOperation.DepTarjCre),
+                new SqlParameter("@Settled", (int)MvtGameAccount.enStatus.Active))) > 0;
         }
 
         /// <summary>
@@ -71,8 +74,8 @@ WHERE m.IdClient = @IdClient AND m.IdOperation IN (@DepositOL, @DepTarjDeb, @Dep
         public static bool HasChargesNoPay(long idClient, out decimal debt)
         {
             object value = new MsSQLServer(DataAccess.DSN).GetScalar("SELECT SUM(Amount - AmountPaid) FROM ClientCharge WHERE IdClient = @IdClient AND AmountPaid < Amount",
-                new System.Data.SqlClient.SqlParameter("@IdClient", idClient));
-            debt = value == null ? 0 : System.Convert.ToDecimal(value);
+                new SqlParameter("@IdClient", idClient));
+            debt = value == null ? 0 : Convert.ToDecimal(value);
             return debt > 0;
         }
 
@@ -82,8 +85,8 @@ WHERE m.IdClient = @IdClient AND m.IdOperation IN (@DepositOL, @DepTarjDeb, @Dep
         private static decimal? SegmentationLimit(string column, long idClient, DataServer ds)
         {
             object value = (ds ?? new MsSQLServer(DataAccess.DSN)).GetScalar("SELECT " + column + " FROM ClientSegmentation WHERE IdClient = @IdClient",
-                new System.Data.SqlClient.SqlParameter("@IdClient", idClient));
-            return value == null ? (decimal?)null : System.Convert.ToDecimal(value);
+                new SqlParameter("@IdClient", idClient));
+            return value == null ? (decimal?)null : Convert.ToDecimal(value);
         }
     }
 }
