@@ -35,7 +35,7 @@ namespace GST.Core.CasinoOnline
 
         /// <summary>
         /// Adds Amount, the signed movement, to the stored balance (creating the row when the
-        /// client had none) and stamps it with TSMvt; Amount becomes the new balance.
+        /// client had none) and stamps it with TSMvt.
         /// </summary>
         public void Update(DataServer ds)
         {
@@ -44,7 +44,6 @@ namespace GST.Core.CasinoOnline
             {
                 ds.Execute("INSERT INTO Balance (IdGame, IdClient, Amount, TSMvt) VALUES (@IdGame, @IdClient, @Amount, @TSMvt)", Parameters());
             }
-            Amount = Convert.ToDecimal(ds.GetScalar("SELECT Amount FROM Balance WHERE IdGame = @IdGame AND IdClient = @IdClient", Parameters()));
         }
 
         /// <summary>
