@@ -10,13 +10,13 @@ namespace CasinoOL.Tests
     /// <summary>The game catalog: games, categories, favourites, banners and images (LandeTixController.16/.17).</summary>
     public class CatalogTests : IClassFixture<CatalogTests.PlayedGames>
     {
-        /// <summary>Games played once and twice, made before any test of the class asks for games (the most played list is kept 10 minutes).</summary>
+        /// <summary>Games played once and twice (by no client, IdClient 0), made before any test of the class asks for games (the most played list is kept 10 minutes).</summary>
         public class PlayedGames
         {
             public PlayedGames()
             {
                 foreach (int n in new[] { 1, 2 })
-                    Db.Scalar("INSERT INTO GameSession (IdClient, IdMachine, Manufacturer, GameName, DateStart) SELECT 1, @g, 'M', 'G', NOW() FROM seq_1_to_2 WHERE seq <= @n",
+                    Db.Scalar("INSERT INTO GameSession (IdClient, IdMachine, Manufacturer, GameName, DateStart) SELECT 0, @g, 'M', 'G', NOW() FROM seq_1_to_2 WHERE seq <= @n",
                         ("@g", Game(Db.Unique("Hot"))), ("@n", n));
             }
         }
