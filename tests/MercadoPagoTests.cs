@@ -1,7 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -12,28 +9,20 @@ namespace CasinoOL.Tests
     [Collection("Taxes")]
     public class MercadoPagoTests
     {
-        static readonly HttpClient Gw = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8082/") };
-
-        static JObject Gate(string path, object body) => JObject.Parse(Gw.PostAsync(path,
-            new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-
         /// <summary>Pays the preference as a buyer would, then posts MercadoPago's notification (0 payment, 1 merchant_order).</summary>
         static JObject PayAndNotify(string preference, string status, decimal? amount = null, int topic = 1)
         {
-            JObject r = Gate("control/pay-preference/" + preference, new { status, amount });
+            JObject r = Gateway.Control("pay-preference/" + preference, new { status, amount });
             Api.Send((string)r["notifications"][topic], new { }).EnsureSuccessStatusCode();
             return r;
         }
 
-        static JObject Preference(string id) => JObject.Parse(Gw.GetStringAsync("checkout/pay/" + id).Result);
+        static JObject Preference(string id) => JObject.Parse(Gateway.Http.GetStringAsync("checkout/pay/" + id).Result);
         static decimal Dec(string sql, long n) => Convert.ToDecimal(Db.Scalar(sql, ("@n", n)) ?? 0m);
-        static decimal Balance(long id) => Dec("SELECT Amount FROM Balance WHERE IdGame = 1 AND IdClient = @n", id);
         static decimal Items(long mvt, string cond = "") =>
             Dec("SELECT SUM(i.Amount) FROM MvtTellerItem i JOIN MvtGameAccount a ON a.NoMvtTeller = i.NoMvtTeller WHERE a.NoMvtGame = @n" + cond, mvt);
         static long Of(string sql, long n) => Db.Long(sql, ("@n", n));
-        static long Status(long mvt) => Of("SELECT Status FROM MvtGameAccount WHERE NoMvtGame = @n", mvt);
         static long TellerStatus(long mvt) => Of("SELECT t.Status FROM MvtTeller t JOIN MvtGameAccount a ON a.NoMvtTeller = t.NoMvtTeller WHERE a.NoMvtGame = @n", mvt);
-        static long Last(long id) => Of("SELECT MAX(NoMvtGame) FROM MvtGame WHERE IdClient = @n", id);
         static long Bonus(string type, string code, string targets = "IdPointSale = NULL")
         {
             long b = Db.Long(@"INSERT INTO Bonus (Name, Terms, BonusCode, Type, Status, AssignStartDate, AssignEndDate)
@@ -47,11 +36,6 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
             new { token = "tok", issuer_id = "1", installments = "1", payment_method_id = "visa", Amount = amount, IDClient = id.ToString() });
         static JToken Pay(string route, long id, string amount, object bonus = null, string device = null) =>
             Api.Post(route, new { Data = new { ClientID = id.ToString(), Email = "p@mail.local", Amount = amount, Device = device }, BonusID = bonus });
-        static void Expect(int code, string desc, JToken r)
-        {
-            Assert.Equal(code, (int)r["ResponseCode"]);
-            Assert.StartsWith(desc, (string)r["ResponseDesc"]);
-        }
 
         [Fact]
         public void GetParams_returns_the_terms_and_the_limit()
@@ -65,34 +49,34 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
         public void MPCallback_approved_credits_the_amount_with_its_cents()
         {
             long id = Db.NewClient(Db.Unique("mpc"), "x", balance: 10m);
-            Gate("control/approve-next", new { gateway = "mercadopago" });
-            Expect(0, "PAGO OK", Callback(id, "150,50"));
-            Assert.Equal(160.50m, Balance(id));
-            Assert.Equal(1010L, Of("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n", Last(id)));
-            Assert.Equal(3L, Status(Last(id)));
+            Gateway.Control("approve-next", new { gateway = "mercadopago" });
+            Api.Expect(0, "PAGO OK", Callback(id, "150,50"));
+            Assert.Equal(160.50m, Db.Balance(id));
+            Assert.Equal(1010L, Of("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n", Db.LastMvt(id)));
+            Assert.Equal(3L, Db.MvtStatus(Db.LastMvt(id)));
         }
 
         [Fact]
         public void MPCallback_rejected_keeps_an_error_movement_and_an_unknown_client_is_1()
         {
             long id = Db.NewClient(Db.Unique("mpr"), "x");
-            Expect(2, "PAGO ???", Callback(id, "20,25"));
-            Assert.Equal(5L, Status(Last(id)));
-            Assert.Equal(0m, Balance(id));
-            Expect(1, "No existe el Cliente", Callback(0, "10"));
+            Api.Expect(2, "PAGO ???", Callback(id, "20,25"));
+            Assert.Equal(5L, Db.MvtStatus(Db.LastMvt(id)));
+            Assert.Equal(0m, Db.Balance(id));
+            Api.Expect(1, "No existe el Cliente", Callback(0, "10"));
         }
 
         [Fact]
         public void MPWebHook_takes_a_refunded_payment_off_the_balance_once_and_ignores_unknown_payments()
         {
             long id = Db.NewClient(Db.Unique("mpw"), "x", balance: 5m);
-            Gate("control/approve-next", new { gateway = "mercadopago" });
+            Gateway.Control("approve-next", new { gateway = "mercadopago" });
             Callback(id, "100,50");
             string payment = (string)Db.Scalar("SELECT ProviderSessionId FROM MvtGame WHERE IdClient = @id", ("@id", id));
-            Gate("control/refund/" + payment, new { });
+            Gateway.Control("refund/" + payment, new { });
             for (int i = 0; i < 2; i++) Api.Post("MPWebHook", new { type = "payment", action = "payment.updated", data = new { id = payment } });
 
-            Assert.Equal(5m, Balance(id));
+            Assert.Equal(5m, Db.Balance(id));
             Assert.Equal(100.50m, Dec("SELECT SUM(Amount) FROM MvtGame WHERE IdClient = @n AND IdOperation = 1062", id));
             Api.Send("MPWebHook", new { type = "payment", action = "payment.updated", data = new { id = "7" } });
             Assert.Equal(0L, Db.Long("SELECT COUNT(*) FROM MvtGame WHERE ProviderSessionId = '7'"));
@@ -103,9 +87,9 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
         {
             long id = Db.NewClient(Db.Unique("mcp"), "x");
             JToken r = Api.Post("MercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "200,50" });
-            Expect(0, "Preferencia de Pago iniciada", r);
-            long mvt = Last(id);
-            Assert.Equal(1L, Status(mvt));
+            Api.Expect(0, "Preferencia de Pago iniciada", r);
+            long mvt = Db.LastMvt(id);
+            Assert.Equal(1L, Db.MvtStatus(mvt));
             Assert.Equal(1L, TellerStatus(mvt));
             Assert.Equal(0m, Items(mvt));
             JObject pref = Preference((string)r["ResponseMP"]["PreferenceId"]);
@@ -121,28 +105,28 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
             JToken r;
             try { r = Api.Post("PostMercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "300" }); }
             finally { Db.Scalar("DELETE FROM Tax WHERE IdTax = @t", ("@t", tax)); }
-            Expect(0, "Preferencia de Pago iniciada", r);
-            mvt = Last(id);
+            Api.Expect(0, "Preferencia de Pago iniciada", r);
+            mvt = Db.LastMvt(id);
             Assert.Equal(270m, Dec("SELECT Amount FROM MvtGame WHERE NoMvtGame = @n", mvt));
             Assert.Equal(-30m, Items(mvt, " AND i.IdValue = 4"));
             Assert.Equal(0m, Items(mvt));
 
             string pref = (string)r["ResponseMP"]["PreferenceId"];
             PayAndNotify(pref, "approved", 100m, 0);
-            Assert.Equal(1L, Status(mvt));
+            Assert.Equal(1L, Db.MvtStatus(mvt));
             PayAndNotify(pref, "approved", 200m);
-            Assert.Equal(3L, Status(mvt));
+            Assert.Equal(3L, Db.MvtStatus(mvt));
             Assert.Equal(2L, TellerStatus(mvt));
-            Assert.Equal(270m, Balance(id));
+            Assert.Equal(270m, Db.Balance(id));
         }
 
         [Fact]
         public void CreatePreference_refuses_a_bad_bonus_code_a_client_who_may_not_deposit_and_an_unknown_client()
         {
             long id = Db.NewClient(Db.Unique("mcn"), "x", "CanDepositCC = 0");
-            Expect(2, "Bóno inválido", Api.Post("MercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "10", BonusCode = "NOPE" }));
-            Expect(2, "No tiene permitido", Api.Post("PostMercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "10" }));
-            Expect(1, "No existe el Cliente", Api.Post("MercadoPagoCreatePreference", new { IdClient = "0", Amount = "10" }));
+            Api.Expect(2, "Bóno inválido", Api.Post("MercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "10", BonusCode = "NOPE" }));
+            Api.Expect(2, "No tiene permitido", Api.Post("PostMercadoPagoCreatePreference", new { IdClient = id.ToString(), Amount = "10" }));
+            Api.Expect(1, "No existe el Cliente", Api.Post("MercadoPagoCreatePreference", new { IdClient = "0", Amount = "10" }));
             Assert.Equal(0L, Of("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @n", id));
         }
 
@@ -153,12 +137,12 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
             long id = Db.NewClient(user, "x");
             JToken r = Pay("MercadoPagoPay", id, "100,50", device: "android");
             Assert.Equal(0, (int)r["ResponseCode"]);
-            long mvt = Last(id);
+            long mvt = Db.LastMvt(id);
             Assert.Equal(mvt.ToString(), (string)r["ExternalReference"]);
             Assert.Equal(Of("SELECT NoMvtTeller FROM MvtGameAccount WHERE NoMvtGame = @n", mvt), (long)r["NoAuxMVT"]);
             Assert.Equal(user, (string)r["LandeTixID"]);
             Assert.Equal("http://127.0.0.1:8082/checkout/pay/" + r["PreferenceId"], (string)r["UrlPreference"]);
-            Assert.Equal(1L, Status(mvt));
+            Assert.Equal(1L, Db.MvtStatus(mvt));
             Assert.Equal("android", Db.Scalar("SELECT Device FROM MvtGameDevice WHERE NoMvtGame = @n", ("@n", mvt)));
         }
 
@@ -170,13 +154,13 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
                  big = Bonus("CODE", Db.Unique("M"), "MinAmountPay = 1000");
             try
             {
-                Expect(1, "No existe el Cliente", Pay("MercadoPagoPay", 0, "10"));
-                Expect(2, "El bono no existe", Pay("MercadoPagoPayNew", id, "10", 999999999));
-                Expect(2, "El bono no aplica a su edad", Pay("MercadoPagoPay", id, "10", young));
-                Expect(2, "El bono no aplica a su género", Pay("MercadoPagoPayNew", id, "10", women));
-                Expect(2, "El depósito no alcanza el monto mínimo", Pay("MercadoPagoPay", id, "100", big));
+                Api.Expect(1, "No existe el Cliente", Pay("MercadoPagoPay", 0, "10"));
+                Api.Expect(2, "El bono no existe", Pay("MercadoPagoPayNew", id, "10", 999999999));
+                Api.Expect(2, "El bono no aplica a su edad", Pay("MercadoPagoPay", id, "10", young));
+                Api.Expect(2, "El bono no aplica a su género", Pay("MercadoPagoPayNew", id, "10", women));
+                Api.Expect(2, "El depósito no alcanza el monto mínimo", Pay("MercadoPagoPay", id, "100", big));
                 Db.Scalar("INSERT INTO ClientCharge (IdClient, Amount, DateCharge) VALUES (@id, 50, NOW())", ("@id", id));
-                Expect(2, "Tiene cargos impagos", Pay("MercadoPagoPay", id, "0,5"));
+                Api.Expect(2, "Tiene cargos impagos", Pay("MercadoPagoPay", id, "0,5"));
                 Assert.Equal(0L, Of("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @n", id));
             }
             finally { Disable(young, women, big); }
@@ -189,16 +173,16 @@ VALUES ('Bono', 'x', @c, @t, 'ACTIVE', '2020-01-01', '2099-01-01'); SELECT LAST_
             try
             {
                 string pref = (string)Pay("MercadoPagoPay", id, "150")["PreferenceId"];
-                long mvt = Last(id);
+                long mvt = Db.LastMvt(id);
                 PayAndNotify(pref, "approved");
-                Assert.Equal(3L, Status(mvt));
+                Assert.Equal(3L, Db.MvtStatus(mvt));
                 Assert.Equal(2L, TellerStatus(mvt));
-                Assert.Equal(150m, Balance(id));
+                Assert.Equal(150m, Db.Balance(id));
                 Assert.Equal(1L, Of(@"SELECT COUNT(*) FROM MvtBonus m JOIN Bonus b ON b.IdBonus = m.IdBonus
 WHERE m.IdClient = @n AND m.Status = 'INICIAL' AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')", id));
 
                 string payment = (string)PayAndNotify(pref, "approved", 20m)["payment_id"];
-                Assert.Equal(150m, Balance(id));
+                Assert.Equal(150m, Db.Balance(id));
                 Assert.Contains("PaymentId/Operación (Mercado Pago): " + payment, Mails.Last("pagos@casino.local", "Nro. Mov: " + mvt + "<br/>"));
             }
             finally { Disable(welcome); }
@@ -210,9 +194,9 @@ WHERE m.IdClient = @n AND m.Status = 'INICIAL' AND b.Type IN ('Start', 'FirstDep
             long id = Db.NewClient(Db.Unique("mnr"), "x", balance: 7m);
             string pref = (string)Pay("MercadoPagoPay", id, "80")["PreferenceId"];
             PayAndNotify(pref, "rejected");
-            Assert.Equal(4L, Status(Last(id)));
-            Assert.Equal(3L, TellerStatus(Last(id)));
-            Assert.Equal(7m, Balance(id));
+            Assert.Equal(4L, Db.MvtStatus(Db.LastMvt(id)));
+            Assert.Equal(3L, TellerStatus(Db.LastMvt(id)));
+            Assert.Equal(7m, Db.Balance(id));
         }
 
         [Fact]
@@ -226,15 +210,15 @@ WHERE m.IdClient = @n AND m.Status = 'INICIAL' AND b.Type IN ('Start', 'FirstDep
                 JToken r = Pay("MercadoPagoPayNew", id, "60", code.ToString());
                 long mvt = long.Parse((string)r["ExternalReference"]);
                 string payment = (string)PayAndNotify((string)r["PreferenceId"], "approved", null, 0)["payment_id"];
-                Assert.Equal(60m, Balance(id));
+                Assert.Equal(60m, Db.Balance(id));
                 Assert.Equal(1L, Db.Long("SELECT COUNT(*) FROM MvtBonus WHERE IdClient = @id AND IdBonus = @b", ("@id", id), ("@b", code)));
                 Assert.Equal(77L, Of("SELECT IdPointSale FROM ClientPointSale WHERE IdClient = @n", id));
 
-                Gate("control/refund/" + payment, new { });
+                Gateway.Control("refund/" + payment, new { });
                 Api.Send($"MercadoPagoNotificationPayNew/{id}/{mvt}?topic=payment&id={payment}", new { }).EnsureSuccessStatusCode();
-                Assert.Equal(4L, Status(mvt));
+                Assert.Equal(4L, Db.MvtStatus(mvt));
                 Assert.Equal(3L, TellerStatus(mvt));
-                Assert.Equal(0m, Balance(id));
+                Assert.Equal(0m, Db.Balance(id));
             }
             finally { Disable(code); }
         }

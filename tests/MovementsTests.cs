@@ -9,9 +9,6 @@ namespace CasinoOL.Tests
     public class MovementsTests
     {
         static int Code(JToken reply) => (int)reply["ResponseCode"];
-        static decimal Balance(long id) => Convert.ToDecimal(Db.Scalar("SELECT Amount FROM Balance WHERE IdGame = 1 AND IdClient = @id", ("@id", id)));
-        static long Status(long mvt) => Db.Long("SELECT Status FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", mvt));
-        static long LastMvt(long id) => Db.Long("SELECT MAX(NoMvtGame) FROM MvtGame WHERE IdClient = @id", ("@id", id));
 
         static JToken Pay(string user, string amount, string password = "Secreta1") =>
             Api.Post("ClientPayTrans", new { UserName = user, Password = password, Amount = amount });
@@ -27,12 +24,12 @@ namespace CasinoOL.Tests
 
             var r = Api.Post("ClientPayTrans", new { UserName = user, Password = "Secreta1", Amount = "150,50" });
 
-            long mvt = LastMvt(id);
+            long mvt = Db.LastMvt(id);
             Assert.Equal(0, (int)r["ResponseCode"]);
             Assert.Equal("Su Solicitud se realizó con éxito. El código de retiro es " + mvt + ".", (string)r["ResponseDesc"]);
-            Assert.Equal(849.50m, Balance(id));
+            Assert.Equal(849.50m, Db.Balance(id));
             Assert.Equal(1060, Db.Long("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n AND Amount = 150.50 AND Balance = 1000", ("@n", mvt)));
-            Assert.Equal(1, Status(mvt));
+            Assert.Equal(1, Db.MvtStatus(mvt));
             Assert.Equal(1, Db.Long("SELECT COUNT(*) FROM ClientNotes WHERE IdClient = @id AND Note LIKE @n", ("@id", id), ("@n", "%retiro es " + mvt + ".")));
             Assert.Contains("El código de retiro es " + mvt, Mails.Last(user + "@mail.local"));
         }
@@ -45,11 +42,11 @@ namespace CasinoOL.Tests
             Db.Scalar("INSERT INTO ClientSegmentation (IdClient, MaxPayNoApproval) VALUES (@id, 200)", ("@id", id));
 
             Assert.Equal(0, Code(Pay(user, "200")));
-            Assert.Equal(1, Status(LastMvt(id)));
+            Assert.Equal(1, Db.MvtStatus(Db.LastMvt(id)));
             var r = Pay(user, "200,01");
             Assert.StartsWith("Su solicitud se encuentra pendiente de aprobación.", (string)r["ResponseDesc"]);
-            Assert.Equal(2, Status(LastMvt(id)));
-            Assert.Equal(599.99m, Balance(id));
+            Assert.Equal(2, Db.MvtStatus(Db.LastMvt(id)));
+            Assert.Equal(599.99m, Db.Balance(id));
         }
 
         [Fact]
@@ -68,7 +65,7 @@ namespace CasinoOL.Tests
             Assert.Equal("Saldo Insuficiente", (string)Pay(user, "1000,01")["ResponseDesc"]);
             Db.Scalar("UPDATE Balance SET AmountBloqued = 901 WHERE IdClient = @id", ("@id", id));
             Assert.Equal("Saldo Disponible Insuficiente", (string)Pay(user, "100")["ResponseDesc"]);
-            Assert.Equal(1000m, Balance(id));
+            Assert.Equal(1000m, Db.Balance(id));
             Assert.Equal(0, Db.Long("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @id", ("@id", id)));
         }
 
@@ -78,10 +75,10 @@ namespace CasinoOL.Tests
             string user = Db.Unique("can");
             long id = Db.NewClient(user, "Secreta1", balance: 500);
             Pay(user, "200");
-            long mvt = LastMvt(id);
+            long mvt = Db.LastMvt(id);
 
             Assert.Equal(0, Code(Cancel(user, mvt)));
-            Assert.Equal(4, Status(mvt));
+            Assert.Equal(4, Db.MvtStatus(mvt));
             Assert.NotNull(Db.Scalar("SELECT DateTimeCancel FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", mvt)));
             Assert.Equal("Operación ya cancelada", (string)Cancel(user, mvt)["ResponseDesc"]);
         }
@@ -92,13 +89,13 @@ namespace CasinoOL.Tests
             string user = Db.Unique("cno");
             long id = Db.NewClient(user, "Secreta1", balance: 500);
             Pay(user, "100");
-            long mvt = LastMvt(id);
+            long mvt = Db.LastMvt(id);
 
             Assert.Equal(3, Code(Cancel(user, mvt, "mala")));
             Assert.Equal(2, Code(Cancel(user, 999999999)));
             Db.Scalar("UPDATE MvtGame SET TSMvt = TSMvt - INTERVAL 49 HOUR WHERE NoMvtGame = @n", ("@n", mvt));
             Assert.Equal("Operacion en proceso", (string)Cancel(user, mvt)["ResponseDesc"]);
-            Assert.Equal(1, Status(mvt));
+            Assert.Equal(1, Db.MvtStatus(mvt));
         }
 
         [Fact]

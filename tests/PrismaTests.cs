@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -11,10 +9,7 @@ namespace CasinoOL.Tests
     [Collection("Prisma")]
     public class PrismaTests
     {
-        static readonly HttpClient Gateway = new HttpClient();
-
-        static void ApproveNext() => Gateway.PostAsync("http://127.0.0.1:8082/control/approve-next",
-            new StringContent("{\"gateway\":\"prisma\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        static void ApproveNext() => Gateway.Control("approve-next", new { gateway = "prisma" });
 
         static JToken Pay(long id, string dni, string amount, string debit = "1", string card = "4507990000004905", string code = null)
         {
@@ -27,16 +22,7 @@ namespace CasinoOL.Tests
             return Api.Post("PrismaPay", body);
         }
 
-        static decimal Balance(long id) => Convert.ToDecimal(Db.Scalar("SELECT Amount FROM Balance WHERE IdGame = 1 AND IdClient = @id", ("@id", id)) ?? 0m);
-        static long LastMvt(long id) => Db.Long("SELECT MAX(NoMvtGame) FROM MvtGame WHERE IdClient = @id", ("@id", id));
-        static long Status(long mvt) => Db.Long("SELECT Status FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", mvt));
         static long Count(string sql, long id) => Db.Long(sql, ("@id", id));
-
-        static void Expect(int code, string desc, JToken r)
-        {
-            Assert.Equal(code, (int)r["ResponseCode"]);
-            Assert.StartsWith(desc, (string)r["ResponseDesc"]);
-        }
 
         [Fact]
         public void PrismaPay_approved_credits_the_deposit_and_gives_the_first_deposit_bonus()
@@ -47,13 +33,13 @@ VALUES ('Bienvenida', 'x', 'FirstDeposit', 'Activo', '2020-01-01', '2099-01-01')
             long id = Db.NewClient(user, "x", balance: 100m);
 
             ApproveNext();
-            Expect(0, "PAGO OK, Transacción Aprobada", Pay(id, user, "150,50"));
+            Api.Expect(0, "PAGO OK, Transacción Aprobada", Pay(id, user, "150,50"));
 
-            long mvt = LastMvt(id);
-            Assert.Equal(250.50m, Balance(id));
+            long mvt = Db.LastMvt(id);
+            Assert.Equal(250.50m, Db.Balance(id));
             Assert.Equal(1013L, Db.Long("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n", ("@n", mvt)));
             Assert.Equal(100m, Convert.ToDecimal(Db.Scalar("SELECT Balance FROM MvtGame WHERE NoMvtGame = @n", ("@n", mvt))));
-            Assert.Equal(3L, Status(mvt));
+            Assert.Equal(3L, Db.MvtStatus(mvt));
             Assert.Equal("4507994905", Db.Scalar("SELECT NroCard FROM MvtGameAccount WHERE NoMvtGame = @n AND Provider = 'Prisma'", ("@n", mvt)));
             Assert.Equal(1, Count(@"SELECT COUNT(*) FROM MvtBonus m JOIN Bonus b ON b.IdBonus = m.IdBonus
 WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')", id));
@@ -67,12 +53,12 @@ WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')",
             string user = Db.Unique("prr");
             long id = Db.NewClient(user, "x", balance: 10m);
 
-            Expect(1, "PAGO con error : DENEGADA", Pay(id, user, "80", "0", "5399090000000009"));
+            Api.Expect(1, "PAGO con error : DENEGADA", Pay(id, user, "80", "0", "5399090000000009"));
 
-            long mvt = LastMvt(id);
+            long mvt = Db.LastMvt(id);
             Assert.Equal(1014L, Db.Long("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n", ("@n", mvt)));
-            Assert.Equal(5L, Status(mvt));
-            Assert.Equal(10m, Balance(id));
+            Assert.Equal(5L, Db.MvtStatus(mvt));
+            Assert.Equal(10m, Db.Balance(id));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM MvtBonus WHERE IdClient = @id", id));
         }
 
@@ -82,25 +68,25 @@ WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')",
             string user = Db.Unique("prt");
             long id = Db.NewClient(user, "x", "ThirdPartyCreditCard = 1");
 
-            Expect(2, "No puede usar una tarjeta de otra persona", Pay(id, "99999999", "10", "1"));
+            Api.Expect(2, "No puede usar una tarjeta de otra persona", Pay(id, "99999999", "10", "1"));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @id", id));
-            Expect(1, "PAGO con error", Pay(id, "99999999", "10", "0"));
+            Api.Expect(1, "PAGO con error", Pay(id, "99999999", "10", "0"));
             Db.Scalar("UPDATE ClientOptions SET ThirdPartyCreditCard = 0 WHERE IdClient = @id", ("@id", id));
-            Expect(2, "No puede usar una tarjeta de otra persona", Pay(id, "99999999", "10", "0"));
+            Api.Expect(2, "No puede usar una tarjeta de otra persona", Pay(id, "99999999", "10", "0"));
             Assert.Equal(1, Count("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @id", id));
         }
 
         [Fact]
         public void PrismaPay_refuses_unknown_clients_those_who_may_not_deposit_and_sales_over_the_segmentation()
         {
-            Expect(1, "No existe el Cliente", Pay(999999999, "1", "10"));
+            Api.Expect(1, "No existe el Cliente", Pay(999999999, "1", "10"));
             string a = Db.Unique("prd"), b = Db.Unique("prd"), c = Db.Unique("prd");
             long noDeposit = Db.NewClient(a, "x", "CanDeposit = 0"), noCard = Db.NewClient(b, "x", "CanDepositCC = 0"), limited = Db.NewClient(c, "x");
             Db.Scalar("INSERT INTO ClientSegmentation (IdClient, MaxSale) VALUES (@id, 100)", ("@id", limited));
 
-            Expect(2, "No tiene permitido realizar Depósitos", Pay(noDeposit, a, "10"));
-            Expect(2, "No tiene permitido realizar Depósitos Electrónicos", Pay(noCard, b, "10"));
-            Expect(2, "El monto supera el máximo de depósito permitido", Pay(limited, c, "100,01"));
+            Api.Expect(2, "No tiene permitido realizar Depósitos", Pay(noDeposit, a, "10"));
+            Api.Expect(2, "No tiene permitido realizar Depósitos Electrónicos", Pay(noCard, b, "10"));
+            Api.Expect(2, "El monto supera el máximo de depósito permitido", Pay(limited, c, "100,01"));
             Assert.Equal(0, Db.Long("SELECT COUNT(*) FROM MvtGame WHERE IdClient IN (@a, @b, @c)", ("@a", noDeposit), ("@b", noCard), ("@c", limited)));
         }
 
@@ -110,10 +96,10 @@ WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')",
             string user = Db.Unique("pre");
             long id = Db.NewClient(user, "x");
 
-            Expect(1, "Error al procesar el pago", Pay(id, user, "10", card: "4507"));
+            Api.Expect(1, "Error al procesar el pago", Pay(id, user, "10", card: "4507"));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM MvtGame WHERE IdClient = @id", id));
-            Expect(2, "Errror en pago : invalid_request_error - invalid_param : amount", Pay(id, user, "0"));
-            Assert.Equal(5L, Status(LastMvt(id)));
+            Api.Expect(2, "Errror en pago : invalid_request_error - invalid_param : amount", Pay(id, user, "0"));
+            Assert.Equal(5L, Db.MvtStatus(Db.LastMvt(id)));
         }
 
         [Fact]
@@ -125,11 +111,11 @@ WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')",
 VALUES ('Código', 'x', @c, 'BonusCode', 'Activo', '2020-01-01', '2099-01-01', 77); SELECT LAST_INSERT_ID();", ("@c", code));
 
             ApproveNext();
-            Expect(0, "PAGO OK", Pay(id, user, "100"));
+            Api.Expect(0, "PAGO OK", Pay(id, user, "100"));
             ApproveNext();
-            Expect(0, "PAGO OK", Pay(id, user, "50", code: code));
+            Api.Expect(0, "PAGO OK", Pay(id, user, "50", code: code));
 
-            Assert.Equal(150m, Balance(id));
+            Assert.Equal(150m, Db.Balance(id));
             Assert.Equal(1, Db.Long("SELECT COUNT(*) FROM MvtBonus WHERE IdClient = @id AND IdBonus = @b", ("@id", id), ("@b", bonus)));
             Assert.Equal(77L, Count("SELECT IdPointSale FROM ClientPointSale WHERE IdClient = @id", id));
         }
@@ -140,21 +126,21 @@ VALUES ('Código', 'x', @c, 'BonusCode', 'Activo', '2020-01-01', '2099-01-01', 7
             string user = Db.Unique("prf");
             long id = Db.NewClient(user, "x", balance: 5m);
             ApproveNext();
-            Expect(0, "PAGO OK", Pay(id, user, "200"));
-            long deposit = LastMvt(id);
+            Api.Expect(0, "PAGO OK", Pay(id, user, "200"));
+            long deposit = Db.LastMvt(id);
 
-            Expect(0, "Refund OK! approved", Api.Post("PrismaRefund", new { UserName = user, NoOperation = deposit.ToString() }));
+            Api.Expect(0, "Refund OK! approved", Api.Post("PrismaRefund", new { UserName = user, NoOperation = deposit.ToString() }));
 
-            long refund = LastMvt(id);
-            Assert.Equal(5m, Balance(id));
-            Assert.Equal(7L, Status(deposit));
+            long refund = Db.LastMvt(id);
+            Assert.Equal(5m, Db.Balance(id));
+            Assert.Equal(7L, Db.MvtStatus(deposit));
             Assert.Equal(1063L, Db.Long("SELECT IdOperation FROM MvtGame WHERE NoMvtGame = @n", ("@n", refund)));
             Assert.Equal(200m, Convert.ToDecimal(Db.Scalar("SELECT Amount FROM MvtGame WHERE NoMvtGame = @n", ("@n", refund))));
             Assert.Equal(205m, Convert.ToDecimal(Db.Scalar("SELECT Balance FROM MvtGame WHERE NoMvtGame = @n", ("@n", refund))));
-            Assert.Equal(3L, Status(refund));
+            Assert.Equal(3L, Db.MvtStatus(refund));
 
-            Expect(2, "Errror en Refund : invalid_status_error - refunded", Api.Post("PrismaRefund", new { UserName = user, NoOperation = deposit.ToString() }));
-            Assert.Equal(5m, Balance(id));
+            Api.Expect(2, "Errror en Refund : invalid_status_error - refunded", Api.Post("PrismaRefund", new { UserName = user, NoOperation = deposit.ToString() }));
+            Assert.Equal(5m, Db.Balance(id));
         }
 
         [Fact]
@@ -166,9 +152,9 @@ VALUES ('Código', 'x', @c, 'BonusCode', 'Activo', '2020-01-01', '2099-01-01', 7
 VALUES (@id, @op, 10, '1'); SELECT LAST_INSERT_ID();", ("@id", client), ("@op", op));
             string othersDeposit = Mvt(otherId, 1013).ToString(), mercadoPago = Mvt(id, 1010).ToString();
 
-            Expect(1, "No existe el Cliente", Api.Post("PrismaRefund", new { UserName = "nadie" + user, NoOperation = othersDeposit }));
-            Expect(2, "Errror en Refund Operacion a cancelar no es una cargar por Prisma", Api.Post("PrismaRefund", new { UserName = user, NoOperation = othersDeposit }));
-            Expect(2, "Errror en Refund Operacion a cancelar no es una cargar por Prisma", Api.Post("PrismaRefund", new { UserName = user, NoOperation = mercadoPago }));
+            Api.Expect(1, "No existe el Cliente", Api.Post("PrismaRefund", new { UserName = "nadie" + user, NoOperation = othersDeposit }));
+            Api.Expect(2, "Errror en Refund Operacion a cancelar no es una cargar por Prisma", Api.Post("PrismaRefund", new { UserName = user, NoOperation = othersDeposit }));
+            Api.Expect(2, "Errror en Refund Operacion a cancelar no es una cargar por Prisma", Api.Post("PrismaRefund", new { UserName = user, NoOperation = mercadoPago }));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM MvtGame WHERE IdOperation = 1063 AND IdClient = @id", id));
         }
     }

@@ -27,6 +27,26 @@ namespace CasinoOL.Tests
             if (!response.IsSuccessStatusCode) throw new Exception($"{route}: {(int)response.StatusCode} {text}");
             return text.Length == 0 ? null : JToken.Parse(text);
         }
+
+        public static void Expect(int code, string desc, JToken reply)
+        {
+            Xunit.Assert.Equal(code, (int)reply["ResponseCode"]);
+            Xunit.Assert.StartsWith(desc, (string)reply["ResponseDesc"]);
+        }
+    }
+
+    /// <summary>The gateways stand-in (stubs/Gateways) and its control calls, which only tests make.</summary>
+    static class Gateway
+    {
+        public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8082/") };
+
+        public static JObject Control(string path, object body)
+        {
+            HttpResponseMessage response = Http.PostAsync("control/" + path,
+                new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")).Result;
+            response.EnsureSuccessStatusCode();
+            return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
     }
 
     /// <summary>The MariaDB database behind the SQL Server stand-in, for rows no job creates.</summary>
@@ -45,6 +65,13 @@ namespace CasinoOL.Tests
         }
 
         public static long Long(string sql, params (string, object)[] ps) => Convert.ToInt64(Scalar(sql, ps));
+
+        /// <summary>The client's balance in game 1; 0 without a row.</summary>
+        public static decimal Balance(long idClient) => Convert.ToDecimal(Scalar("SELECT Amount FROM Balance WHERE IdGame = 1 AND IdClient = @id", ("@id", idClient)));
+
+        public static long LastMvt(long idClient) => Long("SELECT MAX(NoMvtGame) FROM MvtGame WHERE IdClient = @id", ("@id", idClient));
+
+        public static long MvtStatus(long noMvtGame) => Long("SELECT Status FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", noMvtGame));
 
         public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 
