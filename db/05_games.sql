@@ -77,6 +77,18 @@ INSERT INTO LANDETIX_LiveTables (tableId, name, gameTypeUnified, gameProvider, i
 ('BlackjackVip0001', 'Blackjack VIP A', 'blackjack', 'evolution', 'http://127.0.0.1:8080/live/img/blackjack-vip.jpg', 'Bet Behind', 1000, 2500000, 'Martín', 7),
 ('CrazyTime0000001', 'Crazy Time', 'moneywheel', 'evolution', 'crazy-time.jpg', 'Bonus', 10, 250000, NULL, 3120);
 
+-- A game as the game lists show it: imagen is the game id and ContentType the type of its first
+-- image (both null without images); Features the game's features.
+CREATE VIEW LANDETIX_GameCard AS
+SELECT g.IdMachine AS idmachine, g.Name, g.Manufacturer, g.Integrator, g.IntegratorGameId, g.SubIntegratorGameId, g.Description,
+       CASE WHEN i.ContentType IS NULL THEN NULL ELSE CAST(g.IdMachine AS CHAR) END AS imagen, i.ContentType,
+       (SELECT GROUP_CONCAT(f.Name ORDER BY f.OrderCategory, f.IdCategory SEPARATOR ', ')
+          FROM LANDETIX_GameCategory gf JOIN LANDETIX_Categories f ON f.IdCategory = gf.IdCategory
+         WHERE gf.IdMachine = g.IdMachine AND f.Type = 'F') AS Features
+FROM LANDETIX_Games g
+LEFT JOIN LANDETIX_GamesImages i ON i.IdImage = (SELECT i1.IdImage FROM LANDETIX_GamesImages i1 WHERE i1.IdMachine = g.IdMachine
+                                                 ORDER BY i1.OrderImage, i1.IdImage LIMIT 1);
+
 DELIMITER //
 
 -- One game by its id (IdMachine, as text).
@@ -97,41 +109,26 @@ BEGIN
 END //
 
 -- The games of the category (by ShortName; empty = all) having the feature or theme (by ShortName;
--- empty = any), by name. imagen is the game id and ContentType the type of its first image (both
--- null without images); Features the game's features; Liked the client, when it is a favourite.
+-- empty = any), by name; Liked the client, when it is a favourite.
 CREATE PROCEDURE LANDETIX_P_S_Landetix_RenderGames(IN pCategory VARCHAR(30), IN pFeatures VARCHAR(30), IN pIdClient BIGINT)
 BEGIN
-  SELECT g.IdMachine AS idmachine, g.Name, g.Manufacturer, g.Integrator, g.IntegratorGameId, g.SubIntegratorGameId, g.Description,
-         CASE WHEN i.ContentType IS NULL THEN NULL ELSE CAST(g.IdMachine AS CHAR) END AS imagen, i.ContentType,
-         (SELECT GROUP_CONCAT(f.Name ORDER BY f.OrderCategory, f.IdCategory SEPARATOR ', ')
-            FROM LANDETIX_GameCategory gf JOIN LANDETIX_Categories f ON f.IdCategory = gf.IdCategory
-           WHERE gf.IdMachine = g.IdMachine AND f.Type = 'F') AS Features,
-         fav.IdClient AS Liked
-  FROM LANDETIX_Games g
-  LEFT JOIN LANDETIX_GamesImages i ON i.IdImage = (SELECT i1.IdImage FROM LANDETIX_GamesImages i1 WHERE i1.IdMachine = g.IdMachine
-                                                   ORDER BY i1.OrderImage, i1.IdImage LIMIT 1)
-  LEFT JOIN LANDETIX_ClientFavorites fav ON fav.IdMachine = g.IdMachine AND fav.IdClient = pIdClient
+  SELECT v.*, fav.IdClient AS Liked
+  FROM LANDETIX_GameCard v
+  LEFT JOIN LANDETIX_ClientFavorites fav ON fav.IdMachine = v.idmachine AND fav.IdClient = pIdClient
   WHERE (pCategory = '' OR EXISTS (SELECT 1 FROM LANDETIX_GameCategory gc JOIN LANDETIX_Categories c ON c.IdCategory = gc.IdCategory
-                                   WHERE gc.IdMachine = g.IdMachine AND c.Type = 'C' AND c.ShortName = pCategory))
+                                   WHERE gc.IdMachine = v.idmachine AND c.Type = 'C' AND c.ShortName = pCategory))
     AND (pFeatures = '' OR EXISTS (SELECT 1 FROM LANDETIX_GameCategory gc JOIN LANDETIX_Categories c ON c.IdCategory = gc.IdCategory
-                                   WHERE gc.IdMachine = g.IdMachine AND c.Type IN ('F', 'T') AND c.ShortName = pFeatures))
-  ORDER BY g.Name, g.IdMachine;
+                                   WHERE gc.IdMachine = v.idmachine AND c.Type IN ('F', 'T') AND c.ShortName = pFeatures))
+  ORDER BY v.Name, v.idmachine;
 END //
 
 -- The ten most played games: the most game sessions (GameSession) first.
 CREATE PROCEDURE LANDETIX_P_S_Landetix_RenderGamesMorePlayed()
 BEGIN
-  SELECT g.IdMachine AS idmachine, g.Name, g.Manufacturer, g.Integrator, g.IntegratorGameId, g.SubIntegratorGameId, g.Description,
-         CASE WHEN i.ContentType IS NULL THEN NULL ELSE CAST(g.IdMachine AS CHAR) END AS imagen, i.ContentType,
-         (SELECT GROUP_CONCAT(f.Name ORDER BY f.OrderCategory, f.IdCategory SEPARATOR ', ')
-            FROM LANDETIX_GameCategory gf JOIN LANDETIX_Categories f ON f.IdCategory = gf.IdCategory
-           WHERE gf.IdMachine = g.IdMachine AND f.Type = 'F') AS Features,
-         p.Plays
+  SELECT v.*, p.Plays
   FROM (SELECT s.IdMachine, COUNT(*) AS Plays FROM GameSession s WHERE s.IdMachine IS NOT NULL GROUP BY s.IdMachine) p
-  JOIN LANDETIX_Games g ON g.IdMachine = p.IdMachine
-  LEFT JOIN LANDETIX_GamesImages i ON i.IdImage = (SELECT i1.IdImage FROM LANDETIX_GamesImages i1 WHERE i1.IdMachine = g.IdMachine
-                                                   ORDER BY i1.OrderImage, i1.IdImage LIMIT 1)
-  ORDER BY p.Plays DESC, g.IdMachine
+  JOIN LANDETIX_GameCard v ON v.idmachine = p.IdMachine
+  ORDER BY p.Plays DESC, v.idmachine
   LIMIT 10;
 END //
 
