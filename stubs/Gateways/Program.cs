@@ -218,7 +218,7 @@ app.MapPost("/prisma/payments", async (HttpRequest r) => {
         if (token == null || !tokens.TryGetValue(token, out var t) || Str(t["status"]) != "active") return Invalid("invalid_param", "token");
         if (prisma.Values.Any(p => Str(p["site_transaction_id"]) == site)) return PrError(409, "invalid_request_error", "repeated", "site_transaction_id");
         t["status"] = "used";
-        bool approved = approveNext.Remove("prisma");
+        bool approved = TakeApproval("prisma");
         var p = new JsonObject { ["id"] = ++nextPrisma, ["site_transaction_id"] = site, ["payment_method_id"] = b["payment_method_id"]?.DeepClone(),
             ["amount"] = N(amount.Value), ["currency"] = b["currency"]?.DeepClone(), ["status"] = approved ? "approved" : "rejected",
             ["status_details"] = new JsonObject { ["ticket"] = nextPrisma.ToString(), ["card_authorization_code"] = approved ? (nextPrisma % 1000000).ToString("D6") : "", ["error"] = approved ? null : new JsonObject { ["type"] = "invalid_status",
