@@ -95,6 +95,8 @@ CREATE TABLE Balance (
   PRIMARY KEY (IdGame, IdClient)
 );
 
+-- Whom a bonus is for (no value: anyone) and how much it gives: Percentage of the deposit
+-- (none: 100), at most MaxAmount.
 CREATE TABLE Bonus (
   IdBonus INT AUTO_INCREMENT PRIMARY KEY,
   Name VARCHAR(100),

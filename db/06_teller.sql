@@ -1,6 +1,6 @@
 -- The teller (GST.Core.Teller): currencies, kinds of value, values, the values and means of payment
 -- of each operation, teller users, teller movements and their items, the business day; the charges
--- a client owes; what a bonus asks of the client; the device a deposit was asked from
+-- a client owes; the device a deposit was asked from
 -- (LandeTixController.12/.13/.19/.20).
 
 CREATE TABLE Currency (IdCurrency SMALLINT PRIMARY KEY, Name VARCHAR(50) NOT NULL, ShortName VARCHAR(10) NOT NULL, IsPrimary BIT NOT NULL DEFAULT 0);
@@ -69,9 +69,6 @@ CREATE TABLE ClientCharge (
 );
 
 CREATE TABLE MvtGameDevice (NoMvtGame INT PRIMARY KEY, Device VARCHAR(100) NOT NULL, IP VARCHAR(50) NULL);
-
--- Whom a bonus is for (no value: anyone) and how much it gives: Percentage of the deposit
--- (none: 100), at most MaxAmount.
 
 INSERT INTO Currency (IdCurrency, Name, ShortName, IsPrimary) VALUES (1, 'Peso argentino', 'ARS', 1), (2, 'Dólar estadounidense', 'USD', 0);
 INSERT INTO TypeValue (IdTypeValue, Name) VALUES (1, 'Efectivo'), (2, 'Dinero electrónico'), (3, 'Cuenta de cliente'), (4, 'Retención');
