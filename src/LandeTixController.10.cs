@@ -81,6 +81,10 @@ namespace CasinoOL.Controllers
                     Mvt.oMvtGameAccount.DateTimeCancel = DateTime.Now;
                     Mvt.oMvtGameAccount.Status = MvtGameAccount.enStatus.Cancelled;
                     Mvt.Update(oDataServer);
+                    var oBalance = GST.Core.CasinoOnline.Balance.Load(1, Mvt.IdClient, oDataServer);
+                    oBalance.Amount = Mvt.Amount;
+                    oBalance.TSMvt = DateTime.Now;
+                    oBalance.UpdateNonBlock(oDataServer);
                 }
                 else
                 {

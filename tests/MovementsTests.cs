@@ -80,7 +80,9 @@ namespace CasinoOL.Tests
             Assert.Equal(0, Code(Cancel(user, mvt)));
             Assert.Equal(4, Db.MvtStatus(mvt));
             Assert.NotNull(Db.Scalar("SELECT DateTimeCancel FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", mvt)));
+            Assert.Equal(500m, Db.Balance(id));
             Assert.Equal("Operación ya cancelada", (string)Cancel(user, mvt)["ResponseDesc"]);
+            Assert.Equal(500m, Db.Balance(id));
         }
 
         [Fact]

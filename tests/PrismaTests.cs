@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -43,6 +44,8 @@ VALUES ('Bienvenida', 'x', 'FirstDeposit', 'Activo', '2020-01-01', '2099-01-01')
             Assert.Equal("4507994905", Db.Scalar("SELECT NroCard FROM MvtGameAccount WHERE NoMvtGame = @n AND Provider = 'Prisma'", ("@n", mvt)));
             Assert.Equal(1, Count(@"SELECT COUNT(*) FROM MvtBonus m JOIN Bonus b ON b.IdBonus = m.IdBonus
 WHERE m.IdClient = @id AND b.Type IN ('Start', 'FirstDeposit', 'BonusWelcome')", id));
+            var bono = Api.Post("GetBonos", new { IdClient = id.ToString() }).Single();
+            Assert.Equal(new[] { "INICIAL", "150,50", "0,00" }, new[] { "Status", "Amount", "PercentDone" }.Select(k => (string)bono[k]));
             Assert.Equal(2, Db.Long("SELECT COUNT(*) FROM GatewayLog WHERE Message LIKE @s", ("@s", $"%GST{mvt:D10}%")));
             Assert.Equal(0, Db.Long("SELECT COUNT(*) FROM GatewayLog WHERE Message LIKE '%4507990000004905%'"));
         }

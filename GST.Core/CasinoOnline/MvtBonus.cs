@@ -85,7 +85,7 @@ namespace GST.Core.CasinoOnline
         /// <summary>
         /// Assigns the bonus to the client for a deposit of amount, on its own connection: a new
         /// movement waiting for the client's acceptance (INICIAL) of the bonus's percentage of
-        /// the deposit, at most its MaxAmount.
+        /// the deposit, at most its MaxAmount, to be played (AmountFree) once before it is freed.
         /// </summary>
         public static void Create(int idBonus, long idClient, decimal amount, string obs)
         {
@@ -93,7 +93,7 @@ namespace GST.Core.CasinoOnline
             if (bonus == null) throw new ArgumentException("No existe el bono " + idBonus);
             decimal bonusAmount = Math.Round(amount * (bonus.Percentage ?? 100) / 100, 2, MidpointRounding.AwayFromZero);
             if (bonus.MaxAmount != null && bonusAmount > bonus.MaxAmount.Value) bonusAmount = bonus.MaxAmount.Value;
-            new MsSQLServer(DataAccess.DSN).Execute("INSERT INTO MvtBonus (IdBonus, IdClient, Status, DateAssign, Amount, Obs) VALUES (@IdBonus, @IdClient, @Status, CURRENT_TIMESTAMP, @Amount, @Obs)",
+            new MsSQLServer(DataAccess.DSN).Execute("INSERT INTO MvtBonus (IdBonus, IdClient, Status, DateAssign, Amount, AmountFree, Obs) VALUES (@IdBonus, @IdClient, @Status, CURRENT_TIMESTAMP, @Amount, @Amount, @Obs)",
                 new SqlParameter("@IdBonus", idBonus), new SqlParameter("@IdClient", idClient), new SqlParameter("@Status", enStatus.INICIAL.ToString()),
                 new SqlParameter("@Amount", bonusAmount), new SqlParameter("@Obs", obs));
         }
