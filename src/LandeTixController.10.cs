@@ -38,7 +38,7 @@ namespace CasinoOL.Controllers
             string strUsr = ((dynamic)jsonData).UserName.Value;
             string strPass = ((dynamic)jsonData).Password.Value;
             MvtGame Mvt;
-            string strNoMvtGame = ((dynamic)jsonData).NoMvtGame.Value;
+            string strNoMvtGame = Convert.ToString(((dynamic)jsonData).NoMvtGame.Value);
             ResponseHelper oResponseHelper = new ResponseHelper();
             Client Cli;
             try
@@ -63,7 +63,7 @@ namespace CasinoOL.Controllers
             {
                 
                 Mvt = MvtGame.Load(Convert.ToInt32(strNoMvtGame));
-                if (Mvt.NoMvtGame != Convert.ToInt32(strNoMvtGame)) {
+                if (Mvt.NoMvtGame != Convert.ToInt32(strNoMvtGame) || Mvt.IdClient != Cli.IdClient || Mvt.IdOperation != 1060) {
                     oResponseHelper.ResponseCode = 2;
                     oResponseHelper.ResponseDesc = "Operacion Inexistente";
                     oDataServer.AbortTransaccion();

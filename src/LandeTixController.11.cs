@@ -196,7 +196,7 @@ namespace CasinoOL.Controllers
             string cProvincias = "|" + Configure.ShowState + "|";
             try
             {
-                cValor = ((dynamic)jsonData).IdCountry.Value;
+                cValor = Convert.ToString(((dynamic)jsonData).IdCountry.Value);
             }
             catch { }
 
@@ -241,7 +241,7 @@ namespace CasinoOL.Controllers
             string cCiudades = "|" + Configure.ShowTown + "|";
             try
             {
-                cValor = ((dynamic)jsonData).IdState.Value;
+                cValor = Convert.ToString(((dynamic)jsonData).IdState.Value);
             }
             catch { }
 

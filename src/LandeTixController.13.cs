@@ -98,6 +98,13 @@ namespace CasinoOL.Controllers
                     throw exc;
                 }
 
+                //La orden debe corresponder al Nro. Mov. de la notificación
+                if (merchantOrder == null || merchantOrder.ExternalReference != lNoMvtGame.ToString())
+                {
+                    Logger.AddMP("MercadoPagoNotificationPay ExternalReference no corresponde al Nro. Mov.: " + lNoMvtGame);
+                    return;
+                }
+
                 decimal vAmountTotalApproved = 0;
                 bool vFullyAmountApproved = false;
                 bool vPartialAmountRejected = false;
@@ -176,7 +183,7 @@ namespace CasinoOL.Controllers
                         lOSql.BeginTransaction();
 
                         MvtGame lMvtGame = MvtGame.Load(lNoMvtGame); //obtengo el movimiento
-                        if (lMvtGame.NoMvtGame != lNoMvtGame)
+                        if (lMvtGame.NoMvtGame != lNoMvtGame || lMvtGame.IdClient != lIdClient)
                         {
                             lOSql.AbortTransaccion();
                             return;
@@ -293,7 +300,7 @@ namespace CasinoOL.Controllers
                         lOSql.BeginTransaction();
                         MvtGame lMvtGame = MvtGame.Load(lNoMvtGame); //obtengo el movimiento
 
-                        if (lMvtGame.oMvtGameAccount.Status == MvtGameAccount.enStatus.Normal)
+                        if (lMvtGame.oMvtGameAccount.Status == MvtGameAccount.enStatus.Normal && lMvtGame.IdClient == lIdClient)
                         {
                             if (lMvtGame.ProviderTransaccionId != string.Empty && vListPaymentRefunded.Count > 0)
                             {
@@ -350,7 +357,7 @@ namespace CasinoOL.Controllers
                     {
                         lOSql.BeginTransaction();
                         MvtGame lMvtGame = MvtGame.Load(lNoMvtGame); //obtengo el movimiento
-                        if (lMvtGame.oMvtGameAccount.Status == MvtGameAccount.enStatus.Refunded)
+                        if (lMvtGame.oMvtGameAccount.Status == MvtGameAccount.enStatus.Refunded || lMvtGame.IdClient != lIdClient)
                         {
                             lOSql.AbortTransaccion();
                             return;

@@ -59,8 +59,8 @@ namespace CasinoOL.Controllers
             catch
             {
             }
-            // Every early return below aborts this transaction; only the success path calls
-            // EndTransaction.
+            // Every early return or error below aborts this transaction; only the success path
+            // calls EndTransaction.
             dwm.BeginTransaction();
             GST.Core.Security.Client client;
             ClientOptions clientOptions1;
@@ -89,30 +89,37 @@ namespace CasinoOL.Controllers
             }
             client.Name = name;
             client.LastName = lastName;
-            // Sex must be a string of exactly one character, since Convert.ToChar throws otherwise
-            // and no catch surrounds this line.
-            client.Sex = (EnClientSex)Convert.ToChar(sex);
-            client.CBU = cbu;
-            client.AliasCBU = aliasCbu;
-            if (photo != string.Empty)
+            try
             {
-                // Invalid base64 or bytes that System.Drawing cannot read as an image throw here,
-                // outside any catch, so the transaction opened above is left without abort or end.
-                byte[] buffer = Convert.FromBase64String(photo);
-                System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                client.Photo = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                // Sex must be a string of exactly one character, since Convert.ToChar throws otherwise.
+                client.Sex = (EnClientSex)Convert.ToChar(sex);
+                client.CBU = cbu;
+                client.AliasCBU = aliasCbu;
+                if (photo != string.Empty)
+                {
+                    // Invalid base64 or bytes that System.Drawing cannot read as an image throw here.
+                    byte[] buffer = Convert.FromBase64String(photo);
+                    System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
+                    client.Photo = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                }
+                if (documentFront != string.Empty)
+                {
+                    byte[] buffer = Convert.FromBase64String(documentFront);
+                    System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
+                    client.DocumentFront = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                }
+                if (documentBack != string.Empty)
+                {
+                    byte[] buffer = Convert.FromBase64String(documentBack);
+                    System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
+                    client.DocumentBack = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                }
             }
-            if (documentFront != string.Empty)
+            catch
             {
-                byte[] buffer = Convert.FromBase64String(documentFront);
-                System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                client.DocumentFront = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
-            }
-            if (documentBack != string.Empty)
-            {
-                byte[] buffer = Convert.FromBase64String(documentBack);
-                System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                client.DocumentBack = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                // The error still ends the request, once the transaction is aborted.
+                dwm.AbortTransaccion();
+                throw;
             }
             try
             {

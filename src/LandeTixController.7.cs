@@ -85,7 +85,9 @@ namespace CasinoOL.Controllers
                             }
                             catch (Exception ex)
                             {
+                                oDataServer.AbortTransaccion();
                                 AddLog(ex.ToString());
+                                throw;
                             }
                         }
 

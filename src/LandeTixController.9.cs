@@ -149,9 +149,14 @@ namespace CasinoOL.Controllers
 
                     msg += " El código de retiro es " + oMvtGame.NoMvtGame.ToString() + ".";
 
-                    GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, msg, GST.Core.CasinoOnline.Configure.UserCreate);
+                    // El retiro ya está confirmado: una falla de la nota o del mail no lo informa como error.
+                    try
+                    {
+                        GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, msg, GST.Core.CasinoOnline.Configure.UserCreate);
 
-                    SendMail(oClient.ContactDate.Email, @"Solicitud de Retiro", msg);
+                        SendMail(oClient.ContactDate.Email, @"Solicitud de Retiro", msg);
+                    }
+                    catch { }
 
 
                     oRes.ResponseCode = 0;

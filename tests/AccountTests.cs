@@ -107,6 +107,15 @@ namespace CasinoOL.Tests
             Assert.True(Db.Long("SELECT LENGTH(Photo) FROM Clients WHERE IdClient = @id", ("@id", id)) > 0);
             Assert.Equal(3, (int)Api.Post("UpdateClient", body with { Password = "mala" })["ResponseCode"]);
             Assert.Equal(1, (int)Api.Post("UpdateClient", body with { UserName = "x" + user })["ResponseCode"]);
+
+            // A sex of two letters fails the request, and its transaction does not stay open.
+            object from = Db.Scalar("SELECT NOW()");
+            Assert.False(Api.Send("UpdateClient", body with { Sex = "FF" }).IsSuccessStatusCode);
+            object to = Db.Scalar("SELECT NOW()");
+            long open = 1;
+            for (int i = 0; i < 40 && open > 0; i++, System.Threading.Thread.Sleep(250))
+                open = Db.Long("SELECT COUNT(*) FROM information_schema.innodb_trx WHERE trx_started BETWEEN @f AND @t", ("@f", from), ("@t", to));
+            Assert.Equal(0, open);
         }
 
         [Fact]

@@ -202,14 +202,25 @@ WHERE m.IdClient = @n AND m.Status = 'INICIAL' AND b.Type IN ('Start', 'FirstDep
         [Fact]
         public void MercadoPagoNotificationPayNew_gives_the_requested_bonus_after_a_first_deposit_and_a_refund_takes_the_deposit_back()
         {
-            long id = Db.NewClient(Db.Unique("mnn"), "x");
+            long id = Db.NewClient(Db.Unique("mnn"), "x"), other = Db.NewClient(Db.Unique("mno"), "x");
             Db.Scalar("INSERT INTO MvtGame (IdClient, IdOperation, Amount) VALUES (@id, 1010, 1); INSERT INTO MvtGameAccount (NoMvtGame, Status) VALUES (LAST_INSERT_ID(), 3)", ("@id", id));
             long code = Bonus("CODE", Db.Unique("C"), "IdPointSale = 77");
             try
             {
                 JToken r = Pay("MercadoPagoPayNew", id, "60", code.ToString());
                 long mvt = long.Parse((string)r["ExternalReference"]);
-                string payment = (string)PayAndNotify((string)r["PreferenceId"], "approved", null, 0)["payment_id"];
+
+                // Neither another movement's paid order nor a route naming another client approves the movement.
+                string small = (string)PayAndNotify((string)Pay("MercadoPagoPayNew", other, "10")["PreferenceId"], "approved", null, 0)["payment_id"];
+                Api.Send($"MercadoPagoNotificationPayNew/{id}/{mvt}?topic=payment&id={small}", new { }).EnsureSuccessStatusCode();
+                JObject paid = Gateway.Control("pay-preference/" + (string)r["PreferenceId"], new { status = "approved" });
+                Api.Send($"MercadoPagoNotificationPayNew/{other}/{mvt}?topic=payment&id={paid["payment_id"]}", new { }).EnsureSuccessStatusCode();
+                Assert.Equal(1L, Db.MvtStatus(mvt));
+                Assert.Equal(0m, Db.Balance(id));
+                Assert.Equal(10m, Db.Balance(other));
+
+                Api.Send((string)paid["notifications"][0], new { }).EnsureSuccessStatusCode();
+                string payment = (string)paid["payment_id"];
                 Assert.Equal(60m, Db.Balance(id));
                 Assert.Equal(1L, Db.Long("SELECT COUNT(*) FROM MvtBonus WHERE IdClient = @id AND IdBonus = @b", ("@id", id), ("@b", code)));
                 Assert.Equal(77L, Of("SELECT IdPointSale FROM ClientPointSale WHERE IdClient = @n", id));

@@ -32,6 +32,13 @@ namespace CasinoOL.Tests
             Assert.Equal(1, Db.MvtStatus(mvt));
             Assert.Equal(1, Db.Long("SELECT COUNT(*) FROM ClientNotes WHERE IdClient = @id AND Note LIKE @n", ("@id", id), ("@n", "%retiro es " + mvt + ".")));
             Assert.Contains("El código de retiro es " + mvt, Mails.Last(user + "@mail.local"));
+
+            // A mail that can't be sent after the withdrawal is made doesn't turn it into an error.
+            string noMail = Db.Unique("pnm");
+            long idNoMail = Db.NewClient(noMail, "Secreta1", balance: 1000);
+            Db.Scalar("UPDATE Clients SET Email = 'sin-arroba' WHERE IdClient = @id", ("@id", idNoMail));
+            Assert.Equal(0, Code(Pay(noMail, "150,50")));
+            Assert.Equal(849.50m, Db.Balance(idNoMail));
         }
 
         [Fact]
@@ -77,7 +84,7 @@ namespace CasinoOL.Tests
             Pay(user, "200");
             long mvt = Db.LastMvt(id);
 
-            Assert.Equal(0, Code(Cancel(user, mvt)));
+            Assert.Equal(0, Code(Api.Post("ClientPayTransCancel", new { UserName = user, Password = "Secreta1", NoMvtGame = mvt })));
             Assert.Equal(4, Db.MvtStatus(mvt));
             Assert.NotNull(Db.Scalar("SELECT DateTimeCancel FROM MvtGameAccount WHERE NoMvtGame = @n", ("@n", mvt)));
             Assert.Equal(500m, Db.Balance(id));
@@ -95,6 +102,16 @@ namespace CasinoOL.Tests
 
             Assert.Equal(3, Code(Cancel(user, mvt, "mala")));
             Assert.Equal(2, Code(Cancel(user, 999999999)));
+            // Another client's withdrawal, or the client's own pending deposit, is no withdrawal of theirs to cancel.
+            string other = Db.Unique("cnx");
+            long otherId = Db.NewClient(other, "Secreta1", balance: 500);
+            Assert.Equal(2, Code(Cancel(other, mvt)));
+            long deposit = Db.Long("INSERT INTO MvtGame (IdClient, IdOperation, Amount, Balance) VALUES (@id, 1010, 300, 400); SELECT LAST_INSERT_ID();", ("@id", id));
+            Db.Scalar("INSERT INTO MvtGameAccount (NoMvtGame, Status) VALUES (@n, 1)", ("@n", deposit));
+            Assert.Equal(2, Code(Cancel(user, deposit)));
+            Assert.Equal(1, Db.MvtStatus(deposit));
+            Assert.Equal(400m, Db.Balance(id));
+            Assert.Equal(500m, Db.Balance(otherId));
             Db.Scalar("UPDATE MvtGame SET TSMvt = TSMvt - INTERVAL 49 HOUR WHERE NoMvtGame = @n", ("@n", mvt));
             Assert.Equal("Operacion en proceso", (string)Cancel(user, mvt)["ResponseDesc"]);
             Assert.Equal(1, Db.MvtStatus(mvt));
@@ -155,8 +172,10 @@ VALUES (@id, 'Pragmatic', 'Sweet Bonanza', '2025-03-01 10:00:00', '2025-03-01 11
             Assert.Equal("12:Argentina:True", string.Join(",", Api.Post("GetCountries", new { }).Select(c => $"{c["Code"]}:{c["Desc"]}:{c["Default"]}")));
             Assert.Equal("1,2", string.Join(",", Api.Post("GetState", new { }).Select(c => c["Code"])));
             Assert.Empty(Api.Post("GetState", new { IdCountry = "13" }));
+            Assert.Empty(Api.Post("GetState", new { IdCountry = 13 }));
             Assert.Equal("1,2", string.Join(",", Api.Post("GetCity", new { }).Select(c => c["Code"])));
             Assert.Equal("3:Villa Carlos Paz", string.Join(",", Api.Post("GetCity", new { IdState = "2" }).Select(c => $"{c["Code"]}:{c["Desc"]}")));
+            Assert.Equal("3", string.Join(",", Api.Post("GetCity", new { IdState = 2 }).Select(c => c["Code"])));
             Assert.Empty(Api.Post("GetCity", new { IdState = "3" }));
         }
     }
