@@ -87,7 +87,7 @@ namespace CasinoOL.Controllers
 
                 var client = new PreferenceClient();
 
-                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString() + "}}";
+                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}}";
 
                 Logger.AddMP("MercadoPagoCreatePreference Request:" + JsonConvert.SerializeObject(request).ToString());
                 var preference = await client.CreateAsync(request);
@@ -103,7 +103,7 @@ namespace CasinoOL.Controllers
                 oMvtGame.oMvtGameAccount.Update(oDataServer);
             }
             catch (Exception ex) {
-                jsonTransac = "{\"Error\":\"" + ex.Message + "\"}";
+                jsonTransac = "{\"Error\":" + JsonConvert.SerializeObject(ex.Message) + "}";
                 //Se actualiza el campo de Observaciones
                 oMvtGame.oMvtGameAccount.Obs = jsonTransac;
                 oMvtGame.oMvtGameAccount.Update(oDataServer);
@@ -250,7 +250,7 @@ namespace CasinoOL.Controllers
 
                 var client = new PreferenceClient();
 
-                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString() + "}}";
+                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}}";
 
                 Logger.AddMP("MercadoPagoCreatePreference Request:" + JsonConvert.SerializeObject(request).ToString());
                 var preference = await client.CreateAsync(request);
@@ -266,7 +266,7 @@ namespace CasinoOL.Controllers
                 oMvtGame.oMvtGameAccount.Update(oDataServer);
             }
             catch (Exception ex) {
-                jsonTransac = "{\"Error\":\"" + ex.Message + "\"}";
+                jsonTransac = "{\"Error\":" + JsonConvert.SerializeObject(ex.Message) + "}";
                 //Se actualiza el campo de Observaciones
                 oMvtGame.oMvtGameAccount.Obs = jsonTransac;
                 oMvtGame.oMvtGameAccount.Update(oDataServer);

@@ -454,9 +454,15 @@ namespace CasinoOL.Controllers
 
                         oResponse.ResponseCode = 1;
 
-                        long intdenerr = dataPayment.status_details.error.reason.id.Value;
+                        long intdenerr = 0;
 
-                        string strdesc = dataPayment.status_details.error.reason.description.Value;
+                        string strdesc = string.Empty;
+                        try
+                        {
+                            intdenerr = dataPayment.status_details.error.reason.id.Value;
+                            strdesc = dataPayment.status_details.error.reason.description.Value;
+                        }
+                        catch { }
 
                         if (strdesc != "")
                         {

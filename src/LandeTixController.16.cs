@@ -40,7 +40,7 @@ namespace CasinoOL.Controllers
                 {
                     tEvolutionTables = DateTime.Now.AddMinutes(15);
                     List<EvolutionTables> eL = EvolutionTables.LoadAll();
-                    if (eL.Count > 1)
+                    if (eL.Count > 0)
                     {
                         lEvolutionTables = eL;
                     }
@@ -156,9 +156,8 @@ namespace CasinoOL.Controllers
             long idClient = 0;
             bool liked = false;
 
-            if (HiloMesas == null)
+            if (HiloMesas == null && Interlocked.CompareExchange(ref HiloMesas, new Thread(() => StartMesas()), null) == null)
             {
-                HiloMesas = new Thread(() => StartMesas());
                 HiloMesas.Start();
             }
 
@@ -209,7 +208,7 @@ namespace CasinoOL.Controllers
                             g.Description = evol.name;
                             if (evol.image!="")
                             {
-                                if (evol.image.Substring(0,4).ToUpper()=="HTTP")
+                                if (evol.image.ToUpper().StartsWith("HTTP"))
                                 {
                                     g.imagen = evol.image;
                                 } else

@@ -127,6 +127,7 @@ namespace CasinoOL.Controllers
             }
             catch
             {
+                return;
             }
 
             if (flag == "1")

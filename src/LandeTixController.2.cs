@@ -308,8 +308,13 @@ namespace CasinoOL.Controllers
                 // The client is committed here. The notes below are written after the commit and
                 // outside the transaction.
                 sourceServer.EndTransaction();
-                ClientNotes.Insert(client.IdClient, "Alta por Plataforma Web", Configure.UserCreate);
-                ClientNotes.Insert(client.IdClient, "Se aceptaron los terminos y condiciones por Plataforma Web", Configure.UserCreate);
+                // A note failure is swallowed: the client is already committed.
+                try
+                {
+                    ClientNotes.Insert(client.IdClient, "Alta por Plataforma Web", Configure.UserCreate);
+                    ClientNotes.Insert(client.IdClient, "Se aceptaron los terminos y condiciones por Plataforma Web", Configure.UserCreate);
+                }
+                catch { }
 
                 if (client.Status == EnStatusClient.INICIAL)
                 {
@@ -332,8 +337,7 @@ namespace CasinoOL.Controllers
             catch (Exception x)
             {
                 // Any exception caught here returns code 99 with the exception message. This
-                // includes conversion errors, failed loads and note inserts that run after the
-                // commit.
+                // includes conversion errors and failed loads.
                 sourceServer.AbortTransaccion();
                 AddErrorLog(x);
                 respuesta.ResponseCode = 99;

@@ -48,7 +48,7 @@ namespace CasinoOL.Controllers
             mail.IsBodyHtml = true;
             mail.BodyEncoding = System.Text.Encoding.UTF8;
 
-            SMTP.Send(mail);
+            using (mail) using (SMTP) SMTP.Send(mail);
         }
 
         public static string GetRandom(int length)

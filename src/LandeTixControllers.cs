@@ -33,7 +33,7 @@ namespace CasinoOL.Controllers
                 response.Name = mb.Name;
                 response.DateStart = mb.DateAssign.ToString("dd/MM/yyyy");
                 response.Amount = mb.Amount.ToString("N", new CultureInfo("eu-ES"));
-                response.PercentDone = (mb.AmountPlay / mb.AmountFree * 100).ToString("N", new CultureInfo("eu-ES"));
+                response.PercentDone = (mb.AmountFree != decimal.Zero ? mb.AmountPlay / mb.AmountFree * 100 : decimal.Zero).ToString("N", new CultureInfo("eu-ES"));
                 response.Terms = mb.Terms.Replace('"', '\'');
                 response.Status = mb.Status.ToString();
                 response.MayCancel = mb.MayCancel;
