@@ -1,5 +1,6 @@
 -- Movements of the client accounts and their account part, operations, taxes, client segmentation,
--- game sessions and sport bets, and the procedures that list them (LandeTixController.10/.11).
+-- game sessions and sport bets, and the procedures that list them
+-- (LandeTixController.WithdrawalCancelAndGameHistory.cs, .HistoriesAndAddressLists.cs).
 
 -- Kinds of operation; Sign is the way the amount goes on the client's balance.
 CREATE TABLE TypeOperation (IdOperation SMALLINT PRIMARY KEY, Name VARCHAR(100) NOT NULL, Sign SMALLINT NOT NULL);

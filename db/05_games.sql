@@ -1,5 +1,5 @@
--- The game catalog (LandeTixController.16/.17): games and their images, categories (C), features (F)
--- and themes (T), clients' favourite games, the live tables of the live casino, and the banners.
+-- The game catalog (LandeTixController.Games.cs, .Catalog.cs): games and their images, categories (C),
+-- features (F) and themes (T), clients' favourite games, the live tables of the live casino, and the banners.
 
 -- Integrator is the game aggregator, Manufacturer the studio; IntegratorGameId[-SubIntegratorGameId]
 -- is the game's id at the integrator.

@@ -1,7 +1,8 @@
 -- The teller (GST.Core.Teller): currencies, kinds of value, values, the values and means of payment
 -- of each operation, teller users, teller movements and their items, the business day; the charges
 -- a client owes; the device a deposit was asked from
--- (LandeTixController.12/.13/.19/.20).
+-- (LandeTixController.MercadoPagoCheckout.cs, .MercadoPagoNotificationNew.cs, .MercadoPagoPreference.cs,
+-- .MercadoPagoPreferenceNew.cs).
 
 CREATE TABLE Currency (IdCurrency SMALLINT PRIMARY KEY, Name VARCHAR(50) NOT NULL, ShortName VARCHAR(10) NOT NULL, IsPrimary BIT NOT NULL DEFAULT 0);
 CREATE TABLE TypeValue (IdTypeValue SMALLINT PRIMARY KEY, Name VARCHAR(50) NOT NULL);

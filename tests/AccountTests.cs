@@ -4,7 +4,8 @@ using Xunit;
 
 namespace CasinoOL.Tests
 {
-    /// <summary>Client accounts (LandeTixController.2–.6.cs) and bonuses (LandeTixControllers.cs).</summary>
+    /// <summary>Client accounts (LandeTixController.CreateClient.cs, .Activation.cs, .UpdateClient.cs,
+    /// .AvailabilityAndUserRecovery.cs, .PasswordAndMercadoPagoTax.cs) and bonuses (LandeTixController.Bonus.cs).</summary>
     [Collection("Taxes")]
     public class AccountTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CasinoOL.Tests
 {
-    /// <summary>The game catalog: games, categories, favourites, banners and images (LandeTixController.16/.17).</summary>
+    /// <summary>The game catalog: games, categories, favourites, banners and images (LandeTixController.Games.cs, .Catalog.cs).</summary>
     public class CatalogTests : IClassFixture<CatalogTests.PlayedGames>
     {
         /// <summary>Games played once and twice (by no client, IdClient 0), made before any test of the class asks for games (the most played list is kept 10 minutes).</summary>

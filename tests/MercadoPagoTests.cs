@@ -4,8 +4,8 @@ using Xunit;
 
 namespace CasinoOL.Tests
 {
-    /// <summary>MercadoPago deposits, notifications and webhook (LandeTixController.7/.8/.12/.13/.19/.20) against the
-    /// gateway stand-in; in the Taxes collection for the tax rows of operation 1010.</summary>
+    /// <summary>MercadoPago deposits, notifications and webhook (LandeTixController.MPWebHook.cs, .MPCallbackAndParams.cs,
+    /// .MercadoPago*.cs) against the gateway stand-in; in the Taxes collection for the tax rows of operation 1010.</summary>
     [Collection("Taxes")]
     public class MercadoPagoTests
     {

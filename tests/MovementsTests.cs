@@ -5,7 +5,8 @@ using Xunit;
 
 namespace CasinoOL.Tests
 {
-    /// <summary>Withdrawals, the client's histories and the address lists (LandeTixController.9/.10/.11).</summary>
+    /// <summary>Withdrawals, the client's histories and the address lists (LandeTixController.Withdrawal.cs,
+    /// .WithdrawalCancelAndGameHistory.cs, .HistoriesAndAddressLists.cs).</summary>
     public class MovementsTests
     {
         static int Code(JToken reply) => (int)reply["ResponseCode"];

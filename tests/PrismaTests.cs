@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CasinoOL.Tests
 {
-    /// <summary>PrismaPay and PrismaRefund (LandeTixController.14/.15) against the Prisma stand-in, which
+    /// <summary>PrismaPay and PrismaRefund (LandeTixController.PrismaPay.cs, .PrismaRefund.cs) against the Prisma stand-in, which
     /// approves a payment only after approve-next: one collection, so no other test takes that approval.</summary>
     [Collection("Prisma")]
     public class PrismaTests
