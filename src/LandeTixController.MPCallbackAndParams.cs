@@ -161,7 +161,7 @@ namespace CasinoOL.Controllers
                     if (payment.Status == "approved")
                     {
 
-                        E = Balance.Load(1, CD.IdClient, oDataServer);
+                        E = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, CD.IdClient, oDataServer);
 
                         M = new MvtGame();
                         M.Balance = E.Amount;
@@ -169,7 +169,7 @@ namespace CasinoOL.Controllers
                         M.IdClient = CD.IdClient;
                         M.IdCasino = CD.IdCasino; 
                         M.CasinoID = string.Empty;
-                        M.IdOperation = 1010;
+                        M.IdOperation = (short)TypeOperation.enOperation.DepositOL;
                         M.IdSession = 0;
                         M.ProviderGameplayId = string.Empty;
                         M.ProviderSessionId = payment.Id.Value.ToString();
@@ -192,7 +192,7 @@ namespace CasinoOL.Controllers
                     else
                     {
 
-                        E = Balance.Load(1, CD.IdClient, oDataServer);
+                        E = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, CD.IdClient, oDataServer);
 
                         M = new MvtGame();
                         M.Balance = E.Amount;
@@ -200,7 +200,7 @@ namespace CasinoOL.Controllers
                         M.IdClient = CD.IdClient;
                         M.IdCasino = CD.IdCasino;
                         M.CasinoID = string.Empty;
-                        M.IdOperation = 1010;
+                        M.IdOperation = (short)TypeOperation.enOperation.DepositOL;
                         M.IdSession = 0;
                         M.ProviderGameplayId = string.Empty;
                         M.ProviderSessionId = payment.Id.Value.ToString();

@@ -1,6 +1,7 @@
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
+using GST.Core.Teller;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -58,7 +59,7 @@ namespace CasinoOL.Controllers
                         MvtGame oRefound = MvtGame.Load(XptionalId, (short)1062);
                         if (oRefound == null)
                         {
-                            oRefound = MvtGame.Load(XptionalId, (short)1010);
+                            oRefound = MvtGame.Load(XptionalId, (short)TypeOperation.enOperation.DepositOL);
                             if (oRefound == null)
                             {
                                 AddLog($"Payment.ID:{IdPayment} No encontrado en Refound!!!!");
@@ -67,7 +68,7 @@ namespace CasinoOL.Controllers
                             try
                             {
                                 oDataServer.BeginTransaction();
-                                Balance balanceFake = Balance.Load(1, oRefound.IdClient, oDataServer);
+                                Balance balanceFake = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oRefound.IdClient, oDataServer);
                                 oRefound.Balance = balanceFake.Amount;
                                 balanceFake.Amount = -transaction_amount_refunded;
                                 balanceFake.TSMvt = DateTime.Now;

@@ -557,7 +557,7 @@ namespace CasinoOL.Controllers
 
                         if (isApproved == true)
                         {
-                            Balance oMvtGameBalance = Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oMvtGameBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oMvtGameBalance.Amount;
                             oMvtGameBalance.Amount = oMvtGame.Amount;
@@ -630,7 +630,7 @@ namespace CasinoOL.Controllers
                                 }
                             }
 
-                            Balance oMvtGameBalance = Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oMvtGameBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oMvtGameBalance.Amount;
                             oMvtGameBalance.Amount = oMvtGame.Amount * -1;
@@ -688,7 +688,7 @@ namespace CasinoOL.Controllers
                                 }
                             }
 
-                            Balance oMvtGameBalance = Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oMvtGameBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oMvtGameBalance.Amount;
                             oMvtGameBalance.Amount = oMvtGame.Amount * -1;

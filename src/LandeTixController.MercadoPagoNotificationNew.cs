@@ -238,7 +238,7 @@ namespace CasinoOL.Controllers
 
                         if (vFullyAmountApproved) //Está totalmente aprobada la compra
                         {
-                            Balance lBalance = Balance.Load(1, lClient.IdClient, lOSql);
+                            Balance lBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, lClient.IdClient, lOSql);
                             lMvtGame.Balance = lBalance.Amount;
                             lBalance.Amount = lMvtGame.Amount;
                             lBalance.TSMvt = DateTime.Now;
@@ -315,7 +315,7 @@ namespace CasinoOL.Controllers
                                 }
                             }
 
-                            Balance lBalance = Balance.Load(1, lClient.IdClient, lOSql);
+                            Balance lBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, lClient.IdClient, lOSql);
                             lMvtGame.Balance = lBalance.Amount;
                             lBalance.Amount = lMvtGame.Amount * -1;
                             lBalance.TSMvt = DateTime.Now;
@@ -378,7 +378,7 @@ namespace CasinoOL.Controllers
                                 }
                             }
 
-                            Balance lBalance = Balance.Load(1, lClient.IdClient, lOSql);
+                            Balance lBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, lClient.IdClient, lOSql);
                             lMvtGame.Balance = lBalance.Amount;
                             lBalance.Amount = lMvtGame.Amount * -1;
                             lBalance.TSMvt = DateTime.Now;

@@ -184,7 +184,7 @@ namespace CasinoOL.Controllers
 
 
 
-                Balance oBalance = Balance.Load((short)1, oClient.IdClient, oDataAccess);
+                Balance oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataAccess);
 
                 oMvtGame = new MvtGame
                 {

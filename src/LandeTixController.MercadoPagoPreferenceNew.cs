@@ -189,7 +189,7 @@ namespace CasinoOL.Controllers
 
                 MvtTeller.Create(DS);
 
-                var oBalance = GST.Core.CasinoOnline.Balance.Load(1, Client.IdClient, DS);
+                var oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, Client.IdClient, DS);
                 MvtGame = new GST.Core.CasinoOnline.MvtGame
                 {
                     Balance = oBalance.Amount,

@@ -57,7 +57,7 @@ namespace CasinoOL.Controllers
 
             TrxMvtGame = MvtGame.Load(Convert.ToInt32(Identificador));
 
-            if(TrxMvtGame.IdClient !=oClient.IdClient || (TrxMvtGame.IdOperation != 1014 && TrxMvtGame.IdOperation != 1013))
+            if(TrxMvtGame.IdClient !=oClient.IdClient || (TrxMvtGame.IdOperation != (short)MvtGame.enOperation.DepTarjCre && TrxMvtGame.IdOperation != (short)MvtGame.enOperation.DepTarjDeb))
             {
                 oResult.ResponseCode = 2;
                 oResult.ResponseDesc = "Errror en Refund Operacion a cancelar no es una cargar por Prisma " ;
@@ -143,7 +143,7 @@ namespace CasinoOL.Controllers
                     DSN.BeginTransaction();
                     if (objectNotifacion.status.Value == "approved")
                     {
-                        oBalance = Balance.Load(1, oClient.IdClient, DSN);
+                        oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, DSN);
 
                         TrxMvtGame = new MvtGame();
                         TrxMvtGame.Balance = oBalance.Amount;

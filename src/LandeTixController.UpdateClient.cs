@@ -137,7 +137,7 @@ namespace CasinoOL.Controllers
             // clientOptions2 is read after client.Update succeeds and only feeds CanDepositCC,
             // while clientOptions1, loaded before the update, is the one marked online below.
             ClientOptions clientOptions2 = new ClientOptions(client.IdClient);
-            GST.Core.CasinoOnline.Balance clientBalance = GST.Core.CasinoOnline.Balance.Load((short) 1, client.IdClient);
+            GST.Core.CasinoOnline.Balance clientBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, client.IdClient);
             clientOptions1.Online = true;
             clientOptions1.UpdateOnLine();
             rl.ResponseCode = 0;

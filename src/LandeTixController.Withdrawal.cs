@@ -81,7 +81,7 @@ namespace CasinoOL.Controllers
 
                 try
                 {
-                    var oBalance = GST.Core.CasinoOnline.Balance.Load(1, Convert.ToInt64(oClient.IdClient), oDataServer);
+                    var oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, Convert.ToInt64(oClient.IdClient), oDataServer);
 
                     if (oBalance.Amount < Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")))
                     {

@@ -81,7 +81,7 @@ namespace CasinoOL.Controllers
                     Mvt.oMvtGameAccount.DateTimeCancel = DateTime.Now;
                     Mvt.oMvtGameAccount.Status = MvtGameAccount.enStatus.Cancelled;
                     Mvt.Update(oDataServer);
-                    var oBalance = GST.Core.CasinoOnline.Balance.Load(1, Mvt.IdClient, oDataServer);
+                    var oBalance = GST.Core.CasinoOnline.Balance.Load((short)MvtGame.enGame.Casino_Online_Web, Mvt.IdClient, oDataServer);
                     oBalance.Amount = Mvt.Amount;
                     oBalance.TSMvt = DateTime.Now;
                     oBalance.UpdateNonBlock(oDataServer);

@@ -25,7 +25,7 @@ namespace CasinoOL.Controllers
         private static DateTime tMorePlayed;
 
         public LandeTixController():base() {
-            GST.Core.CasinoOnline.Configure.Refresh(AplicationParameter.LoadAll((IdAplication)14));
+            GST.Core.CasinoOnline.Configure.Refresh(AplicationParameter.LoadAll(IdAplication.CasinoOnline));
 
         }
 
@@ -119,7 +119,7 @@ namespace CasinoOL.Controllers
             }
 
             ClientOptions cs = new ClientOptions(c.IdClient);
-            Balance blc = Balance.Load(1, c.IdClient);
+            Balance blc = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, c.IdClient);
             co.Online = true;
             co.UpdateOnLine();
             rta.ResponseCode = 0;
@@ -258,7 +258,7 @@ namespace CasinoOL.Controllers
                 long idClient;
                 idClient = Convert.ToInt64(klient);
                 CultureInfo culture = new CultureInfo("eu-ES");
-                Balance blc = Balance.Load(1, idClient, dsClient);
+                Balance blc = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, idClient, dsClient);
                 MvtBonus mvt = MvtBonus.LoadActive(idClient, dsClient);
                 rta.IdClient = idClient;
 
