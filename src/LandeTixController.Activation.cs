@@ -8,7 +8,6 @@ using DataAccess = GST.Core.FWK.DataAccess.DataAccess;
 using GST.Core.Security;
 using GST.Core.CasinoOnline;
 using System.Net.Http;
-using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GST.Core.FWK;

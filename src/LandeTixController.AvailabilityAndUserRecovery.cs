@@ -21,7 +21,6 @@ namespace CasinoOL.Controllers
         [HttpPost]
         public ResponseHelper UserAvailable([FromBody] JObject jsonData)
         {
-            DataServer data = new MsSQLServer(DataAccess.DSN);
             var jResponse = new ResponseHelper();
 
             string username = ((dynamic)jsonData).UserName.Value;
@@ -67,7 +66,6 @@ namespace CasinoOL.Controllers
         [HttpPost]
         public ResponseHelper EmailAvailable([FromBody] JObject jsonData)
         {
-            DataServer data = new MsSQLServer(DataAccess.DSN);
             var jResponse = new ResponseHelper();
 
             string email = ((dynamic)jsonData).Email.Value;

@@ -114,8 +114,6 @@ namespace CasinoOL.Controllers
         public ResponseHelper AceptBonos([FromBody] JObject jsonData)
         {
             DataServer dts = new MsSQLServer(DataAccess.DSN);
-            ResponseBonos response = new ResponseBonos();
-            List<ResponseBonos> lstResponse = new List<ResponseBonos>();
             ResponseHelper rh = new ResponseHelper();
 
             try
@@ -158,8 +156,6 @@ namespace CasinoOL.Controllers
         public ResponseHelper CancelBonos([FromBody] JObject jsonData)
         {
             DataServer dts = new MsSQLServer(DataAccess.DSN);
-            ResponseBonos response = new ResponseBonos();
-            List<ResponseBonos> lstResponse = new List<ResponseBonos>();
             ResponseHelper rh = new ResponseHelper();
 
             try

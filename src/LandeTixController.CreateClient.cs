@@ -180,7 +180,7 @@ namespace CasinoOL.Controllers
                 client.LastNameMother = String.Empty;
                 // The level and occupation are always loaded with id 1, whatever the request
                 // holds.
-                client.Level = GST.Core.Security.Level.Load(Convert.ToInt16(1), sourceServer);
+                client.Level = GST.Core.Security.Level.Load(1, sourceServer);
                 client.DocumentType = GST.Core.Security.DocumentType.Load(Convert.ToInt16(idDocumentType), sourceServer);
                 // An empty CountryBorn falls back to country id 12.
                 if (CountryBorn != string.Empty)
@@ -189,7 +189,7 @@ namespace CasinoOL.Controllers
                 }
                 else
                 {
-                    client.CountryBorn = GST.Core.Security.Country.Load(Convert.ToInt16(12), sourceServer);
+                    client.CountryBorn = GST.Core.Security.Country.Load(12, sourceServer);
                 }
                 // Sex must also be exactly one character to convert.
                 client.Sex = (EnClientSex)Convert.ToChar(Sex);
@@ -201,7 +201,7 @@ namespace CasinoOL.Controllers
                 }
                 else
                 {
-                    client.CivilStatus = GST.Core.Security.CivilStatus.Load(Convert.ToInt16(1), sourceServer);
+                    client.CivilStatus = GST.Core.Security.CivilStatus.Load(1, sourceServer);
                 }
                 if (DocumentExpirationDate != string.Empty)
                 {
@@ -213,7 +213,7 @@ namespace CasinoOL.Controllers
                     // current time.
                     client.DocumentExpirationDate = DateTime.Now;
                 }
-                client.Ocupation = GST.Core.Security.Ocupation.Load(Convert.ToInt16(1), sourceServer);
+                client.Ocupation = GST.Core.Security.Ocupation.Load(1, sourceServer);
                 client.PasswordEnc = Clave;
                 // "0" leaves the address country unset. State does the same below. Town gets a
                 // default instead.
@@ -233,7 +233,7 @@ namespace CasinoOL.Controllers
                 }
                 else
                 {
-                    client.Address.Town = GST.Core.Security.Town.Load(Convert.ToInt16(1), sourceServer);
+                    client.Address.Town = GST.Core.Security.Town.Load(1, sourceServer);
                 }
                 client.ContactDate.CelPhone = CelPhone;
                 client.ContactDate.Phone = Phone;

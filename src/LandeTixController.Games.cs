@@ -26,9 +26,7 @@ namespace CasinoOL.Controllers
         public void test(JObject jsonData)
         {
 
-            DataServer dsGiftCard = new MsSQLServer(DataAccess.DSN);
-
-            DayStats ds = DayStats.Load(DateTime.Now);
+            DayStats.Load(DateTime.Now);
 
         }
         private static void StartMesas()

@@ -91,8 +91,7 @@ namespace CasinoOL.Controllers
 
             using (SqlDataReader player = cnn.GetReaderSQL(" EXEC LANDETIX_ClientMVt " + iIdClient))
             {
-                List<Tax> rowTaxFix = new List<Tax>();
-                rowTaxFix = Tax.LoadTaxesByOperation((short)TypeOperation.enOperation.vtaJuegoFijoPayment);
+                List<Tax> rowTaxFix = Tax.LoadTaxesByOperation((short)TypeOperation.enOperation.vtaJuegoFijoPayment);
 
                 while (player.Read())
                 {

@@ -67,10 +67,7 @@ namespace CasinoOL.Controllers
 
             ResponseMP response = new ResponseMP();
 
-            DataServer oDataServer;
-
-
-            oDataServer = new MsSQLServer(DataAccess.DSN);
+            DataServer oDataServer = new MsSQLServer(DataAccess.DSN);
             oDataServer.BeginTransaction();
             try
             {
@@ -85,7 +82,7 @@ namespace CasinoOL.Controllers
                         oDataServer.AbortTransaccion();
                         response.ResponseCode = 1;
                         response.ResponseDesc = "No existe el Cliente";
-                        return response; ;
+                        return response;
                     }
                 }
 
@@ -100,7 +97,7 @@ namespace CasinoOL.Controllers
                         oDataServer.AbortTransaccion();
                         response.ResponseCode = 1;
                         response.ResponseDesc = "No existe el Cliente";
-                        return response; ;
+                        return response;
                     }
                 }
                 if (CD.ContactDate.Email == string.Empty)
@@ -108,7 +105,7 @@ namespace CasinoOL.Controllers
                     oDataServer.AbortTransaccion();
                     response.ResponseCode = 2;
                     response.ResponseDesc = "Email erroneo";
-                    return response; ;
+                    return response;
                 }
 
                 string accessToken = Configure.MPToken;
@@ -144,16 +141,14 @@ namespace CasinoOL.Controllers
                 try
                 {
                     var client = new PaymentClient();
-                    Payment payment2 = await client.CreateAsync(request);
-                    payment = payment2;
+                    payment = await client.CreateAsync(request);
                 }
                 catch (Exception E2)
                 {
                     oDataServer.AbortTransaccion();
-                    string M2 = E2.ToString();
                     response.ResponseCode = 1;
-                    response.ResponseDesc = "Error en pago " + M2;
-                    return response; ;
+                    response.ResponseDesc = "Error en pago " + E2.ToString();
+                    return response;
                 }
 
                 if (payment.Status != null)
@@ -226,10 +221,9 @@ namespace CasinoOL.Controllers
             catch (Exception Ex)
             {
                 oDataServer.AbortTransaccion();
-                string Msg = Ex.ToString();
                 response.ResponseCode = 1;
-                response.ResponseDesc = "Error en pago " + Msg;
-                return response; ;
+                response.ResponseDesc = "Error en pago " + Ex.ToString();
+                return response;
             }
 
 

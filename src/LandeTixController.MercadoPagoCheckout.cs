@@ -179,7 +179,7 @@ namespace CasinoOL.Controllers
                 }
 
                 //Se obtiene la forma de Pago
-                string payId = LandeTixHelpers.GetPaymentID(ref jsonData, out oClient.PaymentTypeInCharge);
+                LandeTixHelpers.GetPaymentID(ref jsonData, out oClient.PaymentTypeInCharge);
 
 
                 #endregion
@@ -342,7 +342,7 @@ namespace CasinoOL.Controllers
                 }
 
                 //Se obtiene la forma de Pago
-                string payId = LandeTixHelpers.GetPaymentID(ref jsonData, out oClient.PaymentTypeInCharge);
+                LandeTixHelpers.GetPaymentID(ref jsonData, out oClient.PaymentTypeInCharge);
 
 
                 #endregion
@@ -582,7 +582,7 @@ namespace CasinoOL.Controllers
                                 MvtBonus.Create(oBonus.IdBonus, oClient.IdClient, oMvtGame.Amount, string.Empty);
 
                                 //Asigno el punto de venta a Cliente - PuntoVenta si no lo tenia asignado
-                                if (!ClientPointSale.IsAsigned(oClient.IdClient) && oBonus.IdPointSale != null && (int)(oBonus.IdPointSale ?? 0) > 0)
+                                if (!ClientPointSale.IsAsigned(oClient.IdClient) && oBonus.IdPointSale != null && (oBonus.IdPointSale ?? 0) > 0)
                                 {
                                     try
                                     {

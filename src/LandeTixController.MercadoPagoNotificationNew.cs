@@ -425,8 +425,7 @@ namespace CasinoOL.Controllers
                     lHttpWebRequest.Method = "POST";
                     Logger.AddMP("MercadoPagoRefundPay Request:" + JsonConvert.SerializeObject(lHttpWebRequest).ToString());
 
-                    HttpWebResponse lHttpWebResponse;
-                    lHttpWebResponse = (HttpWebResponse)lHttpWebRequest.GetResponse();
+                    HttpWebResponse lHttpWebResponse = (HttpWebResponse)lHttpWebRequest.GetResponse();
                     string lResponse;
                     using (System.IO.StreamReader streamReader = new System.IO.StreamReader(lHttpWebResponse.GetResponseStream()))
                     {

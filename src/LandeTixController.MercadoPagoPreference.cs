@@ -32,9 +32,6 @@ namespace CasinoOL.Controllers
 
             DataServer oDataAccess = new MsSQLServer(DataAccess.DSN);
 
-            CultureInfo cultureInfo = CultureInfo.InvariantCulture.Clone() as CultureInfo;
-            cultureInfo.NumberFormat.NumberDecimalSeparator = ".";
-
             GST.Core.Security.Client oClient = new GST.Core.Security.Client();
 
             string sCodBono = string.Empty;
@@ -134,7 +131,7 @@ namespace CasinoOL.Controllers
                 if (oTOperation.LMeansPayment.Find(tv => tv.IdMeans == 1).Value != null)
                 {
 
-                    oValue = (Value)oTOperation.LMeansPayment.Find(tv => tv.IdMeans == 1).Value;
+                    oValue = oTOperation.LMeansPayment.Find(tv => tv.IdMeans == 1).Value;
 
                 }
                 else
@@ -167,7 +164,6 @@ namespace CasinoOL.Controllers
                     oMvtTeller.LMvtTellerItem.Add(oMvtTItem);
                 }
                 oMvtTItem = new MvtTellerItem();
-                oValue = new Value();
                 oValue = oTOperation.LValues[1];
                 oMvtTItem.IdCurrency = oValue.CurrencyType.IdCurrency;
                 oMvtTItem.IdValue = oValue.IdValue;
@@ -201,8 +197,7 @@ namespace CasinoOL.Controllers
                 };
 
 
-                MvtGameAccount oMvtGameAccount = new MvtGameAccount();
-                oMvtGame.oMvtGameAccount = oMvtGameAccount;
+                oMvtGame.oMvtGameAccount = new MvtGameAccount();
                 oMvtGame.oMvtGameAccount.Provider = "Mercado Pago";
                 oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Pending;
                 oMvtGame.oMvtGameAccount.NoMvtTeller = oMvtTeller.NoMvtTeller;
@@ -226,8 +221,7 @@ namespace CasinoOL.Controllers
             try
             {
             
-                MercadoPagoResponse oMPPReferenceResponse = await MercadoPagoCreatePreference(oClient, oMvtGame, sCodBono, pAmount, oDataAccess);
-                responseMP.ResponseMP = oMPPReferenceResponse;
+                responseMP.ResponseMP = await MercadoPagoCreatePreference(oClient, oMvtGame, sCodBono, pAmount, oDataAccess);
 
             }
             catch {

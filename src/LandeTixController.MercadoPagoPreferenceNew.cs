@@ -30,12 +30,7 @@ namespace CasinoOL.Controllers
 
             decimal Amount = Convert.ToDecimal(((dynamic)jsonData).Amount.Value, new CultureInfo("eu-ES"));
             ResponseMPHelper oResponse = new ResponseMPHelper();
-            GST.Core.AccessControl.DataServer DS;
-
-            DS = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
-
-            CultureInfo oCultureInfo = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            oCultureInfo.NumberFormat.NumberDecimalSeparator = ".";
+            GST.Core.AccessControl.DataServer DS = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             GST.Core.Security.Client Client = new GST.Core.Security.Client();
 
@@ -175,7 +170,6 @@ namespace CasinoOL.Controllers
 
                 MTItem = new MvtTellerItem();
 
-                oValue = new GST.Core.Teller.Value();
                 oValue = oTypeOperation.LValues[1];
                 MTItem.IdCurrency = oValue.CurrencyType.IdCurrency;
                 MTItem.IdValue = oValue.IdValue;
@@ -205,8 +199,7 @@ namespace CasinoOL.Controllers
                 };
 
 
-                GST.Core.CasinoOnline.MvtGameAccount oMvtGameAccount = new GST.Core.CasinoOnline.MvtGameAccount();
-                MvtGame.oMvtGameAccount = oMvtGameAccount;
+                MvtGame.oMvtGameAccount = new GST.Core.CasinoOnline.MvtGameAccount();
                 MvtGame.oMvtGameAccount.Provider = "Mercado Pago";
                 MvtGame.oMvtGameAccount.Status = GST.Core.CasinoOnline.MvtGameAccount.enStatus.inProcess;
                 MvtGame.oMvtGameAccount.NoMvtTeller = MvtTeller.NoMvtTeller;
@@ -222,11 +215,8 @@ namespace CasinoOL.Controllers
                 return oResponse;
             }
 
-            MercadoPagoResponse MPResponse;
-
             try { 
-                MPResponse = await MercadoPagoCreatePreferenceNew(Client, MvtGame, BonusCode, Amount, DS);
-                oResponse.ResponseMP = MPResponse;
+                oResponse.ResponseMP = await MercadoPagoCreatePreferenceNew(Client, MvtGame, BonusCode, Amount, DS);
             }
             catch (Exception ex)
             {

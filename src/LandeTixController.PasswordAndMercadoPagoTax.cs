@@ -242,8 +242,7 @@ namespace CasinoOL.Controllers
 
             ResponseTax response = new ResponseTax();
             try { 
-                var txs = new List<Tax>();
-                txs = Tax.LoadTaxesByOperation(Convert.ToInt16( TypeOperation.enOperation.MPCompraOnline));
+                var txs = Tax.LoadTaxesByOperation(Convert.ToInt16( TypeOperation.enOperation.MPCompraOnline));
                 if (txs.Count  > 0)
                 {
                     decimal taxbase = 0;

@@ -20,7 +20,6 @@ namespace CasinoOL.Controllers
         public ResponseHelper PrismaPay(JObject jsonData)
         {
             ResponseHelper oResponse = new ResponseHelper();
-            ResponseClientPayTrans resP = new ResponseClientPayTrans();
             DataServer dserver = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
             dynamic data = jsonData;
 
@@ -54,7 +53,7 @@ namespace CasinoOL.Controllers
            
             try
             {
-                oClient = (GST.Core.Security.Client)GST.Core.Security.Client.LoadClientByID(idclient, dserver);
+                oClient = GST.Core.Security.Client.LoadClientByID(idclient, dserver);
             }
             catch (Exception ex)
             {
@@ -260,10 +259,7 @@ namespace CasinoOL.Controllers
             oMvt.ProviderTransaccionId = "";
             oMvt.IdMachine = null;
 
-            GST.Core.CasinoOnline.MvtGameAccount oGame = new GST.Core.CasinoOnline.MvtGameAccount();
-
-
-            oMvt.oMvtGameAccount = oGame;
+            oMvt.oMvtGameAccount = new GST.Core.CasinoOnline.MvtGameAccount();
 
             oMvt.oMvtGameAccount.Provider = "Prisma";
             oMvt.oMvtGameAccount.Status = GST.Core.CasinoOnline.MvtGameAccount.enStatus.Iniciado;
@@ -421,7 +417,7 @@ namespace CasinoOL.Controllers
                             {
                                 if (oBonus.IdPointSale != null)
                                 {
-                                    if ((int?)oBonus.IdPointSale > 0)
+                                    if (oBonus.IdPointSale > 0)
                                     {
                                         try
                                         {

@@ -25,12 +25,10 @@ namespace CasinoOL.Controllers
         public ResponseHelper PrismaRefund(JObject jsonData)
         {
             ResponseHelper oResult = new ResponseHelper();
-            ResponseClientPayTrans Response = new ResponseClientPayTrans();
             DataServer DSN = new MsSQLServer(DataAccess.DSN);
             GST.Core.Security.Client oClient = new Client();
             Balance oBalance;
             MvtGame TrxMvtGame;
-            MvtGameAccount oMvtGameAccount;
 
             HttpWebResponse response = null;
 
@@ -80,8 +78,7 @@ namespace CasinoOL.Controllers
 
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
-                string jsonbody = "{}";
-                streamWriter.Write(jsonbody);
+                streamWriter.Write("{}");
                 streamWriter.Flush();
                 streamWriter.Close();
             }
@@ -161,8 +158,7 @@ namespace CasinoOL.Controllers
                         TrxMvtGame.ProviderTransaccionId = ((int)objectNotifacion.id.Value).ToString();
                         TrxMvtGame.IdMachine = null;
 
-                        oMvtGameAccount = new MvtGameAccount();
-                        TrxMvtGame.oMvtGameAccount = oMvtGameAccount;
+                        TrxMvtGame.oMvtGameAccount = new MvtGameAccount();
                         TrxMvtGame.oMvtGameAccount.Provider = "Prisma";
                         TrxMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Approved;
                         TrxMvtGame.oMvtGameAccount.Obs = string.Format("Op: {0} - {1}", (int)objectNotifacion.id.Value, objectNotifacion.status.Value);

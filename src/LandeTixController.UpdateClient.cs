@@ -21,10 +21,10 @@ namespace CasinoOL.Controllers
         [EnableCors(origins:"*",headers:"*",methods:"*")]
         [Route("api/LandeTix/UpdateClient")]
         [HttpPost]
-        public LandeTixController.ResponseLogin UpdateClient(JObject jsonData)
+        public ResponseLogin UpdateClient(JObject jsonData)
         {
             DataServer dwm = new MsSQLServer(DataAccess.DSN);
-            LandeTixController.ResponseLogin rl = new LandeTixController.ResponseLogin();
+            ResponseLogin rl = new ResponseLogin();
             dynamic data = jsonData;
             string userName = data.UserName.Value;
             string password = data.Password.Value;
@@ -100,19 +100,19 @@ namespace CasinoOL.Controllers
                     // Invalid base64 or bytes that System.Drawing cannot read as an image throw here.
                     byte[] buffer = Convert.FromBase64String(photo);
                     System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                    client.Photo = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                    client.Photo = System.Drawing.Image.FromStream(memoryStream);
                 }
                 if (documentFront != string.Empty)
                 {
                     byte[] buffer = Convert.FromBase64String(documentFront);
                     System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                    client.DocumentFront = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                    client.DocumentFront = System.Drawing.Image.FromStream(memoryStream);
                 }
                 if (documentBack != string.Empty)
                 {
                     byte[] buffer = Convert.FromBase64String(documentBack);
                     System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(buffer);
-                    client.DocumentBack = System.Drawing.Image.FromStream((System.IO.Stream)memoryStream);
+                    client.DocumentBack = System.Drawing.Image.FromStream(memoryStream);
                 }
             }
             catch
@@ -156,7 +156,7 @@ namespace CasinoOL.Controllers
             rl.AliasCbu = client.AliasCBU;
             // Amount is formatted with "N" under the "eu-ES" culture, so the group and decimal
             // separators follow that culture rather than the server's default culture.
-            rl.Balance = clientBalance.Amount.ToString("N", (IFormatProvider)new System.Globalization.CultureInfo("eu-ES"));
+            rl.Balance = clientBalance.Amount.ToString("N", new System.Globalization.CultureInfo("eu-ES"));
             rl.CanDepositCC = clientOptions2.CanDepositCC ? "1" : "0";
             rl.Email = client.ContactDate.Email;
             rl.AddAddress = client.Address.AddAddress;

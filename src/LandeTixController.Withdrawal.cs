@@ -22,7 +22,6 @@ namespace CasinoOL.Controllers
         [HttpPost]
         public ResponseHelper ClientPayTrans(JObject jsonData)
         {
-            ResponseClientPayTrans _Response = new ResponseClientPayTrans();
             DataServer oDataServer = new MsSQLServer(DataAccess.DSN);
             string UserString = ((dynamic)jsonData).UserName.Value;
             string PassString = ((dynamic)jsonData).Password.Value;
@@ -31,7 +30,7 @@ namespace CasinoOL.Controllers
 
             ResponseHelper oRes = new ResponseHelper();
 
-            GST.Core.Security.Client oClient = default(GST.Core.Security.Client);
+            GST.Core.Security.Client oClient;
 
             ClientOptions _Options;
 
@@ -81,7 +80,7 @@ namespace CasinoOL.Controllers
 
                 try
                 {
-                    var oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, Convert.ToInt64(oClient.IdClient), oDataServer);
+                    var oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
                     if (oBalance.Amount < Convert.ToDecimal(AmountString, new CultureInfo("eu-ES")))
                     {

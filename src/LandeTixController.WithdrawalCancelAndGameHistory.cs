@@ -33,7 +33,6 @@ namespace CasinoOL.Controllers
         [HttpPost]
         public ResponseHelper ClientPayTransCancel(JObject jsonData)
         {
-            ResponseClientPayTrans oResponse = new ResponseClientPayTrans();
             DataServer oDataServer = new MsSQLServer(DataAccess.DSN);
             string strUsr = ((dynamic)jsonData).UserName.Value;
             string strPass = ((dynamic)jsonData).Password.Value;
@@ -124,7 +123,7 @@ namespace CasinoOL.Controllers
             long idClient;
             if (!long.TryParse(strIdClient, out idClient))
                 return res;
-            using (SqlDataReader Reader = (SqlDataReader)oDataServer.GetReaderSQL(" EXEC LANDETIX_ClientMVt2 " + idClient))
+            using (SqlDataReader Reader = oDataServer.GetReaderSQL(" EXEC LANDETIX_ClientMVt2 " + idClient))
             {
                 while (Reader.Read())
                 {

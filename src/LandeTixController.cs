@@ -255,9 +255,7 @@ namespace CasinoOL.Controllers
             try
             {
                 string klient = ((dynamic)jsonData).IdClient.Value;
-                long idClient;
-                idClient = Convert.ToInt64(klient);
-                CultureInfo culture = new CultureInfo("eu-ES");
+                long idClient = Convert.ToInt64(klient);
                 Balance blc = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, idClient, dsClient);
                 MvtBonus mvt = MvtBonus.LoadActive(idClient, dsClient);
                 rta.IdClient = idClient;
