@@ -115,14 +115,14 @@ namespace CasinoOL.Controllers
             DataServer dsSG = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             long idclient = 0;
-            int game_categories_id = 0;
+            int idMachine = 0;
             string flag = String.Empty;
             try
             {
                 flag = ((dynamic)jsonData).IdClient.Value;
                 idclient = Convert.ToInt64(flag);
                 flag = ((dynamic)jsonData).IdMachine.Value;
-                game_categories_id = Convert.ToInt32(flag);
+                idMachine = Convert.ToInt32(flag);
                 flag = ((dynamic)jsonData).Like.Value;
             }
             catch
@@ -132,10 +132,10 @@ namespace CasinoOL.Controllers
 
             if (flag == "1")
             {
-                ClientFavorites.Insert(idclient, game_categories_id);
+                ClientFavorites.Insert(idclient, idMachine);
             }
             else
-                ClientFavorites.Delete(idclient, game_categories_id);
+                ClientFavorites.Delete(idclient, idMachine);
            
         }
 

@@ -35,7 +35,7 @@ namespace CasinoOL.Controllers
             ResponseCreate respuesta = new ResponseCreate();
             // These reads sit outside the try, so a missing required property throws out of the
             // action before any transaction is opened.
-            string identificationTypeCode = ((dynamic)Obj).DocumentNumber.Value;
+            string documentNumber = ((dynamic)Obj).DocumentNumber.Value;
             string idDocumentType = ((dynamic)Obj).IdDocumentType.Value;
             string Clave = ((dynamic)Obj).Password.Value;
             string Email = ((dynamic)Obj).Email.Value;
@@ -91,7 +91,7 @@ namespace CasinoOL.Controllers
                 // code.
                 string existData = "X";
 
-                using (SqlDataReader dr = sourceServer.GetReaderSQL(string.Format("SELECT cl.Status FROM dbo.Clients cl WHERE cl.DocumentNumber = '{0}'", (identificationTypeCode ?? string.Empty).Replace("'", "''"))))
+                using (SqlDataReader dr = sourceServer.GetReaderSQL(string.Format("SELECT cl.Status FROM dbo.Clients cl WHERE cl.DocumentNumber = '{0}'", (documentNumber ?? string.Empty).Replace("'", "''"))))
                 {
                     if (dr.Read())
                     {
@@ -241,7 +241,7 @@ namespace CasinoOL.Controllers
                 client.ContactDate.WelcomePhone = false;
                 client.ContactDate.WelcomeEmail = false;
                 client.ContactDate.WelcomeMail = false;
-                client.DocumentNumber = identificationTypeCode;
+                client.DocumentNumber = documentNumber;
                 // BirthDate has no fallback. An empty or unparseable value throws and rolls
                 // everything back.
                 client.BirthDate = Convert.ToDateTime(BirthDay);

@@ -56,7 +56,7 @@ namespace CasinoOL.Controllers
         public ResponseGames GetGame(JObject jsonData)
         {
 
-            DataServer dsGiftCard = new MsSQLServer(DataAccess.DSN);
+            DataServer dsGames = new MsSQLServer(DataAccess.DSN);
             DataServer dsImages = new MsSQLServer(DataAccess.DSN);
 
             ResponseGames g = new ResponseGames();
@@ -64,7 +64,7 @@ namespace CasinoOL.Controllers
 
             string sgame = ((dynamic)jsonData).IdGame.Value;
             string sgameSql = (sgame ?? string.Empty).Replace("'", "''");
-            using (SqlDataReader rdr = dsGiftCard.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Games  '{0}'", sgameSql)))
+            using (SqlDataReader rdr = dsGames.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Games  '{0}'", sgameSql)))
             {
                 if (rdr.Read())
                 {
@@ -147,7 +147,7 @@ namespace CasinoOL.Controllers
         public List<ResponseGames> GetGames(JObject jsonData)
         {
 
-            DataServer dsGiftCard = new MsSQLServer(DataAccess.DSN);
+            DataServer dsGames = new MsSQLServer(DataAccess.DSN);
           
             List<ResponseGames> Lgames = new List<ResponseGames>();
             ResponseGames g;
@@ -232,7 +232,7 @@ namespace CasinoOL.Controllers
             {
                 string sCategorySql = (sCategory ?? string.Empty).Replace("'", "''");
                 string sFeaturesSql = (sFeatures ?? string.Empty).Replace("'", "''");
-                using (SqlDataReader rdr = dsGiftCard.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Landetix_RenderGames  '{0}', '{1}',{2}", sCategorySql, sFeaturesSql, idClient)))
+                using (SqlDataReader rdr = dsGames.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Landetix_RenderGames  '{0}', '{1}',{2}", sCategorySql, sFeaturesSql, idClient)))
                 {
                     while (rdr.Read())
                     {
@@ -279,11 +279,11 @@ namespace CasinoOL.Controllers
 
         public static List<ResponseGames> LoadMorePlayed()
         {
-            DataServer dsGiftCard = new MsSQLServer(DataAccess.DSN);
+            DataServer dsGames = new MsSQLServer(DataAccess.DSN);
             List<ResponseGames> Lgames = new List<ResponseGames>();
             ResponseGames g;
 
-            using (SqlDataReader rdr = dsGiftCard.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Landetix_RenderGamesMorePlayed")))
+            using (SqlDataReader rdr = dsGames.GetReaderSQL(string.Format("dbo.LANDETIX_P_S_Landetix_RenderGamesMorePlayed")))
             {
                 while (rdr.Read())
                 {
@@ -327,41 +327,41 @@ namespace CasinoOL.Controllers
         public List<ResponseCategories> GetCategories(JObject jsonData)
         {
 
-            DataServer dsGiftCard = new MsSQLServer(DataAccess.DSN);
+            DataServer dsGames = new MsSQLServer(DataAccess.DSN);
             
-            List<ResponseCategories> lpersGroups = new List<ResponseCategories>();
-            ResponseCategories pGroup;
+            List<ResponseCategories> lstResponse = new List<ResponseCategories>();
+            ResponseCategories Response;
 
-            using (SqlDataReader rdr = dsGiftCard.GetReaderSQL(string.Format("select * from LANDETIX_Categories where Type='C' and visible=1 order by OrderCategory")))
+            using (SqlDataReader rdr = dsGames.GetReaderSQL(string.Format("select * from LANDETIX_Categories where Type='C' and visible=1 order by OrderCategory")))
             {
 
                 while (rdr.Read())
                 {
-                    pGroup = new ResponseCategories();
-                    pGroup.IdCategory = Convert.ToInt32(rdr["IdCategory"]);
-                    pGroup.Name = rdr["Name"].ToString();
-                    pGroup.ShortName = rdr["ShortName"].ToString();
-                    pGroup.IsLive = rdr["IsLiveGame"].ToString();                    
-                    pGroup.Type = rdr["Type"].ToString();
+                    Response = new ResponseCategories();
+                    Response.IdCategory = Convert.ToInt32(rdr["IdCategory"]);
+                    Response.Name = rdr["Name"].ToString();
+                    Response.ShortName = rdr["ShortName"].ToString();
+                    Response.IsLive = rdr["IsLiveGame"].ToString();                    
+                    Response.Type = rdr["Type"].ToString();
 
                     switch (rdr["ContentType"])
                     {
                         case "image/jpeg":
-                            pGroup.imagen = pGroup.IdCategory.ToString() + "." + "jpg";
+                            Response.imagen = Response.IdCategory.ToString() + "." + "jpg";
                             break;
                         case "image/png":
-                            pGroup.imagen = pGroup.IdCategory.ToString() + "." + "png";
+                            Response.imagen = Response.IdCategory.ToString() + "." + "png";
                             break;
                         case "image/gif":
-                            pGroup.imagen = pGroup.IdCategory.ToString() + "." + "gif";
+                            Response.imagen = Response.IdCategory.ToString() + "." + "gif";
                             break;
                     }
 
-                    lpersGroups.Add(pGroup);
+                    lstResponse.Add(Response);
 
                 }
             }
-            return lpersGroups;
+            return lstResponse;
         }
 
 

@@ -32,20 +32,20 @@ namespace CasinoOL.Controllers
             long iIdClient;
             long.TryParse(cIdClient, out iIdClient);
 
-            using (SqlDataReader player = cnn.GetReaderSQL(" EXEC Report_LANDETIX_Sport_Mvt_Detail null , null, " + iIdClient))
+            using (SqlDataReader dr = cnn.GetReaderSQL(" EXEC Report_LANDETIX_Sport_Mvt_Detail null , null, " + iIdClient))
             {
-                while (player.Read())
+                while (dr.Read())
                 {
                     ResponseClientMvtSport rk = new ResponseClientMvtSport();
-                    rk.IdBet = player["ProviderGameplayId"].ToString();
-                    rk.TsMvt = player["tsmvtBet"].ToString();
-                    rk.TsMvtPago = player["LastMvt"].ToString();
-                    rk.Estado = player["LastStatus"].ToString();
-                    rk.Apuesta = player["BetName"].ToString();
+                    rk.IdBet = dr["ProviderGameplayId"].ToString();
+                    rk.TsMvt = dr["tsmvtBet"].ToString();
+                    rk.TsMvtPago = dr["LastMvt"].ToString();
+                    rk.Estado = dr["LastStatus"].ToString();
+                    rk.Apuesta = dr["BetName"].ToString();
 
-                    rk.Bet = player["Bet"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(player["Bet"]));
-                    rk.Paid = player["Pay"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(player["Pay"]));
-                    rk.InitBalance = player["InitBalance"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(player["InitBalance"]));
+                    rk.Bet = dr["Bet"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(dr["Bet"]));
+                    rk.Paid = dr["Pay"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(dr["Pay"]));
+                    rk.InitBalance = dr["InitBalance"] == DBNull.Value ? " $ 0.00" : string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(dr["InitBalance"]));
 
                     switch (rk.Estado)
                     {
@@ -89,22 +89,22 @@ namespace CasinoOL.Controllers
             long iIdClient;
             long.TryParse(cIdClient, out iIdClient);
 
-            using (SqlDataReader player = cnn.GetReaderSQL(" EXEC LANDETIX_ClientMVt " + iIdClient))
+            using (SqlDataReader dr = cnn.GetReaderSQL(" EXEC LANDETIX_ClientMVt " + iIdClient))
             {
                 List<Tax> rowTaxFix = Tax.LoadTaxesByOperation((short)TypeOperation.enOperation.vtaJuegoFijoPayment);
 
-                while (player.Read())
+                while (dr.Read())
                 {
                     ResponseClientOp rk = new ResponseClientOp();
-                    rk.TsMvt = player["FechaHora"].ToString();
-                    rk.NoMvtGame = string.Format("{0}", Convert.ToInt32(player["NoMvtGame"]));
-                    rk.InitBalance = string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(player["InitBalance"]));
-                    rk.EndBalance = string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(player["EndBalance"]));
+                    rk.TsMvt = dr["FechaHora"].ToString();
+                    rk.NoMvtGame = string.Format("{0}", Convert.ToInt32(dr["NoMvtGame"]));
+                    rk.InitBalance = string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(dr["InitBalance"]));
+                    rk.EndBalance = string.Format(" $ {0:#,##0.00}", Convert.ToDecimal(dr["EndBalance"]));
 
-                    rk.Operation = player["Operation"].ToString();
-                    rk.Status = player["Status"].ToString();
-                    decimal dAmount = Convert.ToDecimal(player["Amount"]);
-                    int iIdOperation = Convert.ToInt32(player["IdOperation"]);
+                    rk.Operation = dr["Operation"].ToString();
+                    rk.Status = dr["Status"].ToString();
+                    decimal dAmount = Convert.ToDecimal(dr["Amount"]);
+                    int iIdOperation = Convert.ToInt32(dr["IdOperation"]);
 
                     if (iIdOperation == (int)TypeOperation.enOperation.vtaJuegoFijoPayment)
                     {
@@ -156,15 +156,15 @@ namespace CasinoOL.Controllers
             //Filtro a paises con campos que respondera todo JSON de combo a los diferentes paises que seleccionara
             string cPaises = "|" + Configure.ShowCountries + "|";
 
-            using (SqlDataReader player = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_Country")))
+            using (SqlDataReader dr = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_Country")))
             {
-                while (player.Read())
+                while (dr.Read())
                 {
                     rk = new ResponseCountry
                     {
-                        Code = Convert.ToInt32(player["IdCountry"]),
-                        Desc = player["Name"].ToString() ,
-                        Default = Convert.ToBoolean(player["CountryDefault"])
+                        Code = Convert.ToInt32(dr["IdCountry"]),
+                        Desc = dr["Name"].ToString() ,
+                        Default = Convert.ToBoolean(dr["CountryDefault"])
 
                     };
                     if (cPaises.Contains("|" + rk.Code.ToString() + "|"))
@@ -205,14 +205,14 @@ namespace CasinoOL.Controllers
             int iIdCountry;
             int.TryParse(cValor, out iIdCountry);
 
-            using (SqlDataReader player = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_State where IdCountry={0}", iIdCountry)))
+            using (SqlDataReader dr = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_State where IdCountry={0}", iIdCountry)))
             {
-                while (player.Read())
+                while (dr.Read())
                 {
                     rk = new ResponseState
                     {
-                        Code = Convert.ToInt32(player["IdState"]),
-                        Desc = player["Name"].ToString()
+                        Code = Convert.ToInt32(dr["IdState"]),
+                        Desc = dr["Name"].ToString()
 
                     };
                     if (cProvincias.Contains("|" + rk.Code.ToString() + "|"))
@@ -250,14 +250,14 @@ namespace CasinoOL.Controllers
             int iIdState;
             int.TryParse(cValor, out iIdState);
 
-            using (SqlDataReader player = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_Town where IdState={0}", iIdState)))
+            using (SqlDataReader dr = cnn.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_Town where IdState={0}", iIdState)))
             {
-                while (player.Read())
+                while (dr.Read())
                 {
                     rk = new ResponseCity
                     {
-                        Code = Convert.ToInt32(player["IdTown"]),
-                        Desc = player["Name"].ToString()
+                        Code = Convert.ToInt32(dr["IdTown"]),
+                        Desc = dr["Name"].ToString()
                     };
                     if (cCiudades.Contains("|" + rk.Code.ToString() + "|"))
                         result.Add(rk);

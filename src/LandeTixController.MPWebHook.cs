@@ -25,7 +25,7 @@ namespace CasinoOL.Controllers
         public void MPWebHook([FromBody] JObject jsonData)
         {
             dynamic requestData = jsonData;
-            string PaymentId = requestData.type.Value;
+            string Type = requestData.type.Value;
             string Action = requestData.action.Value;
             string IdPayment = requestData.data.id.Value;
             string Token = MPGetToken();
@@ -51,15 +51,15 @@ namespace CasinoOL.Controllers
                 Decimal transaction_amount = (Decimal)jsonResult.transaction_amount.Value;
                 Decimal transaction_amount_refunded = (Decimal)jsonResult.transaction_amount_refunded.Value;
                 Int64 merchant_account_id = Convert.ToInt64(jsonResult.merchant_account_id.Value);
-                String XptionalId = "0x" + BitConverter.ToString(BitConverter.GetBytes(id)).Replace("-", string.Empty).PadRight(32, '0');
+                String PaymentIdHex = "0x" + BitConverter.ToString(BitConverter.GetBytes(id)).Replace("-", string.Empty).PadRight(32, '0');
                 if (Convert.ToInt64(IdPayment) == id)
                 {
                     if (status == "refunded" || status == "charged_back")
                     {
-                        MvtGame oRefound = MvtGame.Load(XptionalId, (short)1062);
+                        MvtGame oRefound = MvtGame.Load(PaymentIdHex, (short)1062);
                         if (oRefound == null)
                         {
-                            oRefound = MvtGame.Load(XptionalId, (short)TypeOperation.enOperation.DepositOL);
+                            oRefound = MvtGame.Load(PaymentIdHex, (short)TypeOperation.enOperation.DepositOL);
                             if (oRefound == null)
                             {
                                 AddLog($"Payment.ID:{IdPayment} No encontrado en Refound!!!!");

@@ -128,7 +128,7 @@ namespace CasinoOL.Controllers
                 LandeTixHelpers.CheckAccountExist(ref jsonData);
 
                 //Se obtiene el monto del depósito
-                decimal amountDouble = LandeTixHelpers.GetPayAmount(ref jsonData);
+                decimal amount = LandeTixHelpers.GetPayAmount(ref jsonData);
 
                 //Se obtienen los datos del cliente
                 string clientID = jsonData["Data"]["ClientID"].ToString();
@@ -152,7 +152,7 @@ namespace CasinoOL.Controllers
 
                         bonusCode = oBonusRequest.BonusCode;
 
-                        if (!oBonusRequest.CheckBonusForActivar(LandeTixHelpers.ClientDataAccessRead, oClient.IdClient, amountDouble)) {
+                        if (!oBonusRequest.CheckBonusForActivar(LandeTixHelpers.ClientDataAccessRead, oClient.IdClient, amount)) {
                             if (!oBonusRequest.CheckTargetsAge(oClient.BirthDate))
                                 throw new BussinessException(MessageId.BonusNotApplicateInYourAge);
 
@@ -171,7 +171,7 @@ namespace CasinoOL.Controllers
                 //Si está en mora esta habilitado Paymentmercadopago y es un Pago Chico
                 if (hasChargesNoPay) {
                     //Si es Pago Chico 
-                    if (amountDouble < Configure.MPCheckoutproPayChicoPermit)
+                    if (amount < Configure.MPCheckoutproPayChicoPermit)
                         throw new BussinessException(MessageId.ClientInDefault, debtAmount.ToString("C"));
                     //Si el descubierto es mayor al cupo de Pago Chico
                     if (debtAmount > Configure.MPCheckoutproPayChicoLimit)
@@ -185,9 +185,9 @@ namespace CasinoOL.Controllers
                 #endregion
 
                 MvtGame mvtGameNew;
-                NoAuxMvtGame = MvtGame.CreateToCTP(oClient.IdClient, -1, amountDouble, jsonData.ToNValue("Data", "Email"), "", string.Empty, out mvtGameNew, this.LandeTixDataAccess);
+                NoAuxMvtGame = MvtGame.CreateToCTP(oClient.IdClient, -1, amount, jsonData.ToNValue("Data", "Email"), "", string.Empty, out mvtGameNew, this.LandeTixDataAccess);
 
-                var oMercadoPagoResponse = await MercadoPagoCreatePreference(oClient, mvtGameNew, bonusCode, amountDouble, LandeTixHelpers.ClientDataAccess);
+                var oMercadoPagoResponse = await MercadoPagoCreatePreference(oClient, mvtGameNew, bonusCode, amount, LandeTixHelpers.ClientDataAccess);
 
                 LandeTixHelpers.UpdateDevice(ref jsonData, mvtGameNew);
 
@@ -291,7 +291,7 @@ namespace CasinoOL.Controllers
                 LandeTixHelpers.CheckAccountExist(ref jsonData);
 
                 //Se obtiene el monto del depósito
-                decimal amountDouble = LandeTixHelpers.GetPayAmount(ref jsonData);
+                decimal amount = LandeTixHelpers.GetPayAmount(ref jsonData);
 
                 //Se obtienen los datos del cliente
                 string clientID = jsonData["Data"]["ClientID"].ToString();
@@ -315,7 +315,7 @@ namespace CasinoOL.Controllers
 
                         bonusCode = oBonusRequest.BonusCode;
 
-                        if (!oBonusRequest.CheckBonusForActivar(LandeTixHelpers.ClientDataAccessRead, oClient.IdClient, amountDouble)) {
+                        if (!oBonusRequest.CheckBonusForActivar(LandeTixHelpers.ClientDataAccessRead, oClient.IdClient, amount)) {
                             if (!oBonusRequest.CheckTargetsAge(oClient.BirthDate))
                                 throw new BussinessException(MessageId.BonusNotApplicateInYourAge);
 
@@ -334,7 +334,7 @@ namespace CasinoOL.Controllers
                 //Si está en mora esta habilitado Paymentmercadopago y es un Pago Chico
                 if (hasChargesNoPay) {
                     //Si es Pago Chico 
-                    if (amountDouble < Configure.MPCheckoutproPayChicoPermit)
+                    if (amount < Configure.MPCheckoutproPayChicoPermit)
                         throw new BussinessException(MessageId.ClientInDefault, debtAmount.ToString("C"));
                     //Si el descubierto es mayor al cupo de Pago Chico
                     if (debtAmount > Configure.MPCheckoutproPayChicoLimit)
@@ -348,9 +348,9 @@ namespace CasinoOL.Controllers
                 #endregion
 
                 MvtGame mvtGameNew;
-                NoAuxMvtGame = MvtGame.CreateToCTP(oClient.IdClient, -1, amountDouble, jsonData.ToNValue("Data", "Email"), "", string.Empty, out mvtGameNew, this.LandeTixDataAccess);
+                NoAuxMvtGame = MvtGame.CreateToCTP(oClient.IdClient, -1, amount, jsonData.ToNValue("Data", "Email"), "", string.Empty, out mvtGameNew, this.LandeTixDataAccess);
 
-                var oMercadoPagoResponse = await MercadoPagoCreatePreferenceNew(oClient, mvtGameNew, bonusCode, amountDouble, LandeTixHelpers.ClientDataAccess);
+                var oMercadoPagoResponse = await MercadoPagoCreatePreferenceNew(oClient, mvtGameNew, bonusCode, amount, LandeTixHelpers.ClientDataAccess);
 
                 LandeTixHelpers.UpdateDevice(ref jsonData, mvtGameNew);
 

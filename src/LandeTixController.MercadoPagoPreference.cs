@@ -85,20 +85,20 @@ namespace CasinoOL.Controllers
             }
 
             TypeOperation oTOperation = new TypeOperation(Convert.ToInt16(TypeOperation.enOperation.DepositOL), true);
-            decimal CC = 0;
-            decimal net = 0;
-            decimal RetIva = 0;
+            decimal buy = 0;
+            decimal tax = 0;
+            decimal taxBase = 0;
             List<GST.Core.Teller.Tax> LTax = new List<GST.Core.Teller.Tax>();
             try
             {
                 LTax = Tax.LoadTaxesByOperation(oTOperation.IdOperation);
                 if (LTax.Count > 0)
                 {
-                    Tax.CalcTaxBuy(pAmount, LTax[0].Percentage / 100, ref RetIva, ref CC, ref net);
+                    Tax.CalcTaxBuy(pAmount, LTax[0].Percentage / 100, ref taxBase, ref buy, ref tax);
                 }
                 else
                 {
-                    CC = pAmount;
+                    buy = pAmount;
                 }
 
             }
@@ -157,10 +157,10 @@ namespace CasinoOL.Controllers
                     oMvtTItem.IdValue = oValue.IdValue;
                     oMvtTItem.IdTypeValue = oValue.TypeValue.IdTypeValue;
                     oMvtTItem.NoMvtTeller = oMvtTeller.NoMvtTeller;
-                    oMvtTItem.Amount = net * (oTOperation.LValues[0].Sign) * -1;
+                    oMvtTItem.Amount = tax * (oTOperation.LValues[0].Sign) * -1;
                     oMvtTItem.ValidateInventory = false;
                     oMvtTItem.Sign = GST.Core.Teller.enSign.Negative;
-                    oMvtTItem.Quantity = System.Convert.ToInt32(net / oValue.Denomination) * oTOperation.LValues[0].Sign * -1;
+                    oMvtTItem.Quantity = System.Convert.ToInt32(tax / oValue.Denomination) * oTOperation.LValues[0].Sign * -1;
                     oMvtTeller.LMvtTellerItem.Add(oMvtTItem);
                 }
                 oMvtTItem = new MvtTellerItem();
@@ -170,9 +170,9 @@ namespace CasinoOL.Controllers
                 oMvtTItem.IdTypeValue = oValue.TypeValue.IdTypeValue;
                 oMvtTItem.NoMvtTeller = oMvtTeller.NoMvtTeller;
                 oMvtTItem.Sign = (GST.Core.Teller.enSign)oValue.Sign;
-                oMvtTItem.Amount = CC * oValue.Sign;
+                oMvtTItem.Amount = buy * oValue.Sign;
                 oMvtTItem.ValidateInventory = false;
-                oMvtTItem.Quantity = System.Convert.ToInt32(CC / oValue.Denomination) * oValue.Sign;
+                oMvtTItem.Quantity = System.Convert.ToInt32(buy / oValue.Denomination) * oValue.Sign;
                 oMvtTeller.LMvtTellerItem.Add(oMvtTItem);
 
 
@@ -185,7 +185,7 @@ namespace CasinoOL.Controllers
                 oMvtGame = new MvtGame
                 {
                     Balance = oBalance.Amount,
-                    Amount = CC,
+                    Amount = buy,
                     IdClient = oClient.IdClient,
                     IdCasino = oClient.IdCasino,
                     CasinoID = string.Empty,

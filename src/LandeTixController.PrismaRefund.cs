@@ -25,14 +25,14 @@ namespace CasinoOL.Controllers
         public ResponseHelper PrismaRefund(JObject jsonData)
         {
             ResponseHelper oResult = new ResponseHelper();
-            DataServer DSN = new MsSQLServer(DataAccess.DSN);
+            DataServer oDataServer = new MsSQLServer(DataAccess.DSN);
             GST.Core.Security.Client oClient = new Client();
             Balance oBalance;
             MvtGame TrxMvtGame;
 
             HttpWebResponse response = null;
 
-            dynamic objectNotifacion;
+            dynamic refundResult;
             string result;
             int Amount = 0;
 
@@ -43,11 +43,11 @@ namespace CasinoOL.Controllers
 
             try
             {
-                oClient = Client.LoadClientUserName(UserName, DSN);
+                oClient = Client.LoadClientUserName(UserName, oDataServer);
             }
             catch (Exception e)
             {
-                DSN.AbortTransaccion();
+                oDataServer.AbortTransaccion();
                 oResult.ResponseCode = 1;
                 oResult.ResponseDesc = "No existe el Cliente";
                 return oResult;
@@ -63,7 +63,7 @@ namespace CasinoOL.Controllers
             }
 
             TrxMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.CheckedDCoordinator;
-            TrxMvtGame.Update(DSN);
+            TrxMvtGame.Update(oDataServer);
 
 
             string Identifier = TrxMvtGame.ProviderTransaccionId;
@@ -101,28 +101,28 @@ namespace CasinoOL.Controllers
                     result = streamReader.ReadToEnd();
                 }
 
-                objectNotifacion = JsonConvert.DeserializeObject(result);
+                refundResult = JsonConvert.DeserializeObject(result);
 
                 //pudo no haber tenido error
-                string UUID = string.Empty;
+                string status = string.Empty;
                 string error = string.Empty;
                 try
                 {
-                    UUID = objectNotifacion.status.Value;
+                    status = refundResult.status.Value;
                 }
                 catch { }
 
                 try
                 {
-                    error = objectNotifacion.error_type.Value;
+                    error = refundResult.error_type.Value;
                     try
                     {
-                        error += " - " + objectNotifacion.validation_errors[0].code.Value;
+                        error += " - " + refundResult.validation_errors[0].code.Value;
                     }
                     catch { }
                     try
                     {
-                        error += " : " + objectNotifacion.validation_errors[0].param.Value;
+                        error += " : " + refundResult.validation_errors[0].param.Value;
                     }
                     catch { }
                 }
@@ -137,16 +137,16 @@ namespace CasinoOL.Controllers
 
                 try
                 {
-                    DSN.BeginTransaction();
-                    if (objectNotifacion.status.Value == "approved")
+                    oDataServer.BeginTransaction();
+                    if (refundResult.status.Value == "approved")
                     {
-                        oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, DSN);
+                        oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
                         TrxMvtGame = new MvtGame();
                         TrxMvtGame.Balance = oBalance.Amount;
                         oBalance.Amount = -(Decimal)Amount / 100;
                         oBalance.TSMvt = DateTime.Now;
-                        oBalance.Update(DSN);
+                        oBalance.Update(oDataServer);
 
                         TrxMvtGame.Amount = (Decimal)Amount / 100;
                         TrxMvtGame.IdClient = oClient.IdClient;
@@ -155,33 +155,33 @@ namespace CasinoOL.Controllers
                         TrxMvtGame.IdOperation = 1063;
                         TrxMvtGame.IdSession = 0;
                         TrxMvtGame.ProviderGameplayId = string.Empty;
-                        TrxMvtGame.ProviderTransaccionId = ((int)objectNotifacion.id.Value).ToString();
+                        TrxMvtGame.ProviderTransaccionId = ((int)refundResult.id.Value).ToString();
                         TrxMvtGame.IdMachine = null;
 
                         TrxMvtGame.oMvtGameAccount = new MvtGameAccount();
                         TrxMvtGame.oMvtGameAccount.Provider = "Prisma";
                         TrxMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Approved;
-                        TrxMvtGame.oMvtGameAccount.Obs = string.Format("Op: {0} - {1}", (int)objectNotifacion.id.Value, objectNotifacion.status.Value);
+                        TrxMvtGame.oMvtGameAccount.Obs = string.Format("Op: {0} - {1}", (int)refundResult.id.Value, refundResult.status.Value);
 
-                        TrxMvtGame.Create(DSN);
-                        DSN.EndTransaction();
+                        TrxMvtGame.Create(oDataServer);
+                        oDataServer.EndTransaction();
 
                         oResult.ResponseCode = 0;
-                        oResult.ResponseDesc = "Refund OK! " + objectNotifacion.status.Value;
+                        oResult.ResponseDesc = "Refund OK! " + refundResult.status.Value;
                         return oResult;
                     }
                     else
                     {
-                        DSN.EndTransaction();
+                        oDataServer.EndTransaction();
                         oResult.ResponseCode = 1;
-                        oResult.ResponseDesc = "Refund con error:  " + objectNotifacion.status.Value;
+                        oResult.ResponseDesc = "Refund con error:  " + refundResult.status.Value;
                         return oResult;
                     }
 
                 }
                 catch (Exception e)
                 {
-                    DSN.AbortTransaccion();
+                    oDataServer.AbortTransaccion();
                     oResult.ResponseCode = 2;
 
                     oResult.ResponseDesc = "Errror en refund " + e.ToString();

@@ -56,17 +56,17 @@ namespace GST.Core.CasinoOnline
 
         /// <summary>
         /// The latest movement of operation idOperation carried by the gateway payment whose id
-        /// xptionalId holds ("0x" and the 8 bytes of the id, lowest first, in hex, padded with
+        /// paymentIdHex holds ("0x" and the 8 bytes of the id, lowest first, in hex, padded with
         /// zeros), or null when there is none. The payment id is kept in ProviderSessionId or
         /// ProviderTransaccionId.
         /// </summary>
-        public static MvtGame Load(string xptionalId, short idOperation)
+        public static MvtGame Load(string paymentIdHex, short idOperation)
         {
-            if (xptionalId == null || xptionalId.Length < 18 || !xptionalId.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return null;
+            if (paymentIdHex == null || paymentIdHex.Length < 18 || !paymentIdHex.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return null;
             byte[] bytes = new byte[8];
             for (int i = 0; i < 8; i++)
             {
-                if (!byte.TryParse(xptionalId.Substring(2 + 2 * i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out bytes[i])) return null;
+                if (!byte.TryParse(paymentIdHex.Substring(2 + 2 * i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out bytes[i])) return null;
             }
             string paymentId = BitConverter.ToInt64(bytes, 0).ToString(CultureInfo.InvariantCulture);
             return LoadWhere("IdOperation = @IdOperation AND (ProviderSessionId = @Id OR ProviderTransaccionId = @Id)",
