@@ -35,9 +35,9 @@ namespace CasinoOL.Controllers
         [HttpPost()]
         public async Task<ResponseMP> MPCallbackAsync(JObject jsonData)
         {
-            Client CD = new Client();
-            Balance E;
-            MvtGame M;
+            Client oClient = new Client();
+            Balance oBalance;
+            MvtGame oMvtGame;
             string idclient = string.Empty;
             string email = string.Empty; 
             #region ParamsMP
@@ -75,7 +75,7 @@ namespace CasinoOL.Controllers
                 {
                     try
                     {
-                        CD = Client.LoadClientByID(Convert.ToInt32(idclient), oDataServer);
+                        oClient = Client.LoadClientByID(Convert.ToInt32(idclient), oDataServer);
                     }
                     catch (Exception)
                     {
@@ -90,7 +90,7 @@ namespace CasinoOL.Controllers
                 {
                     try
                     {
-                        CD = Client.LoadClientUserName(email, oDataServer);
+                        oClient = Client.LoadClientUserName(email, oDataServer);
                     }
                     catch (Exception)
                     {
@@ -100,7 +100,7 @@ namespace CasinoOL.Controllers
                         return response;
                     }
                 }
-                if (CD.ContactDate.Email == string.Empty)
+                if (oClient.ContactDate.Email == string.Empty)
                 {
                     oDataServer.AbortTransaccion();
                     response.ResponseCode = 2;
@@ -132,9 +132,9 @@ namespace CasinoOL.Controllers
                     ExternalReference = Configure.MPExternalReference,
                     BinaryMode = true,
                     Payer = new PaymentPayerRequest {
-                        Email = CD.ContactDate.Email,
-                        FirstName = CD.Name,
-                        LastName = CD.LastName
+                        Email = oClient.ContactDate.Email,
+                        FirstName = oClient.Name,
+                        LastName = oClient.LastName
                     }
                 };
                 Payment payment = new Payment();
@@ -143,11 +143,11 @@ namespace CasinoOL.Controllers
                     var client = new PaymentClient();
                     payment = await client.CreateAsync(request);
                 }
-                catch (Exception E2)
+                catch (Exception ex)
                 {
                     oDataServer.AbortTransaccion();
                     response.ResponseCode = 1;
-                    response.ResponseDesc = "Error en pago " + E2.ToString();
+                    response.ResponseDesc = "Error en pago " + ex.ToString();
                     return response;
                 }
 
@@ -156,28 +156,28 @@ namespace CasinoOL.Controllers
                     if (payment.Status == "approved")
                     {
 
-                        E = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, CD.IdClient, oDataServer);
+                        oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
-                        M = new MvtGame();
-                        M.Balance = E.Amount;
-                        M.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
-                        M.IdClient = CD.IdClient;
-                        M.IdCasino = CD.IdCasino; 
-                        M.CasinoID = string.Empty;
-                        M.IdOperation = (short)TypeOperation.enOperation.DepositOL;
-                        M.IdSession = 0;
-                        M.ProviderGameplayId = string.Empty;
-                        M.ProviderSessionId = payment.Id.Value.ToString();
-                        M.ProviderTransaccionId = string.Empty;
-                        M.IdMachine = null;
-                        M.oMvtGameAccount = new MvtGameAccount();
-                        M.oMvtGameAccount.Provider = "MP";
-                        M.oMvtGameAccount.Status = MvtGameAccount.enStatus.Balanced;
+                        oMvtGame = new MvtGame();
+                        oMvtGame.Balance = oBalance.Amount;
+                        oMvtGame.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        oMvtGame.IdClient = oClient.IdClient;
+                        oMvtGame.IdCasino = oClient.IdCasino; 
+                        oMvtGame.CasinoID = string.Empty;
+                        oMvtGame.IdOperation = (short)TypeOperation.enOperation.DepositOL;
+                        oMvtGame.IdSession = 0;
+                        oMvtGame.ProviderGameplayId = string.Empty;
+                        oMvtGame.ProviderSessionId = payment.Id.Value.ToString();
+                        oMvtGame.ProviderTransaccionId = string.Empty;
+                        oMvtGame.IdMachine = null;
+                        oMvtGame.oMvtGameAccount = new MvtGameAccount();
+                        oMvtGame.oMvtGameAccount.Provider = "MP";
+                        oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Balanced;
 
-                        E.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
-                        E.TSMvt = System.DateTime.Now;
-                        E.Update(oDataServer);
-                        M.Create(oDataServer);
+                        oBalance.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        oBalance.TSMvt = System.DateTime.Now;
+                        oBalance.Update(oDataServer);
+                        oMvtGame.Create(oDataServer);
                         oDataServer.EndTransaction();
 
                         response.ResponseCode = 0;
@@ -187,23 +187,23 @@ namespace CasinoOL.Controllers
                     else
                     {
 
-                        E = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, CD.IdClient, oDataServer);
+                        oBalance = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, oClient.IdClient, oDataServer);
 
-                        M = new MvtGame();
-                        M.Balance = E.Amount;
-                        M.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
-                        M.IdClient = CD.IdClient;
-                        M.IdCasino = CD.IdCasino;
-                        M.CasinoID = string.Empty;
-                        M.IdOperation = (short)TypeOperation.enOperation.DepositOL;
-                        M.IdSession = 0;
-                        M.ProviderGameplayId = string.Empty;
-                        M.ProviderSessionId = payment.Id.Value.ToString();
-                        M.ProviderTransaccionId = string.Empty;
-                        M.oMvtGameAccount = new MvtGameAccount();
-                        M.oMvtGameAccount.Provider = "MP";
-                        M.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
-                        M.Create(oDataServer);
+                        oMvtGame = new MvtGame();
+                        oMvtGame.Balance = oBalance.Amount;
+                        oMvtGame.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        oMvtGame.IdClient = oClient.IdClient;
+                        oMvtGame.IdCasino = oClient.IdCasino;
+                        oMvtGame.CasinoID = string.Empty;
+                        oMvtGame.IdOperation = (short)TypeOperation.enOperation.DepositOL;
+                        oMvtGame.IdSession = 0;
+                        oMvtGame.ProviderGameplayId = string.Empty;
+                        oMvtGame.ProviderSessionId = payment.Id.Value.ToString();
+                        oMvtGame.ProviderTransaccionId = string.Empty;
+                        oMvtGame.oMvtGameAccount = new MvtGameAccount();
+                        oMvtGame.oMvtGameAccount.Provider = "MP";
+                        oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
+                        oMvtGame.Create(oDataServer);
                         oDataServer.EndTransaction();
 
                         response.ResponseCode = 2;
@@ -238,11 +238,11 @@ namespace CasinoOL.Controllers
         public JObject GetParams(JObject jsonData)
         {
 
-            JObject jsonObj1 = new JObject();
-            jsonObj1.Add(new JProperty("Terms", Configure.Terms)); 
-            jsonObj1.Add(new JProperty("Limit", Configure.Limit));
+            JObject jsonObj = new JObject();
+            jsonObj.Add(new JProperty("Terms", Configure.Terms)); 
+            jsonObj.Add(new JProperty("Limit", Configure.Limit));
 
-            return jsonObj1;
+            return jsonObj;
         }
     
      }

@@ -64,15 +64,15 @@ namespace CasinoOL.Controllers
                 if (typeWebHook == null || idWebHook == 0)
                     return;
 
-                string accResultConfi = Configure.MPCheckoutproAccessTokenNew;
+                string accessToken = Configure.MPCheckoutproAccessTokenNew;
 
-                RequestOptions requestOptionsC = new RequestOptions();
+                RequestOptions requestOptions = new RequestOptions();
                 try
                 {
-                    requestOptionsC.AccessToken = accResultConfi;
+                    requestOptions.AccessToken = accessToken;
                 }
                 catch { }
-                MercadoPagoConfig.AccessToken = accResultConfi;
+                MercadoPagoConfig.AccessToken = accessToken;
 
                 MerchantOrderClient merchantOrderClient = new MerchantOrderClient();
                 MerchantOrder merchantOrder = null;

@@ -63,11 +63,11 @@ namespace CasinoOL.Controllers
 
             _Server.BeginTransaction();
             Client cl;
-            ClientOptions ccl;
+            ClientOptions clientOptions;
             try
             {
                 cl = Client.LoadClientEmail(email);
-                ccl = new ClientOptions(cl.IdClient);
+                clientOptions = new ClientOptions(cl.IdClient);
             }
             catch (Exception)
             {
@@ -124,8 +124,8 @@ namespace CasinoOL.Controllers
             try
             {
                 cl.Update(_Server, null, null);
-                ccl.Closed = false;
-                ccl.Update(Configure.UserCreate, _Server);
+                clientOptions.Closed = false;
+                clientOptions.Update(Configure.UserCreate, _Server);
                 LoginAttemptCounter.ResetLoginAttempts(cl.IdClient);
 
                 _Server.EndTransaction();

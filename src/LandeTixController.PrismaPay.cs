@@ -158,7 +158,7 @@ namespace CasinoOL.Controllers
             // Write JSON body
             using (StreamWriter sw = new StreamWriter(request.GetRequestStream()))
             {
-                string tokeData =
+                string tokenData =
                               @"{{""card_number"":""{0}"", 
                               ""card_expiration_month"":""{1}"",
                               ""card_expiration_year"":""{2}"",
@@ -174,9 +174,9 @@ namespace CasinoOL.Controllers
                                     ""device_unique_identifier"":""12345""
                                     }}
                               }}";
-                Logger.AddLogPrisma(string.Format(tokeData, "****", cardmonth, cardyear, "***", cardholder, dnitype, dninumber));
-                tokeData = string.Format(tokeData, cardnumber, cardmonth, cardyear, cardsecuritycode, cardholder, dnitype, dninumber);
-                sw.Write(tokeData);
+                Logger.AddLogPrisma(string.Format(tokenData, "****", cardmonth, cardyear, "***", cardholder, dnitype, dninumber));
+                tokenData = string.Format(tokenData, cardnumber, cardmonth, cardyear, cardsecuritycode, cardholder, dnitype, dninumber);
+                sw.Write(tokenData);
                 sw.Flush();
                 sw.Close();
             }
@@ -450,12 +450,12 @@ namespace CasinoOL.Controllers
 
                         oResponse.ResponseCode = 1;
 
-                        long intdenerr = 0;
+                        long denialReasonId = 0;
 
                         string strdesc = string.Empty;
                         try
                         {
-                            intdenerr = dataPayment.status_details.error.reason.id.Value;
+                            denialReasonId = dataPayment.status_details.error.reason.id.Value;
                             strdesc = dataPayment.status_details.error.reason.description.Value;
                         }
                         catch { }
@@ -466,19 +466,19 @@ namespace CasinoOL.Controllers
                         }
                         else
                         {
-                            if (intdenerr == 5)
+                            if (denialReasonId == 5)
                             {
                                 oResponse.ResponseDesc = "PAGO con error : Denegada";
                             }
-                            else if (intdenerr == 51)
+                            else if (denialReasonId == 51)
                             {
                                 oResponse.ResponseDesc = "PAGO con error : Falta de fondos";
                             }
-                            else if (intdenerr == 57)
+                            else if (denialReasonId == 57)
                             {
                                 oResponse.ResponseDesc = "PAGO con error : Transacción no permitida";
                             }
-                            else if (intdenerr == 91)
+                            else if (denialReasonId == 91)
                             {
                                 oResponse.ResponseDesc = "PAGO con error : Emisor fuera de linea";
                             }

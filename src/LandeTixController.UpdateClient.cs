@@ -23,7 +23,7 @@ namespace CasinoOL.Controllers
         [HttpPost]
         public ResponseLogin UpdateClient(JObject jsonData)
         {
-            DataServer dwm = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseLogin rl = new ResponseLogin();
             dynamic data = jsonData;
             string userName = data.UserName.Value;
@@ -61,21 +61,21 @@ namespace CasinoOL.Controllers
             }
             // Every early return or error below aborts this transaction; only the success path
             // calls EndTransaction.
-            dwm.BeginTransaction();
+            dataServer.BeginTransaction();
             GST.Core.Security.Client client;
-            ClientOptions clientOptions1;
+            ClientOptions clientOptions;
             // A failure while loading the client or its options is reported as code 1, "No existe
             // el cliente", whatever the actual cause.
             try
             {
-                client = GST.Core.CasinoOnline.Client.LoadClientUserName(data.UserName.Value, dwm);
-                clientOptions1 = new ClientOptions(client.IdClient);
+                client = GST.Core.CasinoOnline.Client.LoadClientUserName(data.UserName.Value, dataServer);
+                clientOptions = new ClientOptions(client.IdClient);
             }
             catch (Exception)
             {
                 rl.ResponseCode = 1;
                 rl.ResponseDesc = "No existe el cliente";
-                dwm.AbortTransaccion();
+                dataServer.AbortTransaccion();
                 return rl;
             }
             // Nothing is changed before the password check, so a wrong password returns code 3
@@ -84,7 +84,7 @@ namespace CasinoOL.Controllers
             {
                 rl.ResponseCode = 3;
                 rl.ResponseDesc = "Clave Erronea";
-                dwm.AbortTransaccion();
+                dataServer.AbortTransaccion();
                 return rl;
             }
             client.Name = name;
@@ -118,28 +118,28 @@ namespace CasinoOL.Controllers
             catch
             {
                 // The error still ends the request, once the transaction is aborted.
-                dwm.AbortTransaccion();
+                dataServer.AbortTransaccion();
                 throw;
             }
             try
             {
                 // Any exception from Update becomes code 2 and aborts the transaction, so none of
                 // the new values are kept.
-                client.Update(dwm, null, null);
+                client.Update(dataServer, null, null);
             }
             catch
             {
                 rl.ResponseCode = 2;
                 rl.ResponseDesc = "Error al modificar";
-                dwm.AbortTransaccion();
+                dataServer.AbortTransaccion();
                 return rl;
             }
-            // clientOptions2 is read after client.Update succeeds and only feeds CanDepositCC,
-            // while clientOptions1, loaded before the update, is the one marked online below.
-            ClientOptions clientOptions2 = new ClientOptions(client.IdClient);
+            // optionsAfterUpdate is read after client.Update succeeds and only feeds CanDepositCC,
+            // while clientOptions, loaded before the update, is the one marked online below.
+            ClientOptions optionsAfterUpdate = new ClientOptions(client.IdClient);
             GST.Core.CasinoOnline.Balance clientBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.MvtGame.enGame.Casino_Online_Web, client.IdClient);
-            clientOptions1.Online = true;
-            clientOptions1.UpdateOnLine();
+            clientOptions.Online = true;
+            clientOptions.UpdateOnLine();
             rl.ResponseCode = 0;
             rl.ResponseDesc = "Actualización exitosa.";
             rl.IdClient = client.IdClient;
@@ -157,7 +157,7 @@ namespace CasinoOL.Controllers
             // Amount is formatted with "N" under the "eu-ES" culture, so the group and decimal
             // separators follow that culture rather than the server's default culture.
             rl.Balance = clientBalance.Amount.ToString("N", new System.Globalization.CultureInfo("eu-ES"));
-            rl.CanDepositCC = clientOptions2.CanDepositCC ? "1" : "0";
+            rl.CanDepositCC = optionsAfterUpdate.CanDepositCC ? "1" : "0";
             rl.Email = client.ContactDate.Email;
             rl.AddAddress = client.Address.AddAddress;
             rl.AddIdTown = client.Address.Town.IdTown;
@@ -167,7 +167,7 @@ namespace CasinoOL.Controllers
             rl.AddIdCountry = client.Address.CountryAddress.IdCountry;
             rl.AddCountry = client.Address.CountryAddress.Name;
             rl.AddCP = client.Address.AddPC;
-            dwm.EndTransaction();
+            dataServer.EndTransaction();
             return rl;
         }
     }

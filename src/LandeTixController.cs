@@ -254,8 +254,8 @@ namespace CasinoOL.Controllers
             ResponseBalance rta = new ResponseBalance();
             try
             {
-                string klient = ((dynamic)jsonData).IdClient.Value;
-                long idClient = Convert.ToInt64(klient);
+                string strIdClient = ((dynamic)jsonData).IdClient.Value;
+                long idClient = Convert.ToInt64(strIdClient);
                 Balance blc = Balance.Load((short)MvtGame.enGame.Casino_Online_Web, idClient, dsClient);
                 MvtBonus mvt = MvtBonus.LoadActive(idClient, dsClient);
                 rta.IdClient = idClient;
