@@ -49,7 +49,7 @@ namespace CasinoOL.Tests
         }
     }
 
-    /// <summary>The MariaDB database behind the SQL Server stand-in, for rows no job creates.</summary>
+    /// <summary>The MariaDB database behind the SQL Server stand-in, for rows no endpoint creates.</summary>
     static class Db
     {
         const string Cs = "Server=127.0.0.1;Port=3306;User ID=casino;Password=casino;Database=dbo;AllowUserVariables=True;";
